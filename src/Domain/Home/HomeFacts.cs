@@ -1,0 +1,1 @@
+namespace Dalvodor.Windows.ClientGate.Domain.Home;

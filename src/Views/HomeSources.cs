@@ -1,0 +1,29 @@
+using System;
+using Dalvodor.Windows.ClientGate.Domain.Access;
+using Dalvodor.Windows.ClientGate.Domain.Arap;
+using Dalvodor.Windows.ClientGate.Domain.Inventory;
+using Dalvodor.Windows.ClientGate.Domain.Manufacturing;
+using Dalvodor.Windows.ClientGate.Domain.Masters;
+using Dalvodor.Windows.ClientGate.Domain.Purchase;
+using Dalvodor.Windows.ClientGate.Domain.Sales;
+
+namespace Dalvodor.Windows.ClientGate.Views;
+
+/// <summary>The adapters plus scope a session opens for the Home view.</summary>
+/// <param name="CompanyName">Current company name; null when none exists yet.</param>
+/// <param name="EntityId">Target scope of the three live reports; null on the local footing.</param>
+/// <param name="SetupOnly">True when no live read connection opened.</param>
+/// <param name="Companies">How many companies the database holds.</param>
+/// <param name="Setup">Writer that created the company; null in setup-only mode.</param>
+public sealed record HomeSources(
+    string? CompanyName,
+    Guid? EntityId,
+    bool SetupOnly,
+    int Companies,
+    IInventoryReader? Inventory,
+    IPurchaseReader? Purchases,
+    ISalesReader? Sales,
+    IArapReader? Money,
+    IBomReader? Boms,
+    IMastersReader? Masters,
+    CompanySetupWriter? Setup);
