@@ -139,3 +139,42 @@ public sealed record CellFailure(int Status, string Code, string Detail)
     /// <summary>A domain refusal, as distinct from not reaching the cell at all.</summary>
     public bool IsRefusal => Status is >= 400 and < 500;
 }
+
+/// <summary>
+/// One answer from the cell: the document on success, else the failure, never both.
+/// </summary>
+public sealed record CellResult<T>(T? Value, CellFailure? Failure = null)
+{
+    public bool Ok => Failure is null;
+}
+
+/// <summary>The <see cref="CellFailure.Status"/> values that are not HTTP statuses.</summary>
+public static class FailureStatus
+{
+    /// <summary>No HTTP answer exists: the cell or the issuer could not be reached.</summary>
+    public const int Transport = 0;
+}
+
+/// <summary>Reads <c>application/problem+json</c> bodies.</summary>
+public static class ApiProblem
+{
+    /// <summary>The body's <c>code</c> member, or null when there is none or the body is not JSON.</summary>
+    public static string? CodeOf(string? body)
+    {
+        if (string.IsNullOrWhiteSpace(body))
+            return null;
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            return document.RootElement.ValueKind is JsonValueKind.Object
+                && document.RootElement.TryGetProperty("code", out var code)
+                && code.ValueKind is JsonValueKind.String
+                    ? code.GetString()
+                    : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+}

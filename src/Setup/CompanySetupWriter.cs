@@ -1,9 +1,11 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Dalvodor.Windows.ClientGate.Domain.Contracts;
+using Dalvodor.Windows.ClientGate.Domain;
+using Dalvodor.Windows.ClientGate.Domain.Access;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Infrastructure;
+using Warehouse = Dalvodor.Windows.ClientGate.Domain.Masters.Warehouse;
 
 namespace Dalvodor.Windows.ClientGate.Setup;
 

@@ -22,6 +22,8 @@ using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Domain.People;
 using Dalvodor.Windows.ClientGate.Domain.Purchase;
 using Dalvodor.Windows.ClientGate.Domain.Sales;
+using Dalvodor.Windows.ClientGate.Infrastructure;
+using Dalvodor.Windows.ClientGate.Setup;
 
 namespace Dalvodor.Windows.ClientGate.Domain.Access;
 
@@ -733,7 +735,7 @@ public sealed partial class HttpAccessSource : IAccessSource, IDisposable
                     Arap = new HttpArapReader(new CellClient(cell, Tenant.TenantId,
                         token => BearerAsync(generation, token)));
                     Report = new SessionReport(
-                        SessionState.Connected, $"{subject} · {current.Permissions.Count} permission(s) from the cell",
+                        SessionState.SignedIn, $"{subject} · {current.Permissions.Count} permission(s) from the cell",
                         platform is null
                             ? $"Cell {context!.CellId} resolved membership revision {context.MembershipRevision} in {context.DatabaseName} at directory epoch {context.DirectoryEpoch}. Roles and permissions below are what that database holds for this subject, read just now."
                             : $"Platform admin access to {Tenant.DisplayName}, verified by cell {platform.CellId}. Access {platform.AccessId:D} is audited under your workforce identity; no customer membership is used. Setup-only and business approval rules still apply.",

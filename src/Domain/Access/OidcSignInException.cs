@@ -12,7 +12,7 @@ public sealed record TokenSet(
     string Subject,
     string AuthenticationMethods);
 
-public sealed class OidcSignInException : Exception
+public sealed class OidcSignInException(string error, string? description) : Exception(description ?? error)
 {
-    public string Error { get; } = "";
+    public string Error { get; } = error;
 }

@@ -1,5 +1,3 @@
-using Dalvodor.Windows.ClientGate.Shared;
-
 namespace Dalvodor.Windows.ClientGate.Domain.Access;
 
 /// <summary>

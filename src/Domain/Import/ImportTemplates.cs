@@ -1,8 +1,10 @@
 using System.Text;
-using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Register;
 
 namespace Dalvodor.Windows.ClientGate.Domain.Import;
+
+// Inside the namespace, so Masters' types are found before the snapshot's types of the same name.
+using Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>The import templates: their columns and sample files, and reading what people filled in.</summary>
 public static class ImportTemplates
@@ -13,10 +15,10 @@ public static class ImportTemplates
     /// <summary>Items come first: the other two refer to them, by the code the import gives each one.</summary>
     public static readonly ImportTemplate Items = new(
         ImportKind.Items,
-        Key: "items",
+        WireKind: "items",
         Title: "Items",
-        SingularNoun: "item",
-        PluralNoun: "items",
+        Noun: "item",
+        Plural: "items",
         FileName: "dalvodor-items-sample.csv",
         Columns:
         [
@@ -34,10 +36,10 @@ public static class ImportTemplates
 
     public static readonly ImportTemplate Parties = new(
         ImportKind.Parties,
-        Key: "parties",
+        WireKind: "parties",
         Title: "Customers & suppliers",
-        SingularNoun: "customer or supplier",
-        PluralNoun: "customers and suppliers",
+        Noun: "customer or supplier",
+        Plural: "customers and suppliers",
         FileName: "dalvodor-customers-suppliers-sample.csv",
         Columns:
         [
@@ -53,10 +55,10 @@ public static class ImportTemplates
 
     public static readonly ImportTemplate OpeningStock = new(
         ImportKind.OpeningStock,
-        Key: "opening",
+        WireKind: "opening",
         Title: "Opening stock",
-        SingularNoun: "stock line",
-        PluralNoun: "stock lines",
+        Noun: "stock line",
+        Plural: "stock lines",
         FileName: "dalvodor-opening-stock-sample.csv",
         Columns:
         [

@@ -132,7 +132,7 @@ public static class OpeningStockImport
 			lines.Add(new OpeningLine(row.RowNo, item, matches[0], quantity, unitCost, lot, MovementId(identity)));
 
 			var rateText = unitCost is { } paise ? $" at ₹{paise / 100m:N2}" : string.Empty;
-			states.Add(new ImportRowState(row.RowNo, $"{item.ItemCode}  ·  {item.Name}", RowTone.Ok,
+			states.Add(new ImportRowState(row.RowNo, $"{item.ItemCode}  ·  {item.Name}", RowTone.Ready,
 				$"{quantity:0.####} {item.UqcCode ?? string.Empty} into {matches[0].Name}{rateText}{(lot is null ? string.Empty : $", lot {lot}")}"));
 		}
 

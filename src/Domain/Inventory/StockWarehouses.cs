@@ -1,6 +1,7 @@
-using Dalvodor.Windows.ClientGate.Domain.Masters;
-
 namespace Dalvodor.Windows.ClientGate.Domain.Inventory;
+
+// Inside the namespace, so Masters' types are found before the snapshot's types of the same name.
+using Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>
 /// A warehouse belongs to one site and never to an entity directly; entity

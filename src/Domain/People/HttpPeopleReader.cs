@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Dalvodor.Windows.ClientGate.Domain.Companies;
 
 namespace Dalvodor.Windows.ClientGate.Domain.People;
 

@@ -19,17 +19,6 @@ public sealed record RoleDefinition(
     [property: JsonPropertyName("revision")] long Revision,
     [property: JsonPropertyName("permissions")] IReadOnlyList<string> Permissions);
 
-/// <summary>
-/// One entry of the catalogue's Permissions. A RoleDefinition's Permissions list holds values of
-/// this Key.
-/// </summary>
-public sealed record PermissionDefinition(
-    [property: JsonPropertyName("key")] string Key,
-    [property: JsonPropertyName("displayName")] string DisplayName,
-    [property: JsonPropertyName("area")] string Area,
-    [property: JsonPropertyName("action")] string Action,
-    [property: JsonPropertyName("entryPoint")] string EntryPoint);
-
 /// <summary>The catalogue a person chooses a role from and sees what each one allows.</summary>
 public sealed record RoleCatalog(
     [property: JsonPropertyName("roles")] IReadOnlyList<RoleDefinition> Roles,

@@ -70,7 +70,7 @@ public sealed class SamplePurchases
         // Stock receipts are grouped on the movement's own reference. Only the inward movements
         // are taken; the latest receipts are kept and then walked oldest first.
         var receipts = tenant.StockMovements
-            .Where(movement => movement.Kind == StockMovementKind.In && movement.Quantity > 0)
+            .Where(movement => movement.Kind == MovementKind.Receipt && movement.Quantity > 0)
             .GroupBy(movement => movement.Reference, StringComparer.Ordinal)
             .Select(group => (
                 Number: group.Key,
@@ -167,7 +167,7 @@ public sealed class SamplePurchases
                 receiptLines.Add(new GoodsReceiptLine(lineNumber, order?.Lines[lineNumber - 1].LineNo, Id("item", receiptItem.Code), receiptItem.Code, receiptItem.Name,
                     movement.Quantity, Unit(receiptItem), Rate(receiptItem), lineCharges,
                     receiptItem.Category == ItemCategory.Cell ? string.Create(CultureInfo.InvariantCulture, $"CW-{70000 + (Hash(raw.Number) % 9000):D5}") : null, Array.Empty<string>(),
-                    Id("movement", raw.Number + ":" + receiptItem.Code)));
+                    Id("movement", raw.Number + ":" + receiptItem.Code), null, null, 0m));
             }
 
             goodsReceipts.Add(new GoodsReceiptDetail(receiptId, raw.Number, EntityId, supplier.Id,

@@ -1,5 +1,3 @@
-using Dalvodor.Windows.ClientGate.Core;
-
 namespace Dalvodor.Windows.ClientGate.Domain.Sales;
 
 /// <summary>

@@ -25,7 +25,7 @@ public sealed class DraftSummaryTests
         var draft = new DraftSummary(
             DraftId: Guid.Empty, VoucherType: "salary", LegalEntityId: Guid.Empty,
             BusinessDate: new(2026, 5, 5), LifecycleState: "prepared", ConcurrencyVersion: 3,
-            AmountMinor: 48_245_000L, LineCount: 2, CreatedBySubject: "eng.meera@demo.example",
+            AmountMinor: 48_245_000_00L, LineCount: 2, CreatedBySubject: "eng.meera@demo.example",
             CreatedAt: Anchor, LastEventAt: Anchor);
 
         Assert.Equal("Salary", draft.TypeLabel);

@@ -1,0 +1,42 @@
+namespace Dalvodor.Windows.ClientGate.Domain.Access;
+
+/// <summary>
+/// The production binding the program is installed for: the tenant, its names, the identity
+/// service that signs people in, the cell that serves it and the access mode ("setup" while the
+/// company is being set up, "operations" once its modules are released). The same binding signs
+/// in either as staff or, on the administrator path, as a platform super-admin.
+/// </summary>
+public sealed record ProductionTenant(
+    Guid TenantId,
+    string TenantKey,
+    string DisplayName,
+    string LegalName,
+    Uri Issuer,
+    Uri Cell,
+    string AccessMode,
+    string Source,
+    bool IsPlatformSuperAdmin = false) : ITenantConnection
+{
+    /// <summary>
+    /// Throws unless every field is present, the access mode is known and both addresses are
+    /// absolute https addresses, since the bearer and the refresh token travel to them.
+    /// </summary>
+    public void Validate()
+    {
+        if (TenantId == Guid.Empty)
+            throw new ArgumentException("The production binding names no tenant.");
+        if (string.IsNullOrWhiteSpace(TenantKey) || string.IsNullOrWhiteSpace(DisplayName) || string.IsNullOrWhiteSpace(LegalName))
+            throw new ArgumentException("The production binding lacks the tenant's key or names.");
+        if (AccessMode is not ("setup" or "operations"))
+            throw new ArgumentException($"The access mode \"{AccessMode}\" is neither setup nor operations.");
+        foreach (var (name, address) in new[] { ("issuer", Issuer), ("cell", Cell) })
+        {
+            if (address is null || !address.IsAbsoluteUri || address.Scheme != Uri.UriSchemeHttps)
+                throw new ArgumentException($"The production {name} must be an absolute https address.");
+        }
+    }
+
+    public ProductionTenant AsAdministrator() => this with { IsPlatformSuperAdmin = true };
+
+    public ProductionTenant AsStaff() => this with { IsPlatformSuperAdmin = false };
+}
