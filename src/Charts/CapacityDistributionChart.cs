@@ -57,10 +57,10 @@ internal static class CapacityDistributionChart
         {
             // Lower bound inclusive and upper exclusive, so a median on a shared edge lights only
             // the higher bucket, and one at the top edge lights none.
-            bool median = medianMilliampHours >= bucket.LowerMilliampHours
+            bool holdsMedian = medianMilliampHours >= bucket.LowerMilliampHours
                 && medianMilliampHours < bucket.UpperMilliampHours;
             Border column = ChartPrimitives.Column(
-                ChartPrimitives.Token(scope, median ? "Accent" : "Series1"),
+                ChartPrimitives.Token(scope, holdsMedian ? "Accent" : "Series1"),
                 columnWidth,
                 (double)bucket.Count / largest * PlotHeight);
             column.ToolTip =

@@ -79,7 +79,7 @@ internal static class StateFlowChart
                 ChartPrimitives.Token(scope, state.IsException ? "Crit" : "Series1"),
                 state.Fraction / largest * barWidth,
                 BarThickness,
-                reveal: true);
+                rounded: true);
             bar.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(bar, 1);
             row.Children.Add(bar);

@@ -67,7 +67,7 @@ internal static class SupplierQualityChart
             // and a 300-pixel column, the bar is about 214 pixels.
             var bar = ChartPrimitives.HorizontalSegment(
                 ChartPrimitives.Token(scope, "Series1"),
-                supplier.RejectRate / scale * barArea, BarThickness, trailingRound: true);
+                supplier.RejectRate / scale * barArea, BarThickness, rounded: true);
             bar.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(bar, 1);
             line.Children.Add(bar);

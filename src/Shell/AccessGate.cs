@@ -76,8 +76,8 @@ public partial class AccessGate : UserControl
         held = locked;
         // None hides the control and returns before touching any text, so the last state's content
         // stays in place while it is hidden.
-        Visibility = next == GateMode.None ? Visibility.Collapsed : Visibility.Visible;
-        if (next == GateMode.None)
+        Visibility = next == GateMode.Hidden ? Visibility.Collapsed : Visibility.Visible;
+        if (next == GateMode.Hidden)
         {
             return;
         }

@@ -1111,7 +1111,7 @@ public partial class MainWindow : Window
         // only once nothing is in flight does a failure shape notice appear with it.
         var offline = who.Permissions.Count > 0;
         // SigningIn shows the browser only for a sign-in this window started. A background attempt
-        // hides the gate when permissions are already held, and otherwise shows Connecting.
+        // hides the gate when permissions are already held, and otherwise shows Restoring.
         var mode = report.State switch
         {
             SessionState.SignedIn => GateMode.Hidden,
@@ -1120,7 +1120,7 @@ public partial class MainWindow : Window
             // it is: the flow itself is unknowable from here, so neither sign-in flow is
             // offered. Only the strengthen prompt for a signed-in person is shown.
             SessionState.SigningIn => interactiveSignIn ? GateMode.Browser
-                                                        : offline ? GateMode.Hidden : GateMode.Connecting,
+                                                        : offline ? GateMode.Hidden : GateMode.Restoring,
 
             // A backend that cannot be reached must not trap someone with a cached session.
             SessionState.Unreachable when report.SessionKept => offline ? GateMode.Hidden : GateMode.Offline,
@@ -1316,7 +1316,7 @@ public partial class MainWindow : Window
         // checked.
         AutoTheme.IsChecked = !LightTheme.IsChecked && !DarkTheme.IsChecked;
         Theme.Apply(LightTheme.IsChecked ? ThemeChoice.Light
-            : DarkTheme.IsChecked ? ThemeChoice.Dark : ThemeChoice.FollowWindows);
+            : DarkTheme.IsChecked ? ThemeChoice.Dark : ThemeChoice.Auto);
     }
 
     /// <summary>
