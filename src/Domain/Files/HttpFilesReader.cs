@@ -173,22 +173,8 @@ public sealed class HttpFilesReader : IFilesReader, IDisposable
             // tampered object in the store is caught here rather than opened on a laptop that trusted it.
             string hash;
             await using (var target = File.Create(staging))
-            await using (var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(true))
-            using (var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
-                // 81920 bytes is Stream.CopyTo's default and stays under the 85000-byte
-                // large-object threshold.
-                var buffer = new byte[81920];
-                int read;
-                // Hashing and writing the same buffer makes the digest cover exactly the bytes on
-                // disk.
-                while ((read = await body.ReadAsync(buffer, cancellationToken).ConfigureAwait(true)) > 0)
-                {
-                    sha.AppendData(buffer, 0, read);
-                    await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(true);
-                }
-
-                hash = Convert.ToHexStringLower(sha.GetHashAndReset());
+                hash = await CopyHashedAsync(response, target, cancellationToken).ConfigureAwait(true);
             }
 
             // Ordinal comparison: a digest from the service in uppercase counts as a mismatch.
@@ -217,6 +203,65 @@ public sealed class HttpFilesReader : IFilesReader, IDisposable
 
             return Failure<StoredFile>("files_download_failed", 0);
         }
+    }
+
+    /// <summary>
+    /// Reads a stored file's bytes into the stream, through the same download route and digest
+    /// check as <see cref="DownloadAsync"/>; on a failure the stream may hold part of the bytes.
+    /// </summary>
+    public async Task<CellResult<Stream>> ReadAsync(Guid fileId, Stream destination, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(destination);
+        var linked = await cellClient.GetAsync<DownloadLink>($"api/v1/files/{fileId:D}/download", cancellationToken)
+            .ConfigureAwait(true);
+        if (linked.Value is not { } download)
+        {
+            return new CellResult<Stream>(null, linked.Failure);
+        }
+
+        try
+        {
+            using var response = await storage.GetAsync(download.DownloadUrl,
+                    HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+                .ConfigureAwait(true);
+            if (!response.IsSuccessStatusCode)
+            {
+                return Failure<Stream>("files_download_failed", 502);
+            }
+
+            return string.Equals(await CopyHashedAsync(response, destination, cancellationToken).ConfigureAwait(true),
+                    download.Sha256, StringComparison.Ordinal)
+                ? new CellResult<Stream>(destination)
+                : Failure<Stream>("files_checksum_mismatch", 422);
+        }
+        catch (Exception e) when (e is HttpRequestException or IOException
+                                      or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return Failure<Stream>("files_download_failed", 0);
+        }
+    }
+
+    /// <summary>
+    /// Copies the response body into the target and returns the lowercase hex SHA-256 of exactly
+    /// the bytes written.
+    /// </summary>
+    private static async Task<string> CopyHashedAsync(HttpResponseMessage response, Stream target, CancellationToken cancellationToken)
+    {
+        await using var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(true);
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        // 81920 bytes is Stream.CopyTo's default and stays under the 85000-byte
+        // large-object threshold.
+        var buffer = new byte[81920];
+        int read;
+        // Hashing and writing the same buffer makes the digest cover exactly the bytes on
+        // disk.
+        while ((read = await body.ReadAsync(buffer, cancellationToken).ConfigureAwait(true)) > 0)
+        {
+            sha.AppendData(buffer, 0, read);
+            await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(true);
+        }
+
+        return Convert.ToHexStringLower(sha.GetHashAndReset());
     }
 
     /// <summary>

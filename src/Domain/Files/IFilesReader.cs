@@ -35,5 +35,11 @@ public interface IFilesReader
     Task<CellResult<StoredFile>> DownloadAsync(StoredFile file, string destination,
         CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// The stored file's bytes are written into the stream, checked against the stored digest.
+    /// </summary>
+    Task<CellResult<System.IO.Stream>> ReadAsync(Guid fileId, System.IO.Stream destination,
+        CancellationToken cancellationToken = default);
+
     Task<CellResult<StoredFile>> BinAsync(StoredFile file, CancellationToken cancellationToken = default);
 }
