@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Dalvodor.Windows.ClientGate.Printing;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Files;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
@@ -70,10 +71,10 @@ public static class Letterheads
     /// Files; else no logo at all.
     /// </summary>
     public static async Task<Letterhead> ReadAsync(
-        Guid legalEntityId, Guid? siteId, string? gstin, string? fallbackName)
+        Guid legalEntityId, Guid? siteId = null, string? gstin = null, string? companyName = null)
     {
-        var name = fallbackName;
-        // The name stays `fallbackName` when the ledger is unbound, the call fails, or the entity
+        var name = companyName;
+        // The name stays `companyName` when the ledger is unbound, the call fails, or the entity
         // is not in the list.
         if (ledger is not null
             && await ledger.ListLegalEntitiesAsync() is { Ok: true, Value: { } entities }
@@ -141,7 +142,7 @@ public static class Letterheads
     }
 
     /// <summary>The Masters party, read live; null when the record does not answer (Objective 13.4).</summary>
-    public static async Task<Party?> PartyAsync(Guid partyId) =>
+    public static async Task<Domain.Masters.Party?> PartyAsync(Guid partyId) =>
         masters is not null
         && await masters.GetPartyAsync(partyId) is { Ok: true, Value: { } party }
             ? party : null;
@@ -156,15 +157,15 @@ public static class Letterheads
     /// pricing settle (Objective 13.4); null when unknown.</summary>
     public static async Task<Guid?> SiteOfStoreAsync(Guid warehouseId) =>
         masters is not null
-        && await masters.ListWarehousesAsync() is { Ok: true, Value: { } stores }
+        && await masters.ListWarehousesAsync(null) is { Ok: true, Value: { } stores }
             ? stores.FirstOrDefault(store => store.WarehouseId == warehouseId)?.SiteId : null;
 
     /// <summary>A Masters warehouse by its code, with its own site (Objective 13.4);
     /// null when no warehouse carries the code.</summary>
-    public static async Task<(Warehouse Store, Site? Site)?> StoreAsync(string warehouseCode)
+    public static async Task<(Domain.Masters.Warehouse Store, Site? Site)?> StoreAsync(string warehouseCode)
     {
         if (masters is null) return null;
-        if (await masters.ListWarehousesAsync() is not { Ok: true, Value: { } stores }
+        if (await masters.ListWarehousesAsync(null) is not { Ok: true, Value: { } stores }
             || stores.FirstOrDefault(store => store.WarehouseCode == warehouseCode) is not { } found)
             return null;
         var site = await masters.ListSitesAsync() is { Ok: true, Value: { } sites }
@@ -177,7 +178,7 @@ public static class Letterheads
     /// series prefix, read live from the ledger service (Objective 13.4); null
     /// when the ledger does not answer or the working copy is not (yet) posted.
     /// </summary>
-    public static async Task<(long FiscalNumber, DateOnly BusinessDate, string? SeriesPrefix, long? AmountMinor)?> PostedNoteAsync(
+    public static async Task<(long Number, DateOnly Date, string? SeriesPrefix, long? CrossReferenceMinor)?> PostedNoteAsync(
         Guid legalEntityId, Guid draftId, string voucherType, DateOnly from)
     {
         if (ledger is null) return null;

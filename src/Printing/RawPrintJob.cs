@@ -99,10 +99,10 @@ internal static class RawPrintJob
                 if (bytesWritten != checked((uint)payload.Length))
                 {
                     return new RawPrintResult(
-                        Submitted: false,
-                        JobId: jobId,
+                        Succeeded: false,
+                        SpoolerJobId: jobId,
                         BytesWritten: bytesWritten,
-                        Summary: string.Create(
+                        Detail: string.Create(
                             CultureInfo.InvariantCulture,
                             $"Short write: the spooler took {bytesWritten} of {payload.Length} bytes."));
                 }
@@ -113,10 +113,10 @@ internal static class RawPrintJob
                 }
 
                 return new RawPrintResult(
-                    Submitted: true,
-                    JobId: jobId,
+                    Succeeded: true,
+                    SpoolerJobId: jobId,
                     BytesWritten: bytesWritten,
-                    Summary: string.Create(
+                    Detail: string.Create(
                         CultureInfo.InvariantCulture,
                         $"Queue '{queueName}' accepted {bytesWritten} RAW bytes as job {jobId}."));
             }
@@ -145,10 +145,10 @@ internal static class RawPrintJob
         var exception = new Win32Exception(error);
 
         return new RawPrintResult(
-            Submitted: false,
-            JobId: 0,
+            Succeeded: false,
+            SpoolerJobId: 0,
             BytesWritten: 0,
-            Summary: string.Create(
+            Detail: string.Create(
                 CultureInfo.InvariantCulture,
                 $"{stage} failed: {exception.Message} (0x{exception.NativeErrorCode:X8})."));
     }
