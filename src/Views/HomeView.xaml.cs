@@ -31,7 +31,7 @@ public partial class HomeView : UserControl
     /// <summary>Asked to open a place, from a watched item or a setup step. The host routes it.</summary>
     public event EventHandler<HomeTarget>? NavigateRequested;
 
-    public void Bind(HomeSources bound)
+    public void Bind(HomeSources? bound)
     {
         sources = bound;
         Load();
@@ -121,7 +121,7 @@ public partial class HomeView : UserControl
         Task<CellResult<SalesSummary>?> sales = bound.Sales is { } selling && tenant is { } salesTenant
             ? Read(selling.SummarizeAsync(salesTenant))
             : Task.FromResult<CellResult<SalesSummary>?>(null);
-        Task<CellResult<ArapSummary>?> money = bound.Money is { } ar && tenant is { } arTenant
+        Task<CellResult<ArapSummary>?> money = bound.Arap is { } ar && tenant is { } arTenant
             ? Read(ar.SummaryAsync(arTenant, today))
             : Task.FromResult<CellResult<ArapSummary>?>(null);
         Task<CellResult<IReadOnlyList<Domain.Manufacturing.BomSummary>>?> boms =
@@ -129,7 +129,7 @@ public partial class HomeView : UserControl
         // Only the first page of up to 200 items is fetched; MoreItems below records that a next
         // cursor exists, so the item count is a floor, not a total.
         Task<CellResult<Domain.Masters.ItemPage>?> items = Read(bound.Masters?.ListItemsAsync(
-            new Domain.Masters.ItemFilter(Search: null, PreferredType: null, Status: null, PageSize: 200)));
+            new Domain.Masters.ItemFilter(Search: null, CategoryKey: null, State: null, Limit: 200)));
         Task<CellResult<IReadOnlyList<Domain.Masters.Site>>?> sites = Read(bound.Setup?.ListSitesAsync());
         Task<CellResult<IReadOnlyList<Domain.Masters.Warehouse>>?> warehouses = Read(bound.Setup?.ListWarehousesAsync());
 
@@ -160,28 +160,28 @@ public partial class HomeView : UserControl
         // Counts fall back to zero when a read was skipped or failed, so a setup step can show as
         // not done just because its list could not be read.
         var setup = new SetupFacts(
-            Companies: bound.Companies,
+            Companies: bound.Entities,
             Sites: sites.Result?.Value?.Count ?? 0,
             Warehouses: warehouses.Result?.Value?.Count ?? 0,
             Items: items.Result?.Value?.Items.Count ?? 0,
-            BillsOfMaterial: boms.Result?.Value?.Count ?? 0,
+            Boms: boms.Result?.Value?.Count ?? 0,
             MoreItems: items.Result?.Value?.NextCursor is not null);
 
         RenderInsights(facts);
         // Setup is rendered before the attention panel because RenderSetup decides whether
         // SetupCard is visible, and LayoutCards reads that to choose one or two columns.
-        RenderSetup(HomeDigest.Setup(setup), bound.SetupOnly);
+        RenderSetup(HomeDigest.Setup(setup), bound.SettingUp);
 
-        AttentionSection.Visibility = bound.SetupOnly ? Visibility.Collapsed : Visibility.Visible;
-        QuickActions.Visibility = bound.SetupOnly ? Visibility.Collapsed : Visibility.Visible;
-        if (!bound.SetupOnly)
+        AttentionSection.Visibility = bound.SettingUp ? Visibility.Collapsed : Visibility.Visible;
+        QuickActions.Visibility = bound.SettingUp ? Visibility.Collapsed : Visibility.Visible;
+        if (!bound.SettingUp)
         {
             RenderAttention(HomeDigest.Attention(facts), incomplete);
         }
 
         StatusText.Text = incomplete
             ? "Some parts could not be read just now, so this page may be missing something. Press Refresh to try again."
-            : bound.SetupOnly
+            : bound.SettingUp
                 ? $"Purchasing, stock and sales open once setup is approved.  ·  Read at {started:t}"
                 : $"Read at {started:t}  ·  F5 reads again";
     }
@@ -323,7 +323,7 @@ public partial class HomeView : UserControl
                 _ => ("Waiting", "Muted"),
             };
 
-            AttentionRows.Children.Add(Row(marker, item.Title, item.Detail, word, brush, item.Target));
+            AttentionRows.Children.Add(Row(marker, item.Text, item.Detail, word, brush, item.Target));
         }
     }
 

@@ -72,10 +72,10 @@ public partial class OverviewView : UserControl
     /// <summary>
     /// Records how many drafts await a ledger-approver, and whether the figure came from a live cell.
     /// </summary>
-    public void ShowLedgerQueue(int? awaiting, bool live)
+    public void ShowLedgerQueue(int? awaiting, bool online)
     {
         ledgerAwaiting = awaiting;
-        ledgerLive = live;
+        ledgerLive = online;
         RenderBusiness();
     }
 

@@ -1,8 +1,8 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Dalvodor.Windows.ClientGate.Charts;
 using Dalvodor.Windows.ClientGate.Design;
-using Dalvodor.Windows.ClientGate.Diagnostics;
 using Dalvodor.Windows.ClientGate.Domain.Access;
 
 namespace Dalvodor.Windows.ClientGate.Views;
@@ -92,7 +92,7 @@ public partial class SessionView : UserControl
         // This button sits inside StateCard, which RenderState collapses when signed in. It can
         // therefore only appear for a live session that is not signed in.
         AccountSignInButton.Visibility = (live && session.State
-            is SessionState.LocalPreview or SessionState.Denied or SessionState.RefreshFailed)
+            is SessionState.SignedOut or SessionState.Denied or SessionState.Unreachable)
             ? Visibility.Visible : Visibility.Collapsed;
         // Platform administrator text wins over both live and preview wording. A live session that
         // is not signed in gets a sign-in prompt instead of LiveHonesty.
@@ -156,9 +156,9 @@ public partial class SessionView : UserControl
         }
 
         var denied = session.State == SessionState.Denied;
-        // SigningIn shares the accent styling with the preview. Every other non-denied state, such
-        // as Unreachable or RefreshFailed, falls through to the warning brushes.
-        var local = session.State is SessionState.LocalPreview or SessionState.SigningIn;
+        // SigningIn shares the accent styling with SignedOut. Every other non-denied state, such
+        // as Unreachable or Locked, falls through to the warning brushes.
+        var local = session.State is SessionState.SignedOut or SessionState.SigningIn;
         // Resource references rather than brush values, so the banner follows theme changes.
         StateCard.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,
             denied ? "CritSoft" : local ? "AccentSoft" : "WarnSoft");

@@ -25,7 +25,7 @@ public partial class WelcomeView : UserControl
         // until a caller picks the mode.
         Render();
     }
-    public void Configure(bool isSetup, bool isLive, bool isProduction = false)
+    public void Configure(bool isSetup, bool isOnline, bool isProduction = false)
     {
         // The operations slides are used only for production clients that are not in setup mode;
         // setup always wins and keeps the build-oriented tour.
@@ -34,12 +34,12 @@ public partial class WelcomeView : UserControl
         // here to match the slides the user will hear about.
         AutomationProperties.SetName(StepThree, operations ? "Slide 3: Sales and payments" : "Slide 3: Assembly and quality");
         AutomationProperties.SetName(StepFour, operations ? "Slide 4: Files and product setup" : "Slide 4: Sales, finance and setup");
-        AvailabilityTitle.Text = isSetup ? "Available now · Company setup" : isLive ? "Connected workspace" : "Preview · Sample data";
+        AvailabilityTitle.Text = isSetup ? "Available now · Company setup" : isOnline ? "Connected workspace" : "Preview · Sample data";
         AvailabilityText.Text = isSetup
             ? "Sign in to add companies, assembly sites, master data and BOM drafts. Purchasing, stock movements, assembly, quality, invoices and accounting transactions remain closed pending release checks."
             : isProduction
                 ? "Your sidebar shows the modules enabled for your company. Complete stock locations and business settings before recording transactions."
-                : isLive
+                : isOnline
                     ? "Your account and the installed client determine which screens are available. Some preview screens use sample data."
                     : "This preview uses sample people and business records. It does not save company data to a server.";
         // Render again because a change to operations can swap the slide array under the current

@@ -8,6 +8,6 @@ public sealed record SessionReport(
     SessionState State,
     string Headline,
     string Detail,
-    string Source,
+    string? Source = null,
     bool PlatformAdmin = false,
     bool SessionKept = false);
