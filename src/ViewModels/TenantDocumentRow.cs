@@ -84,5 +84,5 @@ public sealed class TenantDocumentRow
     public Visibility ExpiredVisibility => IsExpired ? Visibility.Visible : Visibility.Collapsed;
     public string Glyph => FilesView.GlyphFor(Document.Kind);
     public Brush GlyphBrush => FilesView.BrushFor(Document.Kind);
-    public Brush TintBrush => FilesView.BrushFor(Document.Kind, tint: true);
+    public Brush TintBrush => FilesView.BrushFor(Document.Kind, soft: true);
 }

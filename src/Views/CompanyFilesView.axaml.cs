@@ -267,6 +267,9 @@ public partial class CompanyFilesView : UserControl
     void RenderFiles()
     {
         var company = listing;
+        // Clearing the list and setting SelectedItem both raise OnFileChanged, which overwrites
+        // selected, so the chosen file is captured first.
+        var keep = selected;
         FileList.Items.Clear();
         if (company is null)
         {
@@ -297,10 +300,8 @@ public partial class CompanyFilesView : UserControl
             : company.StorageConnected && canWrite
             ? "No files here yet. Press Upload, or drag files from a folder on your computer and drop them here."
             : "No files here yet.";
-        // Keep the chosen file if it is still shown, so the details pane does not jump about.
-        var keep = selected;
-        // Setting SelectedItem raises OnFileChanged, which overwrites selected. Keep is captured
-        // first for that reason. No match leaves nothing selected.
+        // Keep the chosen file if it is still shown, so the details pane does not jump about. No
+        // match leaves nothing selected.
         FileList.SelectedItem = FileList.Items.OfType<ListBoxItem>()
             .FirstOrDefault(item => item.Tag is StoredFile candidate && candidate.FileId == keep?.FileId);
         RenderPane();
@@ -456,7 +457,7 @@ public partial class CompanyFilesView : UserControl
         }
         catch (ArgumentException)
         {
-            ShowPaneError("The company connection could not be included in a report. Contact care@helpdesk.example. No report was sent.");
+            ShowPaneError("The company connection could not be included in a report. Contact " + FileReportDraft.SupportEmail + ". No report was sent.");
             return;
         }
         try
@@ -469,7 +470,7 @@ public partial class CompanyFilesView : UserControl
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
         {
             ShowPaneError("Windows could not open your email app. "
-                + $"Email care@helpdesk.example with company key {tenantConnection.TenantKey}, company ID {tenantConnection.TenantId:D}, and file ID {file.FileId:D}. No report was sent.");
+                + $"Email {FileReportDraft.SupportEmail} with company key {tenantConnection.TenantKey}, company ID {tenantConnection.TenantId:D}, and file ID {file.FileId:D}. No report was sent.");
         }
     }
 

@@ -12,6 +12,7 @@ using Dalvodor.Windows.ClientGate.Charts;
 using Dalvodor.Windows.ClientGate.Design;
 using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Access;
+using Dalvodor.Windows.ClientGate.ViewModels;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -85,7 +86,7 @@ public partial class FilesView
         _ => DocumentGlyph,
     };
 
-    internal static System.Windows.Media.Brush BrushFor(DocumentKind kind, bool soft)
+    internal static System.Windows.Media.Brush BrushFor(DocumentKind kind, bool soft = false)
     {
         var (strong, tint) = kind switch
         {
