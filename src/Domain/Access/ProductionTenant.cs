@@ -1,3 +1,6 @@
+using System.IO;
+using System.Text.Json;
+
 namespace Dalvodor.Windows.ClientGate.Domain.Access;
 
 /// <summary>
@@ -35,6 +38,34 @@ public sealed record ProductionTenant(
                 throw new ArgumentException($"The production {name} must be an absolute https address.");
         }
     }
+
+    /// <summary>
+    /// Reads the binding from the program's settings file (JSON: tenantId, tenantKey, displayName,
+    /// legalName, issuer, cell, accessMode) and validates it. Throws when the file cannot be read,
+    /// a field is missing or the binding is not valid.
+    /// </summary>
+    public static ProductionTenant Read(string path)
+    {
+        var settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(path), CellClient.Json)
+            ?? throw new InvalidDataException($"{path} holds no settings.");
+        var tenant = new ProductionTenant(
+            settings.TenantId ?? throw Missing(nameof(Settings.TenantId)),
+            settings.TenantKey ?? throw Missing(nameof(Settings.TenantKey)),
+            settings.DisplayName ?? throw Missing(nameof(Settings.DisplayName)),
+            settings.LegalName ?? throw Missing(nameof(Settings.LegalName)),
+            Address(settings.Issuer ?? throw Missing(nameof(Settings.Issuer))),
+            Address(settings.Cell ?? throw Missing(nameof(Settings.Cell))),
+            settings.AccessMode ?? throw Missing(nameof(Settings.AccessMode)),
+            path);
+        tenant.Validate();
+        return tenant;
+
+        InvalidDataException Missing(string field) => new($"{path} names no {char.ToLowerInvariant(field[0])}{field[1..]}.");
+        static Uri Address(string text) => new(text, UriKind.RelativeOrAbsolute);
+    }
+
+    private sealed record Settings(Guid? TenantId, string? TenantKey, string? DisplayName, string? LegalName,
+        string? Issuer, string? Cell, string? AccessMode);
 
     public ProductionTenant AsAdministrator() => this with { IsPlatformSuperAdmin = true };
 
