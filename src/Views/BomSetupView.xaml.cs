@@ -195,7 +195,7 @@ public partial class BomSetupView : UserControl
         var reader = masters;
         var response = await reader.ListItemsAsync(new ItemFilter(
             Search: (product ? ProductSearch.Text : ComponentSearch.Text).Trim(),
-            Category: product ? "battery" : null,
+            CategoryKey: product ? "battery" : null,
             State: "active",
             Limit: 50));
         if (!ReferenceEquals(reader, masters)) return;
@@ -547,7 +547,7 @@ public partial class BomSetupView : UserControl
         /// Stands in for a product known only by id and code, for a BOM that has been opened; its
         /// other fields are placeholders for display.
         /// </summary>
-        public ItemChoice(Guid id, string code) : this(new ItemSummary(id, code, "battery", "none", "active", null, code)) { }
+        public ItemChoice(Guid id, string code) : this(new ItemSummary(id, code, "battery", "none", "active", null, code, null, null, null, null)) { }
         public string Label => Item.ItemCode + " · " + Item.DisplayName;
         public override string ToString() => Label;
     }

@@ -68,7 +68,7 @@ public partial class ProductionView : UserControl
             order,
             items[order.ProductItemCode],
             tenant.AsAt,
-            this.Token(order.IsLate(tenant.AsAt) ? "Crit" : "Ink")))];
+            ChartPrimitives.Token(this, order.IsLate(tenant.AsAt) ? "Crit" : "Ink")))];
 
         // Order matters: views must exist before ApplyFilter, which reads the selected view, and
         // their counts come from the rows built just above.
@@ -118,7 +118,7 @@ public partial class ProductionView : UserControl
             // Counts run over all rows, before the search term, so the numbers beside each view do
             // not change as the user types.
             view.Count = rows.Count(view.Match);
-            view.GlyphBrush = this.Token(view.BrushKey);
+            view.GlyphBrush = ChartPrimitives.Token(this, view.BrushKey);
         }
 
         // Setting ItemsSource clears the selection, so the index is kept and put back; on the
@@ -309,9 +309,9 @@ public partial class ProductionView : UserControl
             return;
         }
 
-        // Only jobs that are ready or running can be completed, and only held jobs released; the
+        // Only jobs that are planned or running can be completed, and only held jobs released; the
         // buttons still write nothing.
-        CompletionButton.IsEnabled = row.Order.Status is WorkOrderStatus.Ready or WorkOrderStatus.InProgress;
+        CompletionButton.IsEnabled = row.Order.Status is WorkOrderStatus.Planned or WorkOrderStatus.InProgress;
         ReleaseButton.IsEnabled = row.Order.Status == WorkOrderStatus.Held;
 
         var head = ChartPrimitives.Text(this, row.ProductName, "CardTitle");

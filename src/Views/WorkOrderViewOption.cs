@@ -18,7 +18,7 @@ public sealed class WorkOrderViewOption
         string glyph,
         string brushKey,
         Func<WorkOrderRow, bool> match,
-        bool grouped)
+        bool grouped = false)
     {
         Name = name;
         Glyph = glyph;
