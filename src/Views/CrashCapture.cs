@@ -14,6 +14,22 @@ public sealed class CrashCapture(string folder)
 
     public string Folder { get; } = folder;
 
+    /// <summary>Keeps one report of a failure nothing handled: when, the program's version and the
+    /// exception with its stack. A report that cannot be written is lost, not thrown.</summary>
+    public void Record(Exception failure)
+    {
+        try
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(
+                Path.Combine(Folder, $"crash-{DateTimeOffset.Now:yyyyMMdd-HHmmss-fff}.txt"),
+                $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}\nDalvodor ClientGate {typeof(CrashCapture).Assembly.GetName().Version}\n\n{failure}\n");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
     /// <summary>The reports in the folder, newest first; none while the folder is not made yet.</summary>
     public IReadOnlyList<CrashReport> Held() =>
         Directory.Exists(Folder)
