@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -232,9 +233,9 @@ public partial class RegisterView : UserControl
         evidence?.Record(new GridObservation(
             RowCount: visible.Count,
             GenerationMilliseconds: lastGenerationMilliseconds,
-            RenderMilliseconds: renderMilliseconds,
+            FirstRenderMilliseconds: renderMilliseconds,
             Note: "Initial bind of the cell-unit register, with pills, chips and in-cell bars.",
-            At: DateTimeOffset.Now));
+            ObservedAt: DateTimeOffset.Now));
     }
 
     private void OnRowCountChanged(object sender, SelectionChangedEventArgs e)
@@ -348,9 +349,9 @@ public partial class RegisterView : UserControl
         evidence?.Record(new GridObservation(
             RowCount: visible.Count,
             GenerationMilliseconds: lastGenerationMilliseconds,
-            RenderMilliseconds: 0,
+            FirstRenderMilliseconds: 0,
             Note: $"Printed the register view ({ViewDescription()}) as {report.PageCount} A4 page(s) to '{dialog.PrintQueue.FullName}'.",
-            At: printedAt));
+            ObservedAt: printedAt));
     }
 
     private void OnJumpToEndClicked(object sender, RoutedEventArgs e)
@@ -383,9 +384,9 @@ public partial class RegisterView : UserControl
                 evidence?.Record(new GridObservation(
                     RowCount: visible.Count,
                     GenerationMilliseconds: lastGenerationMilliseconds,
-                    RenderMilliseconds: elapsedMilliseconds,
+                    FirstRenderMilliseconds: elapsedMilliseconds,
                     Note: "Jump to the last row, which forces the virtualising panel to realise the far end of the register.",
-                    At: DateTimeOffset.Now));
+                    ObservedAt: DateTimeOffset.Now));
                 // Focus is returned only after the measurement, so focusing does not fall inside
                 // the timed part.
                 FocusGrid();
