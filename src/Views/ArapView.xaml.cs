@@ -28,6 +28,16 @@ public partial class ArapView : UserControl
     private sealed record ArapRow(Guid? PartyId, string Side, string Title, string Detail, string Amount,
         Guid? VoucherId = null, ControlAccountLine? Reconciliation = null);
 
+    /// <summary>One line of the statement pane: what and when, the amount added, the amount
+    /// taken off, the balance after it, and a note.</summary>
+    private sealed record ArapStatementEntry(string Title, string Added, string TakenOff, string Balance, string Note)
+    {
+        public static ArapStatementEntry From(StatementLine line) => new(
+            $"{line.Date:dd MMM yyyy} · {line.Number ?? line.Kind.Replace('_', ' ')}",
+            ArapWords.Money(line.AddedMinor), ArapWords.Money(line.TakenOffMinor), ArapWords.Money(line.BalanceMinor),
+            (line.MovedMinor is { } moved ? "moved " + ArapWords.Money(moved) + " · " : string.Empty) + line.Note);
+    }
+
     private IArapReader? reader;
     private ILedgerReader? ledger;
     private Principal? principal;
@@ -82,13 +92,13 @@ public partial class ArapView : UserControl
     }
 
     /// <summary>Opens a party's statement in the requested accounts view.</summary>
-    public void OpenParty(Guid party, string accountSide)
+    public void OpenParty(Guid party, string card)
     {
         requestedParty = party;
         // Any side other than "payable" opens receivables. Setting the index raises OnViewChanged,
         // which reloads; when the index is unchanged, no event fires, so the reload is called
         // directly.
-        var index = accountSide == "payable" ? 1 : 0;
+        var index = card == "payable" ? 1 : 0;
         if (Views.SelectedIndex == index) Reload();
         else Views.SelectedIndex = index;
     }
@@ -193,7 +203,7 @@ public partial class ArapView : UserControl
         ApplySearch();
         if (failure is not null) Notice.Text = ArapWords.Failure(failure);
         else if (completionNotice is not null) Notice.Text = completionNotice + " " + Notice.Text;
-        if (summary.Value is { } value) Insights.Content = InsightStrip.Build(this,
+        if (summary.Value is { } value) Insights.Content = InsightStrip.Build(this, [
             new InsightItem(ArapWords.Money(value.ReceivableMinor), "owed to us"),
             new InsightItem(ArapWords.Money(value.ReceivableOverdueMinor), "overdue"),
             new InsightItem(ArapWords.Money(value.PayableMinor), "we owe"),
@@ -201,7 +211,7 @@ public partial class ArapView : UserControl
             new InsightItem(ArapWords.Money(checked(value.CustomerAdvancesMinor + value.SupplierAdvancesMinor)), "unallocated"),
             new InsightItem(ArapWords.Money(value.ResiduesMinor), "residues"),
             new InsightItem(value.Reconciled ? "Agrees" : "Difference", "control accounts"),
-            new InsightItem(value.NotAttributed.ToString(CultureInfo.CurrentCulture), "not attributed"));
+            new InsightItem(value.NotAttributed.ToString(CultureInfo.CurrentCulture), "not attributed")]);
         // Runs after the rows are shown so the kept party is reselected, which loads its statement
         // again.
         Rows.SelectedItem = rows.FirstOrDefault(row => row.PartyId == preserve && preserve is not null);

@@ -220,11 +220,11 @@ public partial class LedgerView
         var approved = approvedResult.Value ?? [];
         var awaiting = queueResult.Value ?? [];
         // Sized exactly to both lists. Approved drafts fill the front, so they always come before
-        // those awaiting a decision.
+        // those awaiting a decision; each part is oldest first.
         var drafts = new DraftSummary[approved.Count + awaiting.Count];
         var index = 0;
-        foreach (var draft in approved) drafts[index++] = draft;
-        foreach (var draft in awaiting) drafts[index++] = draft;
+        foreach (var draft in approved.OrderBy(draft => draft.SinceUtc)) drafts[index++] = draft;
+        foreach (var draft in awaiting.OrderBy(draft => draft.SinceUtc)) drafts[index++] = draft;
         queue = drafts;
         balance = balanceResult.Value;
 
@@ -468,9 +468,9 @@ public partial class LedgerView
             // units, a line of 125,000 gives 0.25, a 20-pixel bar out of 80.
             var fraction = (double)Math.Abs(line.PeriodNetMinor) / span;
             var bars = new Grid { Height = 12, VerticalAlignment = VerticalAlignment.Center };
-            bars.Children.Add(ChartPrimitives.Track(ChartPrimitives.Token(this, "Surface2")));
+            bars.Children.Add(ChartPrimitives.Track(ChartPrimitives.Token(this, "Surface2"), 12));
             // Bars have a floor of 3 pixels so that the smallest movements stay visible.
-            var bar = ChartPrimitives.HorizontalSegment(isDebit ? debit : credit, Math.Max(3, fraction * 80), 12);
+            var bar = ChartPrimitives.HorizontalSegment(isDebit ? debit : credit, Math.Max(3, fraction * 80), 12, rounded: true);
             bar.HorizontalAlignment = HorizontalAlignment.Left;
             bars.Children.Add(bar);
             Grid.SetColumn(bars, 1);

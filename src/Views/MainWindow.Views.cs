@@ -10,8 +10,8 @@ public sealed class LedgerViewOption(
     string name,
     string glyph,
     string brushKey,
-    string? voucherType,
-    bool isQueue)
+    string? VoucherType = null,
+    bool IsQueue = false)
 {
     public string Name { get; } = name;
 
@@ -37,10 +37,10 @@ public sealed class LedgerViewOption(
     /// <summary>
     /// Which voucher type this view lists, or null for the drafts queue.
     /// </summary>
-    public string? VoucherType { get; } = voucherType;
+    public string? VoucherType { get; } = VoucherType;
 
     /// <summary>
     /// True when this view is the drafts queue rather than a type's book.
     /// </summary>
-    public bool IsQueue { get; } = isQueue;
+    public bool IsQueue { get; } = IsQueue;
 }

@@ -48,13 +48,13 @@ public interface ILedgerReader
 
     /// <summary>Approves or rejects a draft, with a reason.</summary>
     Task<CellResult<DraftEvent>> DecideDraftAsync(
-        Guid draftId, bool approve, string reason, CancellationToken cancellationToken = default);
+        Guid draftId, bool approve, string? reason = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The event type names the lifecycle step, and the reason is recorded with it.
     /// </summary>
     Task<CellResult<DraftEvent>> TransitionDraftAsync(
-        Guid draftId, string eventType, string reason, CancellationToken cancellationToken = default);
+        Guid draftId, string eventType, string? reason = null, CancellationToken cancellationToken = default);
 
     Task<CellResult<LedgerDraft>> GetDraftAsync(
         Guid draftId, CancellationToken cancellationToken = default);
