@@ -19,6 +19,7 @@ using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Printing;
 using Dalvodor.Windows.ClientGate.Register;
+using ItemCategory = Dalvodor.Windows.ClientGate.Domain.ItemCategory;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -94,7 +95,7 @@ public partial class InventoryView : UserControl
     public InventoryView()
     {
         InitializeComponent();
-        FormCard.Attach(WriteResult, FormSubmit, FormCancel, "Stock");
+        Composer.Attach(FormCard, WriteResult, FormSubmit, FormCancel, "Stock");
         SortBox.ItemsSource = SortOrders;
         SortBox.SelectedIndex = 0;
         FromStatusInput.ItemsSource = Statuses;
@@ -210,7 +211,7 @@ public partial class InventoryView : UserControl
                 Quarantined: decimal.Zero,
                 OnHold: decimal.Zero,
                 Rejected: decimal.Zero,
-                ValueRupees: position.Value,
+                Value: position.Value,
                 AverageCost: position.Item.StandardCost,
                 ReorderLevel: position.Item.ReorderLevel,
                 IsBelowReorder: position.IsBelowReorder,
@@ -225,15 +226,15 @@ public partial class InventoryView : UserControl
                     .ToList(),
                 Movements: movements
                     .Select(movement => new MovementLine(
-                        MovementId: null,
-                        Date: movement.Date,
-                        KindKey: SampleKind(movement.Kind),
-                        Reference: movement.Reference,
-                        Quantity: movement.Quantity,
-                        Reversed: false))
+                        movementId: null,
+                        date: movement.Date,
+                        kind: SampleKind(movement.Kind),
+                        reference: movement.Reference,
+                        quantity: movement.Quantity,
+                        reversed: false))
                     .ToList(),
-                WeeklyUsage: StockHistory.Weekly(position.OnHand, dated, tenant.AsAt, 12),
-                NetSinceCount: StockHistory.NetSince(dated, tenant.AsAt, 30)));
+                Trend: StockHistory.Weekly(position.OnHand, dated, tenant.AsAt, 12),
+                Moved: StockHistory.NetSince(dated, tenant.AsAt, 30)));
         }
         // Sample stores carry an empty id; the forms never post against them because OpenForm
         // stops outside live mode.
@@ -263,9 +264,9 @@ public partial class InventoryView : UserControl
             // The stores come from the masters cell when there is one; the ledger holds a
             // store only where it holds stock.
             var summaryTask = stock.SummarizeAsync(entityLoaded.LegalEntityId);
-            var locationTask = stock.ListLocationsAsync(entityLoaded.LegalEntityId);
+            var locationTask = stock.ListLocationsAsync(entityLoaded.LegalEntityId, null);
             var registerTask = stock.ListMovementsAsync(new MovementFilter(entityLoaded.LegalEntityId, Limit: 200));
-            var storeTask = masters is null ? null : masters.ListWarehousesAsync();
+            var storeTask = masters is null ? null : masters.ListWarehousesAsync(null);
             await Task.WhenAll(storeTask is null
                 ? new Task[] { summaryTask, locationTask, registerTask }
                 : new Task[] { summaryTask, locationTask, registerTask, storeTask });
@@ -368,7 +369,7 @@ public partial class InventoryView : UserControl
                 Quarantined: item.Quarantined,
                 OnHold: item.OnHold,
                 Rejected: item.Rejected,
-                ValueRupees: item.ValueMinor / 100m,
+                Value: item.ValueMinor / 100m,
                 AverageCost: item.AverageCostMinor / 100m,
                 ReorderLevel: item.ReorderLevel ?? decimal.Zero,
                 IsBelowReorder: item.BelowReorder,
@@ -381,9 +382,9 @@ public partial class InventoryView : UserControl
                     .ToList(),
                 Movements: moves.Select(static movement => new MovementLine(
                     movement.MovementId, movement.BusinessDate, movement.Kind,
-                    ReferenceOf(movement), movement.QuantityBase, movement.Reversed)).ToList(),
-                WeeklyUsage: StockHistory.Weekly(item.OnHand, dated, asAt, 12),
-                NetSinceCount: StockHistory.NetSince(dated, asAt, 30)));
+                    ReferenceOf(movement), movement.QuantityBase, movement.ReversedByMovementId is not null)).ToList(),
+                Trend: StockHistory.Weekly(item.OnHand, dated, asAt, 12),
+                Moved: StockHistory.NetSince(dated, asAt, 30)));
         }
         return drawn;
     }
@@ -740,9 +741,9 @@ public partial class InventoryView : UserControl
         var (glyph, brushKey, softKey) = Look(data.CategoryKey);
         return new StockLine(
             data, glyph,
-            Brush: ChartPrimitives.Token(this, brushKey),
-            SoftBrush: ChartPrimitives.Token(this, softKey),
-            StatusBrush: ChartPrimitives.Token(this, data.IsBelowReorder ? "Crit" : "Series1"));
+            glyphBrush: ChartPrimitives.Token(this, brushKey),
+            tintBrush: ChartPrimitives.Token(this, softKey),
+            coverBrush: ChartPrimitives.Token(this, data.IsBelowReorder ? "Crit" : "Series1"));
     }
 
     void OnItemSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -1432,7 +1433,7 @@ public partial class InventoryView : UserControl
                 }
                 write = new NewMovement(
                     Guid.CreateVersion7(), "release", store, item, count,
-                    LotCode: lot, Serials: serials, FromStatus: source.Key, ToStatus: releaseTo.Key,
+                    LotCode: lot, Serials: serials, Status: source.Key, ToStatus: releaseTo.Key,
                     SourceKind: "iqc", SourceReference: reference);
                 break;
             case StockForm.Count:
@@ -1458,7 +1459,7 @@ public partial class InventoryView : UserControl
             default:
                 write = new NewMovement(
                     Guid.CreateVersion7(), "scrap", store, item, count,
-                    LotCode: lot, Serials: serials, FromStatus: source?.Key, Reason: reason);
+                    LotCode: lot, Serials: serials, Status: source?.Key, Reason: reason);
                 break;
         }
         // Submit stays disabled while the post is in flight so a second click cannot post the
