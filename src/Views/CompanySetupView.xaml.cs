@@ -8,6 +8,7 @@ using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Access;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
+using Dalvodor.Windows.ClientGate.Setup;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 

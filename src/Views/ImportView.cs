@@ -38,7 +38,7 @@ namespace Dalvodor.Windows.ClientGate.Views
         private ImportRow[] previewSent = [];
         private List<ImportRowState> previewLocal = [];
         private List<OpeningLine> openingLines = [];
-        private IReadOnlyList<ItemCategory> categories = [];
+        private IReadOnlyList<Domain.Masters.ItemCategory> categories = [];
         private IReadOnlyList<Brand> brands = [];
         private IReadOnlyList<string> missingBrands = [];
         private long generation;
@@ -70,7 +70,7 @@ namespace Dalvodor.Windows.ClientGate.Views
         /// write. Re-binding to the same company keeps the file and what has
         /// been imported already.
         /// </summary>
-        public void Bind(IMastersReader mastersReader, IInventoryReader inventoryReader,
+        public void Bind(IMastersReader? mastersReader, IInventoryReader? inventoryReader,
             Principal who, LegalEntity? company, Guid tenant)
         {
             // Permissions are settled before anything else. A reader the person may not read

@@ -45,8 +45,8 @@ public sealed class MasterView(
     string glyph,
     string brushKey,
     MastersArea area,
-    Func<ItemSummary, bool>? itemFilter,
-    Func<PartySummary, bool>? partyFilter)
+    Func<ItemSummary, bool>? itemFilter = null,
+    Func<PartySummary, bool>? partyFilter = null)
 {
     public string Name { get; } = name;
     public string Glyph { get; } = glyph;

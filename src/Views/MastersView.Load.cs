@@ -122,11 +122,11 @@ public partial class MastersView
         {
             var categoryTask = masters.ListCategoriesAsync(token);
             var unitTask = masters.ListUqcCodesAsync(token);
-            var brandTask = masters.ListBrandsAsync(ct: token);
+            var brandTask = masters.ListBrandsAsync(cancellationToken: token);
             var itemTask = masters.ListItemsAsync(new Masters.ItemFilter(Search: search), token);
             var partyTask = masters.ListPartiesAsync(new Masters.PartyFilter(Search: search), token);
             var siteTask = masters.ListSitesAsync(token);
-            var storeTask = masters.ListWarehousesAsync(ct: token);
+            var storeTask = masters.ListWarehousesAsync(cancellationToken: token);
             // WhenAll rethrows the first fault; a cancellation surfaces as
             // OperationCanceledException and is swallowed below.
             await Task.WhenAll(categoryTask, unitTask, brandTask, itemTask, partyTask, siteTask, storeTask);
@@ -199,7 +199,7 @@ public partial class MastersView
             // Stores are read in one go and have no cursor, so Load more does nothing there.
             if (area == MastersArea.Items && !string.IsNullOrEmpty(itemCursor))
             {
-                var more = await masters.ListItemsAsync(new Masters.ItemFilter(Search: search, After: itemCursor), token);
+                var more = await masters.ListItemsAsync(new Masters.ItemFilter(Search: search, Cursor: itemCursor), token);
                 if (more.Ok)
                 {
                     items.AddRange(more.Value!.Items);
@@ -212,7 +212,7 @@ public partial class MastersView
             }
             else if (area == MastersArea.Parties && !string.IsNullOrEmpty(partyCursor))
             {
-                var more = await masters.ListPartiesAsync(new Masters.PartyFilter(Search: search, After: partyCursor), token);
+                var more = await masters.ListPartiesAsync(new Masters.PartyFilter(Search: search, Cursor: partyCursor), token);
                 if (more.Ok)
                 {
                     parties.AddRange(more.Value!.Parties);
@@ -253,7 +253,7 @@ public partial class MastersView
                 new MasterView("Customers / suppliers", PartiesGlyph, "Ink2", MastersArea.Parties),
                 new MasterView("Sites and stores", StoresGlyph, "Ink2", MastersArea.Stores),
                 new MasterView("Missing HSN / SAC", GapGlyph, "Warn", MastersArea.Items, row => row.IsActive && row.NeedsHsn),
-                new MasterView("Without a GSTIN", GapGlyph, "Warn", MastersArea.Parties, PartyFilter: row => row.IsActive && row.NeedsRegistration),
+                new MasterView("Without a GSTIN", GapGlyph, "Warn", MastersArea.Parties, partyFilter: row => row.IsActive && row.NeedsRegistration),
                 new MasterView("Deactivated", RetiredGlyph, "Muted", MastersArea.Items, row => !row.IsActive),
             ];
         }

@@ -83,11 +83,11 @@ public partial class MastersView
             new(suppliers.ToString("N0", CultureInfo.CurrentCulture), "suppliers"),
             new(openStores.ToString("N0", CultureInfo.CurrentCulture), "stores receiving stock"),
             new(unclassified.ToString("N0", CultureInfo.CurrentCulture), "missing HSN or SAC",
-                unclassified == 0 ? TileTone.Ok : TileTone.Warn,
+                unclassified == 0 ? TileTone.Good : TileTone.Warning,
                 () => Open("Missing HSN / SAC"),
                 "Show the items that cannot appear on a tax invoice until they are classified"),
             new(unregistered.ToString("N0", CultureInfo.CurrentCulture), "without a GSTIN",
-                unregistered == 0 ? TileTone.Ok : TileTone.Warn,
+                unregistered == 0 ? TileTone.Good : TileTone.Warning,
                 () => Open("Without a GSTIN"),
                 "Show the parties that cannot be billed under GST"),
         };
@@ -142,17 +142,16 @@ public partial class MastersView
                 row.Children.Add(label);
 
                 var track = new Grid { VerticalAlignment = VerticalAlignment.Center, Height = 10 };
-                track.Children.Add(ChartPrimitives.Track(ChartPrimitives.Token(this, "SeriesTrack"), 10));
+                // The bar takes the category's share of the track in a star column, so it
+                // rescales when the pane is resized.
+                track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(entry.Count, GridUnitType.Star) });
+                track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(max - entry.Count, GridUnitType.Star) });
+                var rail = ChartPrimitives.Track(ChartPrimitives.Token(this, "SeriesTrack"), 10);
+                Grid.SetColumnSpan(rail, 2);
+                track.Children.Add(rail);
                 var bar = ChartPrimitives.HorizontalSegment(ChartPrimitives.Token(this, "Series1"), 0, 10, true);
-                bar.HorizontalAlignment = HorizontalAlignment.Left;
-                // The bar width follows the track's actual width, so it rescales when the pane is
-                // resized.
-                bar.SetBinding(FrameworkElement.WidthProperty, new System.Windows.Data.Binding("ActualWidth")
-                {
-                    Source = track,
-                    Converter = new RangeWidthConverter(),
-                    ConverterParameter = entry.Count / (double)max,
-                });
+                bar.Width = double.NaN;
+                bar.HorizontalAlignment = HorizontalAlignment.Stretch;
                 track.Children.Add(bar);
                 Grid.SetColumn(track, 1);
                 row.Children.Add(track);
@@ -941,7 +940,7 @@ public partial class MastersView
 
     private void OnImportClicked(object sender, RoutedEventArgs e)
     {
-        ImportRequested?.Invoke(this, area == MastersArea.Parties ? Domain.Import.ImportKind.Parties : Domain.Import.ImportKind.Masters);
+        ImportRequested?.Invoke(this, area == MastersArea.Parties ? Domain.Import.ImportKind.Parties : Domain.Import.ImportKind.Items);
     }
 }
 
@@ -1086,8 +1085,8 @@ public partial class MastersView
                     UqcCode: unit.Code,
                     HsnSacCode: HsnInput.Text,
                     BrandId: (BrandInput.SelectedItem as Brand)?.BrandId,
-                    EffectiveFrom: DateOnly.FromDateTime(effective),
-                    AliasLabel: AliasFieldInput.Text.Trim(),
+                    ValidFrom: DateOnly.FromDateTime(effective),
+                    AliasText: AliasFieldInput.Text.Trim(),
                     Battery: ReadBattery()));
                 failure = result.Failure;
                 ok = result.Ok ? "Item created." : null;
@@ -1106,7 +1105,7 @@ public partial class MastersView
                     UqcCode: unit.Code,
                     HsnSacCode: HsnInput.Text,
                     BrandId: (BrandInput.SelectedItem as Brand)?.BrandId,
-                    EffectiveFrom: DateOnly.FromDateTime(effective),
+                    ValidFrom: DateOnly.FromDateTime(effective),
                     Reason: ReasonInput.Text.Trim(),
                     Battery: ReadBattery()));
                 failure = result.Failure;
@@ -1121,7 +1120,7 @@ public partial class MastersView
                 }
 
                 // Every alias added here is recorded with the kind "oem-model".
-                var result = await masters.AddAliasAsync(aliasTarget.ItemId, AliasFieldInput.Text.Trim(), "oem-model");
+                var result = await masters.AddAliasAsync(aliasTarget.ItemId, AliasFieldInput.Text.Trim(), "oem-model", null);
                 failure = result.Failure;
                 ok = result.Ok ? "Name added." : null;
                 break;

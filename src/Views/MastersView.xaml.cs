@@ -68,12 +68,12 @@ public partial class MastersView
     /// </summary>
     private List<MasterView> views = [];
 
-    private IReadOnlyList<ItemCategory> categories = [];
+    private IReadOnlyList<Masters.ItemCategory> categories = [];
     private IReadOnlyList<UqcCode> units = [];
     private IReadOnlyList<Brand> brands = [];
     private readonly List<ItemSummary> items = [];
     private readonly List<PartySummary> parties = [];
-    private IReadOnlyList<Warehouse> warehouses = [];
+    private IReadOnlyList<Masters.Warehouse> warehouses = [];
     private IReadOnlyList<Site> sites = [];
     private IReadOnlyList<ItemRevision> revisions = [];
 

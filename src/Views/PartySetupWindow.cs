@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
+using Party = Dalvodor.Windows.ClientGate.Domain.Masters.Party;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 

@@ -47,7 +47,7 @@ public interface IMastersReader
     /// A null site lists the warehouses at every site.
     /// </summary>
     Task<CellResult<IReadOnlyList<Warehouse>>> ListWarehousesAsync(
-        Guid? siteId, CancellationToken cancellationToken = default);
+        Guid? siteId = null, CancellationToken cancellationToken = default);
 
     Task<CellResult<ItemCreated>> CreateItemAsync(NewItem item, CancellationToken cancellationToken = default);
 
