@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Dalvodor.Windows.ClientGate.Design;
+using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Access;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
@@ -155,7 +156,7 @@ public partial class MainWindow : Window
         {
             // This flips between administrator and ordinary sign-in before starting the next
             // attempt.
-            live?.ChooseSignIn(asAdministrator: !live.SignsInAsAdministrator);
+            live?.ChooseSignIn(administrator: !live.SignsInAsAdministrator);
             BeginSignIn(refresh: false);
         };
 
@@ -1149,10 +1150,10 @@ public partial class MainWindow : Window
         Gate.Render(
             mode,
             live.Tenant.DisplayName,
-            isAdministrator: report.PlatformAdmin,
+            platformAdmin: report.PlatformAdmin,
             notice,
-            lockedEvidence: live.Lock,
-            offersAdministratorSignIn: live.OffersAdministratorSignIn);
+            locked: live.Lock,
+            offersOther: live.OffersAdministratorSignIn);
     }
 
     /// <summary>
