@@ -63,3 +63,11 @@ public sealed class DocumentCheck(Guid id, string label, long amountMinor, bool 
     /// </summary>
     public bool Checked { get; set; } = isChecked;
 }
+
+internal sealed record StoreChoice(Guid Id, string? Code, string Label, string? StateCode = null)
+{
+    /// <summary>
+    /// Pickers show the label rather than the record's member dump.
+    /// </summary>
+    public override string ToString() => Label;
+}

@@ -32,8 +32,8 @@ public partial class SalesView : UserControl
             var receipt = new NewCustomerReceipt(
                 ReceiptId: Guid.CreateVersion7(), LegalEntityId: invoice.LegalEntityId,
                 CustomerId: invoice.CustomerId, ReceivedOn: invoice.InvoiceDate,
-                SettleAccountId: account?.Id, AmountMinor: amount, SettlementKey: method.Key,
-                RoundOffMinor: null, Narration: null,
+                IntoAccountId: account?.Id, AmountMinor: amount, Mode: method.Key,
+                Reference: null, Notes: null,
                 Allocations: recorded <= 0 ? [] : [new ReceiptAllocation(invoiceId, recorded)]);
 
             var recordedReceipt = await WithNumberingAsync(

@@ -21,7 +21,7 @@ public partial class SalesView
     /// </summary>
     private async void LoadOrderAsync(SalesRow row, int generation)
     {
-        var order = await ReadOrderAsync(row.Id);
+        var order = await ShowOrderAsync(row.Id);
         if (generation != detailGeneration)
         {
             return;
@@ -72,10 +72,10 @@ public partial class SalesView
         )));
 
         var invoices = new List<SalesInvoiceSummary>();
-        // An order without an Id matches no invoice. If the book is not loaded, the list stays
-        // empty and the pane reads as "nothing invoiced".
-        invoices.AddRange((book?.Invoices ?? []).Where(invoice => order.Id is { } id && invoice.OrderId == id));
-        var followed = new Massing<SalesInvoiceSummary>(invoices);
+        // If the book is not loaded, the list stays empty and the pane reads as "nothing
+        // invoiced".
+        invoices.AddRange((book?.Invoices ?? []).Where(invoice => invoice.OrderId == order.OrderId));
+        var followed = new Domain.Boundaries.BoundaryList<SalesInvoiceSummary>(invoices);
         PaneFacts.Heading(this, DetailHost, "What followed");
         if (followed.Count == 0)
         {
@@ -96,7 +96,7 @@ public partial class SalesView
     /// </summary>
     private async void LoadInvoiceAsync(SalesRow row, int generation)
     {
-        var invoice = await ReadInvoiceAsync(row.Id);
+        var invoice = await ShowInvoiceAsync(row.Id);
         if (generation != detailGeneration)
         {
             return;
@@ -145,7 +145,7 @@ public partial class SalesView
         PaneFacts.PillFact(this, DetailHost, "Still owed", SalesWords.Rupees(invoice.OutstandingMinor), invoice.OutstandingMinor == 0
             ? TileTone.Good
             : invoice.DueOn < asAt
-                ? TileTone.Bad
+                ? TileTone.Critical
                 : TileTone.Neutral);
         // This covers a payment that left less than one rupee (under 100 paise) still owed. It
         // needs something received already, so an unpaid invoice of a few paise does not show the
@@ -215,5 +215,65 @@ public partial class SalesView
         {
             Link("return", @return.ReturnId, $"Return {@return.Number}  ·  {SalesWords.Rupees(@return.ValueMinor)}");
         }
+    }
+    /// <summary>
+    /// Fills the detail pane for one payment received, from the book as it was read; a receipt
+    /// the book no longer holds leaves only the summary card.
+    /// </summary>
+    private void RenderReceipt(SalesRow row)
+    {
+        if (book?.Receipts.FirstOrDefault(candidate => candidate.ReceiptId == row.Id) is not { } receipt)
+        {
+            return;
+        }
+
+        PaneFacts.Heading(this, DetailHost, "Payment received");
+        PaneFacts.Fact(this, DetailHost, "Received on", receipt.ReceivedOn.ToString("dd MMM yyyy", CultureInfo.CurrentCulture), false);
+        PaneFacts.Fact(this, DetailHost, "How", SalesWords.ModeLabel(receipt.Mode), false);
+        PaneFacts.Fact(this, DetailHost, "Into", receipt.IntoAccountCode, true);
+        if (receipt.Reference is { Length: > 0 } reference)
+        {
+            PaneFacts.Fact(this, DetailHost, "Reference", reference, true);
+        }
+
+        PaneFacts.Fact(this, DetailHost, "Set against invoices", SalesWords.Rupees(receipt.AllocatedMinor), false);
+        // Whatever was not set against an invoice stays with the customer as money on account.
+        if (receipt.AmountMinor > receipt.AllocatedMinor)
+        {
+            PaneFacts.PillFact(this, DetailHost, "On account", SalesWords.Rupees(receipt.AmountMinor - receipt.AllocatedMinor), TileTone.Warning);
+        }
+
+        if (receipt.Notes is { Length: > 0 } notes)
+        {
+            PaneFacts.Fact(this, DetailHost, "Notes", notes, false);
+        }
+    }
+
+    /// <summary>
+    /// Fills the detail pane for one return, from the book as it was read: what came back, where
+    /// it went, and the invoice it came back against.
+    /// </summary>
+    private void RenderReturn(SalesRow row)
+    {
+        if (book?.Returns.FirstOrDefault(candidate => candidate.ReturnId == row.Id) is not { } back)
+        {
+            return;
+        }
+
+        PaneFacts.Heading(this, DetailHost, "Return");
+        PaneFacts.PillFact(this, DetailHost, "Credit note", row.StateLabel, Tone(row.StateTone));
+        PaneFacts.Fact(this, DetailHost, "Came back on", back.ReturnedOn.ToString("dd MMM yyyy", CultureInfo.CurrentCulture), false);
+        PaneFacts.Fact(this, DetailHost, "Why", back.Reason, false);
+        PaneFacts.Fact(this, DetailHost, "Value", SalesWords.Rupees(back.ValueMinor), false);
+
+        PaneFacts.Heading(this, DetailHost, "Lines");
+        Lines(back.Lines.Select(line => new PaneLine(
+            line.ItemName ?? line.ItemCode,
+            $"{SalesWords.Quantity(line.Quantity, line.UqcCode)}  ·  into {StatusLabel(line.Status)}",
+            SalesWords.Rupees(line.TaxableMinor),
+            $"+ {SalesWords.Rupees(line.TaxMinor)} GST")));
+
+        PaneFacts.Heading(this, DetailHost, "Chain");
+        Link("invoice", back.InvoiceId, $"Against invoice {back.InvoiceNumber}");
     }
 }

@@ -65,7 +65,7 @@ public partial class SalesView : UserControl
             // Only a stock shortfall gets the extra stock note. It is appended to the refusal and
             // shown only if the form is still current.
             if (invoiced.Failure.Code == "inventory_insufficient_stock"
-                && await FreeStockAsync(invoice, storeCode) is { } stockRelief)
+                && await StockWarningAsync(invoice, storeCode) is { } stockRelief)
             {
                 if (!IsCurrent(formAtAsk)) return;
                 WriteResultText.Text += $" {stockRelief}";
@@ -94,7 +94,7 @@ public partial class SalesView : UserControl
         if (received.Count > 0)
         {
             // Payments are recorded only after the invoice exists, because they need its id.
-            subject += " " + await ReceiveOnInvoiceAsync(sales, invoice,
+            subject += " " + await RecordPostingExtrasAsync(sales, invoice,
                 invoiced.Value.InvoiceId, subjectDetail, received);
             if (!IsCurrent(formAtAsk)) return;
         }
@@ -104,8 +104,8 @@ public partial class SalesView : UserControl
         {
             // The number from the detail is preferred and the recorded number is used when the
             // detail is missing.
-            subject += " " + await TakeBackOnInvoiceAsync(sales, invoice,
-                subjectDetail?.Number ?? invoiced.Value.Number, backFrom);
+            subject += " " + await RecordReturnsAsync(sales, backFrom, invoice,
+                subjectDetail?.Number ?? invoiced.Value.Number);
             if (!IsCurrent(formAtAsk)) return;
         }
 

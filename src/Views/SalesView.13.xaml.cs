@@ -6,7 +6,6 @@ using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Domain.Sales;
-using Dalvodor.Windows.ClientGate.Views.Cells;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -70,7 +69,7 @@ public partial class SalesView : UserControl
         }
         string gstin = GstinInput.Text.Trim().ToUpperInvariant();
         // Beyond its shape, the GSTIN's first two characters must match a known state code.
-        if (!NumberSeries.IsGstin(gstin) || !IndianSiteStates.All.Any(state => gstin.StartsWith(state.GstCode, StringComparison.Ordinal)))
+        if (!NumberSeries.IsGstin(gstin) || !IndianSiteStates.All.Any(state => gstin.StartsWith(state.Code, StringComparison.Ordinal)))
         {
             ShowWriteResult("Enter your 15-character GSTIN as the GST certificate shows it; it starts with your state's two digits, like 27 for Maharashtra.", true, null);
             return;
@@ -186,7 +185,7 @@ public partial class SalesView : UserControl
             // it.
             string origin = group.First().source.Number;
             CellResult<SalesReturnRecorded> outcome = await sales.ReturnGoodsAsync(
-                new NewSalesReturn(Guid.CreateVersion7(), group.Key, invoice.InvoiceDate, $"Exchanged on {number}", [.. group.Select(part => new SalesReturnLineInput(part.source.Line.LineNo, part.source.Quantity))]));
+                new NewSalesReturn(Guid.CreateVersion7(), group.Key, invoice.InvoiceDate, $"Exchanged on {number}", [.. group.Select(part => new SalesReturnLineInput(part.source.Line.LineNo, part.source.Quantity, ReturnStatuses[0].Key, null))]));
             // Returns already recorded stay recorded; only the summary is dropped when the form is
             // stale.
             if (!IsCurrent(form))

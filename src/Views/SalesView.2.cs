@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Dalvodor.Windows.ClientGate.Domain.Sales;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -43,14 +44,14 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
         // An intra split always shows CGST and SGST, even at zero, while another state shows IGST
         // only when it is above zero.
         var gst = p.TaxSplit == "intra"
-            ? $"CGST {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.CgstMinor)} + SGST {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.SgstMinor)}"
+            ? $"CGST {SalesWords.Rupees(p.CgstMinor)} + SGST {SalesWords.Rupees(p.SgstMinor)}"
             : p.IgstMinor > 0
-                ? $"IGST {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.IgstMinor)}"
+                ? $"IGST {SalesWords.Rupees(p.IgstMinor)}"
                 : "no GST";
         var place = p.TaxSplit == "intra"
-            ? $"within {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.StateName(p.PlaceOfSupply)}"
-            : $"to {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.StateName(p.PlaceOfSupply)}, another state";
-        var body = $"Comes to {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.TotalMinor)}: goods {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.TaxableMinor)} + {gst}, {place}";
+            ? $"within {SalesWords.StateName(p.PlaceOfSupply)}"
+            : $"to {SalesWords.StateName(p.PlaceOfSupply)}, another state";
+        var body = $"Comes to {SalesWords.Rupees(p.TotalMinor)}: goods {SalesWords.Rupees(p.TaxableMinor)} + {gst}, {place}";
         if (p.RoundOffMinor != 0)
         {
             // Round-off is in paise with a sign, so -37 shows as −0.37 and 50 as +0.50.
@@ -64,24 +65,24 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
             // The amount left is floored at zero, so returned goods worth more than the total show
             // zero left to pay.
             body +=
-                $" Goods coming back are worth {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(back)} with GST, as credit notes for approval: {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(Math.Max(0L, p.TotalMinor - back))} left to pay.";
+                $" Goods coming back are worth {SalesWords.Rupees(back)} with GST, as credit notes for approval: {SalesWords.Rupees(Math.Max(0L, p.TotalMinor - back))} left to pay.";
         }
 
         PreviewNote.Text = body;
         // Zero or a credit balance both read as owing nothing.
         var owes = p.OutstandingMinor <= 0
             ? "The customer owes nothing now"
-            : $"The customer owes {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.OutstandingMinor)}{(p.OverdueMinor > 0 ? ", " + global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.OverdueMinor) + " of it overdue" : string.Empty)}";
+            : $"The customer owes {SalesWords.Rupees(p.OutstandingMinor)}{(p.OverdueMinor > 0 ? ", " + SalesWords.Rupees(p.OverdueMinor) + " of it overdue" : string.Empty)}";
         var onAccount = p.OnAccountMinor <= 0
             ? string.Empty
-            : $" and has {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.OnAccountMinor)} on account";
+            : $" and has {SalesWords.Rupees(p.OnAccountMinor)} on account";
         // The limit line appears only when a limit is set; a positive over-limit amount means this
         // invoice will be refused, and the note then turns to the "Crit" colour.
         var limit = p.CreditLimitMinor is not { } cap
             ? ". No credit limit is set for them."
             : p.OverLimitMinor > 0
-                ? $". With this invoice it comes to {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.ExposureAfterMinor)}, {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.OverLimitMinor)} over their limit of {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(cap)}: it will be refused. Collect a payment first, or raise the limit in Master data."
-                : $". With this invoice it comes to {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(p.ExposureAfterMinor)}, within their limit of {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(cap)}.";
+                ? $". With this invoice it comes to {SalesWords.Rupees(p.ExposureAfterMinor)}, {SalesWords.Rupees(p.OverLimitMinor)} over their limit of {SalesWords.Rupees(cap)}: it will be refused. Collect a payment first, or raise the limit in Master data."
+                : $". With this invoice it comes to {SalesWords.Rupees(p.ExposureAfterMinor)}, within their limit of {SalesWords.Rupees(cap)}.";
         PositionNote.Visibility = System.Windows.Visibility.Visible;
         PositionNote.Text = owes + onAccount + limit;
         PositionNote.SetResourceReference(
@@ -131,7 +132,7 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
             .OrderBy(invoice => invoice.DueOn)
             .Select(invoice => new DocumentCheck(
                 invoice.InvoiceId,
-                $"{invoice.Number}  ·  {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(invoice.OutstandingMinor)} owed  ·  due {invoice.DueOn:dd MMM}",
+                $"{invoice.Number}  ·  {SalesWords.Rupees(invoice.OutstandingMinor)} owed  ·  due {invoice.DueOn:dd MMM}",
                 invoice.OutstandingMinor,
                 checkedId is not { } id || invoice.InvoiceId == id))
             .ToList();
@@ -208,7 +209,7 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
         {
             AmountHint.Text = owed <= 0
                 ? string.Empty
-                : $"{global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(owed)} is owed on the ticked invoices.";
+                : $"{SalesWords.Rupees(owed)} is owed on the ticked invoices.";
             return;
         }
 
@@ -223,8 +224,8 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
         // The amount is never below what was set, so the only other case is an excess, and that
         // excess is what stays on account.
         AmountHint.Text = amount <= set
-            ? $"{global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(set)} {against}."
-            : $"{global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(set)} {against}; {global::Dalvodor.Windows.ClientGate.Domain.Sales.SalesWords.Rupees(amount - set)} stays on account with the customer.";
+            ? $"{SalesWords.Rupees(set)} {against}."
+            : $"{SalesWords.Rupees(set)} {against}; {SalesWords.Rupees(amount - set)} stays on account with the customer.";
     }
 
     private string InvoiceNumber(Guid invoiceId) =>
@@ -292,7 +293,7 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
             return cached;
         }
 
-        var detail = await ReadInvoiceAsync(invoiceId);
+        var detail = await ShowInvoiceAsync(invoiceId);
         if (generation != referenceGeneration)
         {
             return null;

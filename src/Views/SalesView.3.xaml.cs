@@ -173,7 +173,7 @@ public partial class SalesView : UserControl
                 var back = -asked;
                 // While quiet, an over-return is not refused, so the preview can still be priced
                 // as the user types.
-                if (!quiet && draft.BackFrom.Sum(from => from.Available) < back)
+                if (!quiet && draft.BackFrom.Sum(from => from.Quantity) < back)
                 {
                     problem = draft.Hint.Length > 0 ? draft.Hint : $"{item.Name} was not invoiced to this customer, so it cannot come back on this invoice.";
                     return false;
@@ -253,7 +253,7 @@ public partial class SalesView : UserControl
 
         // At each GST rate, the minus lines must not take off more than the
         // goods at that rate come to.
-        foreach (var band in lines.Where(line => line.RateBp != null).GroupBy(line => line.RateBp))
+        foreach (var band in lines.Where(line => line.TaxRateBp != null).GroupBy(line => line.TaxRateBp))
         {
             // Goods of 1,000 at 18% with a typed line of -1,200 at 18% come to -200, which is
             // refused. The same discount is not set against goods at 5%.
@@ -399,7 +399,7 @@ public partial class SalesView : UserControl
         preview = null;
         // This runs before the lines are read, because the return check in TryCollectLines reads
         // draft.BackFrom.
-        await FindReturnSourcesAsync();
+        await FillReturnAsync();
         // The form may have been switched away from Invoice during the await. Then the preview is
         // left alone.
         if (generation != previewGeneration || form != SalesForm.Invoice)
@@ -412,7 +412,7 @@ public partial class SalesView : UserControl
         if (invoice is null)
         {
             // Nothing is wrong; the invoice just is not finished yet.
-            RenderInvoicePreview(problem, failure: null);
+            RenderInvoicePreview(problem, refused: null);
             return;
         }
 

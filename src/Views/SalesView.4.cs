@@ -4,7 +4,6 @@ using System.Windows.Input;
 using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Sales;
-using Dalvodor.Windows.ClientGate.ViewModels;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -98,7 +97,7 @@ public partial class SalesView : UserControl
         // The cached invoice is dropped so its remaining quantities are read again after the
         // return.
         invoiceCache.Remove(invoiceId.Value);
-        var invoice = book?.Invoices.FirstOrDefault(row => row.Id == invoiceId);
+        var invoice = book?.Invoices.FirstOrDefault(row => row.InvoiceId == invoiceId);
         var what = keep.Count == 1 ? $"{SalesWords.Quantity(keep[0].Quantity, keep[0].Draft.Line.UqcCode)} of {keep[0].Draft.Line.ItemName ?? keep[0].Draft.Line.ItemCode}" : $"{keep.Count} lines";
         var credit = result.Value.NoteDraftId is null
             ? "No credit note was raised."

@@ -204,24 +204,24 @@ public partial class SalesView : UserControl
             switch (form)
             {
                 case SalesForm.Quotation:
-                    await SubmitQuotationAsync(sales, scope);
+                    await RecordOrderAsync(scope, sales);
                     break;
                 case SalesForm.Invoice:
-                    await SubmitInvoiceAsync(sales);
+                    await RecordTypedInvoiceAsync(sales);
                     break;
                 case SalesForm.Receive:
-                    await SubmitReceiptAsync(sales, scope);
+                    await RecordReceiptAsync(sales, scope);
                     break;
                 case SalesForm.Return:
-                    await SubmitReturnAsync(sales);
+                    await ReturnGoodsAsync(sales);
                     break;
                 case SalesForm.Settings:
-                    await SubmitSettingsAsync(sales, scope);
+                    await SaveSettingsAsync(sales, scope);
                     break;
                 case SalesForm.Confirm:
                 case SalesForm.CloseOrder:
                 case SalesForm.CancelOrder:
-                    await SubmitOrderChangeAsync(sales);
+                    await ChangeOrderStateAsync(sales);
                     break;
             }
         }
@@ -340,7 +340,7 @@ public partial class SalesView : UserControl
 
     // ---- outcomes ----------------------------------------------------------
 
-    private void Refused(CellFailure problem, InvoicePreview? before)
+    private void Refused(CellFailure problem, InvoicePreview? before = null)
     {
         // The specific credit-limit sentence is used only when the preview from before the write
         // shows a limit and a positive excess; otherwise the generic description is shown.

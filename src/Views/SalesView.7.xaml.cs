@@ -28,11 +28,11 @@ public partial class SalesView : UserControl
         .ToArray();
 
     private static readonly WordChoice[] ZeroReasonChoices = SalesWords.ZeroRateReasons
-        .Select(reason => new WordChoice(reason.Word, reason.Title))
+        .Select(reason => new WordChoice(reason.Code, reason.Label))
         .ToArray();
 
     private static readonly WordChoice[] ModeChoices = SalesWords.ReceiptModes
-        .Select(mode => new WordChoice(mode.Word, mode.Title))
+        .Select(mode => new WordChoice(mode.Code, mode.Label))
         .ToArray();
 
     private static readonly WordChoice[] EInvoicingChoices =

@@ -1,15 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Dalvodor.Windows.ClientGate.Barcode;
 using Dalvodor.Windows.ClientGate.Design;
 using Dalvodor.Windows.ClientGate.Domain;
-using Dalvodor.Windows.ClientGate.Domain.Documents;
 using Dalvodor.Windows.ClientGate.Domain.Inventory;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
-using Dalvodor.Windows.ClientGate.Domain.Purchasing;
 using Dalvodor.Windows.ClientGate.Domain.Sales;
-using Dalvodor.Windows.ClientGate.Presentation;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -77,7 +73,7 @@ public partial class SalesView : UserControl
                     return;
                 }
 
-                foreach (SalesInvoiceLine line in detail?.Lines.Where(candidate => candidate.ItemId == item.Id) ?? [])
+                foreach (Domain.Sales.SalesInvoiceLine line in detail?.Lines.Where(candidate => candidate.ItemId == item.Id) ?? [])
                 {
                     decimal left = line.Quantity - line.ReturnedQuantity;
                     // Skips fully returned lines, and the rest once the quantity is covered, since
@@ -111,7 +107,7 @@ public partial class SalesView : UserControl
                 // change them.
                 each.Rate = (first.Line.RateMinor / 100).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
                 // Keeps the current GST choice when no choice has that rate.
-                each.Gst = Array.Find(GstChoices, choice => choice.Bp == first.Line.TaxRateBp) ?? each.Gst;
+                each.Gst = Array.Find(GstChoices, choice => choice.RateBp == first.Line.TaxRateBp) ?? each.Gst;
             }
 
             // No sources, a partial cover, or full cover each gives its own hint; the credit note

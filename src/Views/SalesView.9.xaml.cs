@@ -3,12 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Dalvodor.Windows.ClientGate.Domain;
-using Dalvodor.Windows.ClientGate.Domain.Catalog;
 using Dalvodor.Windows.ClientGate.Domain.Inventory;
-using Dalvodor.Windows.ClientGate.Domain.Pricing;
 using Dalvodor.Windows.ClientGate.Domain.Sales;
 using Dalvodor.Windows.ClientGate.Printing;
-using Dalvodor.Windows.ClientGate.ViewModels;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -36,7 +33,7 @@ public partial class SalesView : UserControl
                 return null;
             }
 
-            var here = locations.Value.Where(location => location.LocationCode == store).ToList();
+            var here = locations.Value.Where(location => location.WarehouseCode == store).ToList();
             // Code and unit come from the first location found anywhere, so an item with no stock
             // at this store still gets named; with no locations at all the sum is zero.
             var subject = locations.Value.Count > 0 ? locations.Value[0] : null;
@@ -69,7 +66,7 @@ public partial class SalesView : UserControl
             if (lineDrafts.Count == 0 || lineDrafts.All(line => !line.CanChooseItem))
             {
                 lineDrafts.Clear();
-                lineDrafts.Add(NewLine());
+                lineDrafts.Add(NewLine(null, true, null, 1800, true));
             }
 
             await RefreshInvoicePreviewAsync();
@@ -77,7 +74,7 @@ public partial class SalesView : UserControl
         }
 
         AddLineButton.Visibility = Visibility.Collapsed;
-        var detail = await ReadOrderAsync(order.OrderId);
+        var detail = await ShowOrderAsync(order.OrderId);
         // The chosen order may have changed while the detail loaded, so only the order still
         // selected may fill the lines.
         if (!IsCurrent(read) || form != SalesForm.Invoice
@@ -103,13 +100,13 @@ public partial class SalesView : UserControl
             var item = items.Find(item => item.Id == line.ItemId)
                        ?? new ItemChoice(line.ItemId, line.ItemCode, line.ItemName ?? line.ItemCode, line.UqcCode, "none", null, "");
             var remaining = line.Quantity - line.InvoicedQuantity;
-            var draft = NewLine(item, fromOrder: false, orderLineNo: line.LineNo,
-                taxRateBp: line.TaxRateBp, drafted: true);
+            var draft = NewLine(item, canChooseItem: false, orderLineNo: line.LineNo,
+                rateBp: line.TaxRateBp, dispatches: true);
             draft.Quantity = remaining.ToString("0.######", CultureInfo.CurrentCulture);
             // RateMinor is in minor units, e.g. 12550 shows as 125.5.
             draft.Rate = (line.RateMinor / 100m).ToString("0.##", CultureInfo.CurrentCulture);
             lineDrafts.Add(draft);
-            await FillStockAsync(draft, needed: true,
+            await FillStockAsync(draft, overwriteLot: true,
                 $"{SalesWords.Quantity(line.Quantity, line.UqcCode)} ordered  ·  {SalesWords.Quantity(line.InvoicedQuantity, line.UqcCode)} invoiced  ·  {SalesWords.Quantity(remaining, line.UqcCode)} to go");
             // Each stock fill awaits, so the form is rechecked per line to stop filling a form
             // that has since moved on.
@@ -139,10 +136,10 @@ public partial class SalesView : UserControl
         ActionNote.Text = "Preparing the print…";
         var document = row.Data.Kind switch
         {
-            "quotation" or "order" => await ReadOrderAsync(row.Data.Id) is { } order
+            "quotation" or "order" => await ShowOrderAsync(row.Data.Id) is { } order
                 ? await BusinessPrints.SalesOrderAsync(order, company)
                 : null,
-            "invoice" => await ReadInvoiceAsync(row.Data.Id) is { } invoice
+            "invoice" => await ShowInvoiceAsync(row.Data.Id) is { } invoice
                 ? await BusinessPrints.InvoiceAsync(invoice, company)
                 : null,
             "receipt" => book?.Receipts.FirstOrDefault(receipt => receipt.ReceiptId == row.Data.Id) is { } receipt
@@ -150,7 +147,7 @@ public partial class SalesView : UserControl
                 : null,
             "return" when book?.Returns.FirstOrDefault(item => item.ReturnId == row.Data.Id) is { } woven =>
                 await BusinessPrints.SalesReturnAsync(woven,
-                    await ReadInvoiceAsync(woven.InvoiceId), company),
+                    await ShowInvoiceAsync(woven.InvoiceId), company),
             _ => null
         };
         // A reload while the document was being read makes this row stale, so nothing is shown.
@@ -167,22 +164,10 @@ public partial class SalesView : UserControl
 
         ActionNote.Text = string.Empty;
         var scope = entity;
-        // Export is offered only with a known company and live letterheads; the entity is captured
-        // so the export callback uses this one even if it changes later.
-        PrintPreviewWindow.Show(document, scope is not null && Letterheads.Live
-            ? () => BusinessExportWriter.ExportDialog(document,
-                BusinessReportSheet.Lines(document, scope))
+        // The letterhead is offered only with a known company and live letterheads; the entity is
+        // captured so the letterhead opened is this one's even if it changes later.
+        PrintPreviewWindow.Show(document, scope is { } owner && Letterheads.Live
+            ? () => PrintSettingsWindow.Show(owner.LegalEntityId, owner.EntityName)
             : null);
-    }
-
-    private async Task<SalesInvoiceDetail?> ReadInvoiceAsync(Guid invoiceId)
-    {
-        if (sales is null)
-        {
-            return null;
-        }
-
-        var read = await sales.ReadInvoiceAsync(invoiceId);
-        return read.Ok ? read.Value : null;
     }
 }

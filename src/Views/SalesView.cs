@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using Dalvodor.Windows.ClientGate.Domain.Sales;
-using Dalvodor.Windows.ClientGate.Theming;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 

@@ -44,7 +44,7 @@ public partial class SalesView : UserControl
 
     // Sample data, shown when there is no tenant session.
     private TenantSnapshot? snapshot;
-    private SampleSales sample = SampleSales.Board;
+    private SampleSales? sample;
 
     // Live. Null when signed out.
     private ISalesReader? reader;
@@ -65,7 +65,7 @@ public partial class SalesView : UserControl
     private bool rebuildingRows;
     private int loadGeneration;
     private int detailGeneration;
-    private (string Docstore, Guid DocumentId)? selectAfterLoad;
+    private (string Kind, Guid Id)? selectAfterLoad;
 
     /// <summary>
     /// Both values are copied first so the check and the constructor see the same reader and

@@ -28,6 +28,10 @@ public sealed record InvoiceLineInput
     public string Description { get; init; }
     public string HsnSacCode { get; init; }
 
+    /// <summary>Quantity times rate, in minor units; a line that leaves its rate to its order line
+    /// counts as nothing.</summary>
+    public decimal LineAmountPaise => Quantity * (RateMinor ?? 0);
+
     /// <summary>
     /// Description and HsnSacCode default to null, so callers may pass only the first nine values;
     /// every value is stored exactly as given, without checks.

@@ -5,7 +5,8 @@ namespace Dalvodor.Windows.ClientGate.Domain.Sales;
 /// <summary>
 /// Each JSON name is fixed by its attribute, so renaming a member leaves the wire format unchanged.
 /// Amounts are whole minor units held in long; in a two-decimal currency, 1,234.50 arrives as
-/// 123450. OrderId is nullable because an invoice need not come from an order.
+/// 123450. OrderId is nullable because an invoice need not come from an order. State is how far
+/// the invoice has posted; an answer that does not say is taken as posted.
 /// </summary>
 public sealed record SalesInvoiceSummary(
     [property: JsonPropertyName("invoiceId")] Guid InvoiceId,
@@ -30,4 +31,5 @@ public sealed record SalesInvoiceSummary(
     [property: JsonPropertyName("outstandingMinor")] long OutstandingMinor,
     [property: JsonPropertyName("returned")] bool Returned,
     [property: JsonPropertyName("voucherId")] Guid VoucherId,
-    [property: JsonPropertyName("createdAt")] DateTimeOffset CreatedAt);
+    [property: JsonPropertyName("createdAt")] DateTimeOffset CreatedAt,
+    [property: JsonPropertyName("state")] string State = "posted");

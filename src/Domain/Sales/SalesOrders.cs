@@ -28,4 +28,11 @@ public sealed record SalesOrderLine(
     [property: JsonPropertyName("uqcCode")] string UqcCode,
     [property: JsonPropertyName("rateMinor")] decimal RateMinor,
     [property: JsonPropertyName("taxRateBp")] int TaxRateBp,
-    [property: JsonPropertyName("invoicedQuantity")] decimal InvoicedQuantity);
+    [property: JsonPropertyName("invoicedQuantity")] decimal InvoicedQuantity,
+    [property: JsonPropertyName("zeroRateReason")] string? ZeroRateReason = null,
+    [property: JsonPropertyName("cycledQuantity")] decimal CycledQuantity = 0)
+{
+    /// <summary>The line's value before GST, in minor units: quantity times rate, rounded half away
+    /// from zero.</summary>
+    public long TaxableMinor => (long)decimal.Round(Quantity * RateMinor, MidpointRounding.AwayFromZero);
+}
