@@ -302,6 +302,65 @@ public static class BusinessPrints
 			rows, totals, null, notes, null, false, [string.Empty]);
 	}
 
+	/// <summary>A purchase order on its way to the supplier: what is wanted, where, by when and at what rates.</summary>
+	public static async Task<PrintedDocument> PurchaseOrderAsync(PurchaseOrderDetail order, string companyName)
+	{
+		ArgumentNullException.ThrowIfNull(order);
+		var legal = order.DeliverToWarehouseId is { } store ? await Letterheads.SiteOfStoreAsync(store) : null;
+		var body = await Letterheads.ReadAsync(order.LegalEntityId, legal, null, companyName);
+		var supplier = await Letterheads.PartyBlockAsync("Ordered from", order.SupplierId, order.SupplierName ?? order.SupplierCode);
+
+		var meta = new List<(string Label, string Value)> { ("Ordered on", Day(order.OrderedOn)) };
+		if (order.ExpectedOn is { } expected) meta.Add(("Wanted by", Day(expected)));
+		if (order.DeliverToWarehouseCode is { Length: > 0 } deliverTo) meta.Add(("Deliver to", deliverTo));
+		if (order.SupplierReference is { Length: > 0 } quotation) meta.Add(("Your quotation", quotation));
+
+		// Line values and their GST are rounded to whole paise line by line, as on a sales order. A
+		// line whose GST the order does not state carries none.
+		long goods = 0, tax = 0;
+		var rows = new List<IReadOnlyList<string>>();
+		foreach (var line in order.Lines)
+		{
+			var g = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
+			var t = line.TaxRateBp is { } rate ? (long)decimal.Round((decimal)checked(g * rate) / 10_000, 0, MidpointRounding.AwayFromZero) : 0;
+			goods = checked(goods + g);
+			tax = checked(tax + t);
+			rows.Add(
+			[
+				line.LineNo.ToString(India),
+				(line.ItemName ?? line.ItemCode) + "\n" + line.ItemCode + (line.HsnCode is { Length: > 0 } hsn ? "  ·  HSN " + hsn : string.Empty),
+				Quantity(line.Quantity, line.UqcCode),
+				Rate(line.RateMinor) + (line.DiscountBp > 0 ? "\nless " + Percent(line.DiscountBp) : string.Empty),
+				Money(g),
+				line.TaxRateBp is { } shown ? Percent(shown) + "\n" + Money(t) : "—",
+				Money(checked(g + t)),
+			]);
+		}
+
+		var totals = new List<PrintedTotal>
+		{
+			new("Value before GST", Money(goods), false),
+			new("GST", Money(tax), false),
+			new("Total", Money(checked(goods + tax)), true),
+		};
+		var notes = new List<string>();
+		if (!string.IsNullOrWhiteSpace(order.Notes)) notes.Add(order.Notes);
+		return new PrintedDocument(
+			"Purchase Order", order.Number, body,
+			[supplier],
+			meta,
+			[
+				new PrintedColumn("#", 24, true),
+				new PrintedColumn("Description", double.NaN, false),
+				new PrintedColumn("Qty", 70, true),
+				new PrintedColumn("Rate", 80, true),
+				new PrintedColumn("Value", 90, true),
+				new PrintedColumn("GST", 80, true),
+				new PrintedColumn("Amount", 92, true),
+			],
+			rows, totals, IndianWords.Rupees(checked(goods + tax)), notes, null, false, [string.Empty]);
+	}
+
 	/// <summary>
 	/// A payment voucher for money paid to a supplier, with what was set against bills and what was
 	/// paid in advance.

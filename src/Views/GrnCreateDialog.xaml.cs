@@ -15,9 +15,18 @@ public sealed record ItemChoice(Guid Id, string Code, string Name, string Unit, 
     public override string ToString() => Label;
 }
 
-/// <summary>A selectable Purchase Order plus its display label for the order picker.</summary>
-public sealed record OrderChoice(PurchaseOrderSummary Order, string Label)
+internal sealed record StoreChoice(Guid Id, string? Code, string Label, string? StateCode = null)
 {
+    /// <summary>
+    /// Pickers show the label rather than the record's member dump.
+    /// </summary>
+    public override string ToString() => Label;
+}
+
+/// <summary>A selectable Purchase Order plus its display label for the order picker.</summary>
+public sealed record OrderChoice(PurchaseOrderSummary? Order, string Label)
+{
+    public Guid? OrderId => Order?.OrderId;
     public override string ToString() => Label;
 }
 

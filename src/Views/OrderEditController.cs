@@ -282,7 +282,7 @@ public sealed class ReturnLineDraft
             ? $"{PurchaseWords.Quantity(line.ReturnedQuantity, line.UqcCode)} already returned"
             : string.IsNullOrEmpty(line.LotCode) ? string.Empty : "lot " + line.LotCode;
         Quantity = string.Empty;
-        SerialsVisibility = line.Serials.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        SerialsVisibility = line.Serials is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
         QuantityLabel = $"Quantity to return ({line.UqcCode})";
     }
 
@@ -296,4 +296,31 @@ public sealed class ReturnLineDraft
     public StockStatusChoice Status { get; set; }
     public string Serials { get; set; } = string.Empty;
     public Visibility SerialsVisibility { get; }
+}
+
+/// <summary>An OEM model a battery's serials are generated from: the model's alias and the prefix it makes with the brand.</summary>
+public sealed record BatterySerialModel(Guid AliasId, string Model, string Prefix)
+{
+    public override string ToString() => Model;
+}
+
+/// <summary>The OEM models Master data holds for a battery, as the receiving form offers them.</summary>
+internal static class BatterySerials
+{
+    /// <summary>
+    /// The item's active OEM-model aliases under its brand. Without a brand there are none, and a
+    /// model whose brand-and-model prefix has no letters or numbers on a side, or runs past 44
+    /// characters with its separator, is left out, as the cell would refuse it.
+    /// </summary>
+    internal static IReadOnlyList<BatterySerialModel> Models(Domain.Masters.Item item)
+    {
+        var brand = Compact(item.CurrentRevision.BrandName ?? string.Empty);
+        return [.. item.Aliases
+            .Where(alias => alias.IsActive && alias.AliasKind == "oem-model")
+            .Select(alias => (alias, model: Compact(alias.Alias)))
+            .Where(pair => brand.Length > 0 && pair.model.Length > 0 && brand.Length + 1 + pair.model.Length <= 44)
+            .Select(pair => new BatterySerialModel(pair.alias.AliasId, pair.alias.Label, $"{brand}-{pair.model}"))];
+    }
+
+    private static string Compact(string text) => string.Concat(text.Where(char.IsLetterOrDigit)).ToUpperInvariant();
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Purchase;
-using Dalvodor.Windows.ClientGate.Services;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -302,28 +301,28 @@ public partial class PurchasesView : System.Windows.Controls.UserControl
             switch (form)
             {
                 case PurchaseForm.NewOrder:
-                    await SubmitOrderAsync(purchases, scope);
+                    await RecordOrderAsync(scope, purchases);
                     break;
                 case PurchaseForm.Receive:
-                    await SubmitReceiptAsync(purchases, scope);
+                    await SaveReceiptAsync(scope, purchases);
                     break;
                 case PurchaseForm.Bill:
-                    await SubmitBillAsync(purchases, scope);
+                    await RecordBillAsync(scope, purchases);
                     break;
                 case PurchaseForm.Pay:
-                    await SubmitPaymentAsync(purchases, scope);
+                    await RecordPaymentAsync(scope, purchases);
                     break;
                 case PurchaseForm.Return:
-                    await SubmitReturnAsync(purchases);
+                    await SaveReturnAsync(purchases);
                     break;
                 case PurchaseForm.Settings:
-                    await SubmitSettingsAsync(purchases, scope);
+                    await SaveSettingsAsync(purchases, scope);
                     break;
                 case PurchaseForm.UndoReceipt:
                 case PurchaseForm.UndoBill:
                 case PurchaseForm.CloseOrder:
                 case PurchaseForm.CancelOrder:
-                    await SubmitReasonOnlyAsync(purchases);
+                    await ApplyFormActionAsync(purchases);
                     break;
             }
         }

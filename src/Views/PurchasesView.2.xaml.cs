@@ -8,15 +8,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Dalvodor.Windows.ClientGate.Build;
 using Dalvodor.Windows.ClientGate.Domain;
-using Dalvodor.Windows.ClientGate.Domain.Api;
-using Dalvodor.Windows.ClientGate.Domain.Incoming;
 using Dalvodor.Windows.ClientGate.Domain.Inventory;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Domain.Purchase;
-using Dalvodor.Windows.ClientGate.Domain.Sale;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -31,7 +27,7 @@ public partial class PurchasesView : UserControl
         var read = new ReferenceRead(referenceGeneration, reader, masters, ledger, scope.LegalEntityId);
         var partiesTask = PagePartiesAsync(read);
         var itemsTask = PageItemsAsync(read);
-        var storesTask = read.Masters?.ListWarehousesAsync(cancellationToken: CancellationToken.None);
+        var storesTask = read.Masters?.ListWarehousesAsync(null, CancellationToken.None);
         // The account chart scoped to this entity is only asked for when the user can buy.
         // Otherwise the plain ledger list is read instead, and it skips the completeness check.
         var referencesTask = canBuy ? read.Reader.GetAccountingReferencesAsync(scope.LegalEntityId, CancellationToken.None) : null;
@@ -161,7 +157,7 @@ public partial class PurchasesView : UserControl
         SupplierInput.Focus();
         // The result is discarded on purpose, so the form opens at once while the supplier's
         // details load afterwards.
-        _ = ReadSupplierAsync();
+        _ = RenderOrderBarAsync();
     }
 
     LineDraft NewOrderLine() => new(items, null, true, null, false) { Gst = LineDraft.OrderGstChoices[0] };

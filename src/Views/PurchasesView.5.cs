@@ -8,14 +8,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Dalvodor.Gobudha;
-using Dalvodor.Gobudha.Support;
 using Dalvodor.Windows.ClientGate.Charts;
 using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Domain.Purchase;
-using Dalvodor.Windows.ClientGate.Support;
-using PurchaseOrder = Dalvodor.Windows.ClientGate.Domain.Purchase.PurchaseOrder;
 namespace Dalvodor.Windows.ClientGate.Views
 {
     public partial class PurchasesView : UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
@@ -135,13 +131,13 @@ namespace Dalvodor.Windows.ClientGate.Views
                 return;
             if (form == PurchasesView.PurchaseForm.NewOrder && SupplierInput.SelectedItem is SupplierChoice choice)
             {
-                Party? supplier;
+                Domain.Masters.Party? supplier;
                 if (!supplierCache.TryGetValue(choice.Id, out supplier))
                 {
                     IMastersReader? masters = this.masters;
                     if (masters != null)
                     {
-                        CellResult<Party> result = await masters.GetPartyAsync(choice.Id, CancellationToken.None);
+                        CellResult<Domain.Masters.Party> result = await masters.GetPartyAsync(choice.Id, CancellationToken.None);
                         // The form may have been reset or switched while the party was fetched;
                         // bail out without caching so an abandoned read leaves nothing behind.
                         if (!IsCurrent(capture))
@@ -181,46 +177,46 @@ namespace Dalvodor.Windows.ClientGate.Views
             {
                 if (billDetail == null)
                 {
-                    PaneFacts.Note((DependencyObject)this, DetailHost, "The bill could not be read from the cell.");
+                    PaneFacts.Note(this, DetailHost, "The bill could not be read from the cell.");
                 }
                 else
                 {
                     detail = billDetail;
-                    PaneFacts.Heading((DependencyObject)this, DetailHost, "Invoice");
-                    PaneFacts.PillFact((DependencyObject)this, DetailHost, "State", row.StateLabel, Tone(row.StateTone));
-                    PaneFacts.Fact((DependencyObject)this, DetailHost, "Supplier's no.", $"{billDetail.SupplierInvoiceNumber} of {billDetail.SupplierInvoiceDate:dd MMM yyyy}", false);
-                    PaneFacts.Fact((DependencyObject)this, DetailHost, "Bill date", billDetail.BillDate.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
-                    PaneFacts.Fact((DependencyObject)this, DetailHost, "Due on", billDetail.DueOn.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
-                    PaneFacts.Fact((DependencyObject)this, DetailHost, "Goods", PurchaseWords.Rupees(billDetail.TaxableMinor), false);
+                    PaneFacts.Heading(this, DetailHost, "Invoice");
+                    PaneFacts.PillFact(this, DetailHost, "State", row.StateLabel, Tone(row.StateTone));
+                    PaneFacts.Fact(this, DetailHost, "Supplier's no.", $"{billDetail.SupplierInvoiceNumber} of {billDetail.SupplierInvoiceDate:dd MMM yyyy}", false);
+                    PaneFacts.Fact(this, DetailHost, "Bill date", billDetail.BillDate.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
+                    PaneFacts.Fact(this, DetailHost, "Due on", billDetail.DueOn.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
+                    PaneFacts.Fact(this, DetailHost, "Goods", PurchaseWords.Rupees(billDetail.TaxableMinor), false);
                     // TaxSplit picks the layout: "intra" shows CGST and SGST, "inter" shows IGST,
                     // and any other value shows no GST.
                     if (billDetail.TaxSplit == "intra")
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "CGST + SGST", $"{PurchaseWords.Rupees(billDetail.CgstMinor)} + {PurchaseWords.Rupees(billDetail.SgstMinor)}", false);
+                        PaneFacts.Fact(this, DetailHost, "CGST + SGST", $"{PurchaseWords.Rupees(billDetail.CgstMinor)} + {PurchaseWords.Rupees(billDetail.SgstMinor)}", false);
                     else if (billDetail.TaxSplit == "inter")
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "IGST", PurchaseWords.Rupees(billDetail.IgstMinor), false);
+                        PaneFacts.Fact(this, DetailHost, "IGST", PurchaseWords.Rupees(billDetail.IgstMinor), false);
                     else
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "GST", "none", false);
+                        PaneFacts.Fact(this, DetailHost, "GST", "none", false);
                     if (billDetail.RoundOffMinor != 0L)
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "Round-off", ((Decimal)billDetail.RoundOffMinor / new Decimal(100)).ToString("+0.00;−0.00"), false);
-                    PaneFacts.Fact((DependencyObject)this, DetailHost, "Total", PurchaseWords.Rupees(billDetail.TotalMinor), false);
+                        PaneFacts.Fact(this, DetailHost, "Round-off", ((Decimal)billDetail.RoundOffMinor / new Decimal(100)).ToString("+0.00;−0.00"), false);
+                    PaneFacts.Fact(this, DetailHost, "Total", PurchaseWords.Rupees(billDetail.TotalMinor), false);
                     // Paid and owing are shown only for posted bills; a reversed bill has nothing
                     // outstanding to chase.
                     if (billDetail.State == "posted")
                     {
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "Paid", billDetail.PaidMinor == 0L ? "nothing yet" : PurchaseWords.Rupees(billDetail.PaidMinor), false);
-                        // Nothing owing reads as good; an amount owing reads as down once the due
-                        // date is before asAt, and as up while it is not yet due.
-                        PaneFacts.PillFact((DependencyObject)this, DetailHost, "Owing", PurchaseWords.Rupees(billDetail.OutstandingMinor), billDetail.OutstandingMinor == 0L ? TileTone.Good : (billDetail.DueOn < asAt ? TileTone.Down : TileTone.Up));
+                        PaneFacts.Fact(this, DetailHost, "Paid", billDetail.PaidMinor == 0L ? "nothing yet" : PurchaseWords.Rupees(billDetail.PaidMinor), false);
+                        // Nothing owing reads as good; an amount owing reads as critical once the due
+                        // date is before asAt, and as a warning while it is not yet due.
+                        PaneFacts.PillFact(this, DetailHost, "Owing", PurchaseWords.Rupees(billDetail.OutstandingMinor), billDetail.OutstandingMinor == 0L ? TileTone.Good : (billDetail.DueOn < asAt ? TileTone.Critical : TileTone.Warning));
                     }
                     if (billDetail.Notes != null && billDetail.Notes.Length > 0)
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "Notes", billDetail.Notes, false);
+                        PaneFacts.Fact(this, DetailHost, "Notes", billDetail.Notes, false);
                     if (billDetail.ReversalReason != null && billDetail.ReversalReason.Length > 0)
-                        PaneFacts.Fact((DependencyObject)this, DetailHost, "Undone because", billDetail.ReversalReason, false);
-                    PaneFacts.Heading((DependencyObject)this, DetailHost, "Lines");
+                        PaneFacts.Fact(this, DetailHost, "Undone because", billDetail.ReversalReason, false);
+                    PaneFacts.Heading(this, DetailHost, "Lines");
                     // The item code stands in when a line has no name; the rate is in minor units,
                     // so 12550 shows as ₹125.50.
                     this.Lines((IEnumerable<PaneLine>)billDetail.Lines.Select<SupplierBillLine, PaneLine>((Func<SupplierBillLine, PaneLine>)(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / new Decimal(100)):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax")))));
-                    PaneFacts.Heading((DependencyObject)this, DetailHost, "Chain");
+                    PaneFacts.Heading(this, DetailHost, "Chain");
                     // Several lines can come from the same receipt, so each receipt is linked
                     // once, labelled with the number from its first line.
                     foreach (Guid receiptId in billDetail.Lines.Select<SupplierBillLine, Guid>((Func<SupplierBillLine, Guid>)(line => line.ReceiptId)).Distinct<Guid>())
@@ -231,7 +227,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     }
                     // Any state other than posted is worded as reversed here.
                     if (billDetail.Settlements.Count == 0)
-                        PaneFacts.Note((DependencyObject)this, DetailHost, billDetail.State == "posted" ? "No payment against it yet." : "Reversed; nothing was paid against it.");
+                        PaneFacts.Note(this, DetailHost, billDetail.State == "posted" ? "No payment against it yet." : "Reversed; nothing was paid against it.");
                     foreach (BillSettlement settlement in billDetail.Settlements)
                     {
                         // The payment number comes from the loaded book; when the book is absent

@@ -2,8 +2,6 @@ using System.Windows.Controls;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Masters;
 using Dalvodor.Windows.ClientGate.Domain.Purchase;
-using Dalvodor.Windows.ClientGate.Navigation;
-using Dalvodor.Windows.ClientGate.Services;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 

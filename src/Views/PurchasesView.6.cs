@@ -64,7 +64,7 @@ public partial class PurchasesView : UserControl
         // Receipts come from the loaded book, not from the order itself; with no book the list is
         // empty and the note below shows.
         var followed = new List<GoodsReceiptSummary>(
-            (book?.Receipts ?? []).Where(r => r.OrderId == order.Id));
+            (book?.Receipts ?? []).Where(r => r.OrderId == order.OrderId));
         if (followed.Count == 0)
             PaneFacts.Note(this, DetailHost, "Nothing has arrived against this order yet.");
         foreach (var r in followed)
@@ -109,8 +109,8 @@ public partial class PurchasesView : UserControl
         PaneFacts.Heading(this, DetailHost, "Lines");
         Lines(receipt.Lines.Select(l => new PaneLine(
             l.ItemName ?? l.ItemCode, l.ItemCode,
-            $"{l.WarehouseCode}{(l.Lot is null ? "" : " · lot " + l.Lot)}",
-            $"{Qty(l.Quantity, l.UqcCode)}{RateLine(l.UqcCode, l.LineTotalMinor)}")));
+            $"{receipt.WarehouseCode}{(l.LotCode is null ? "" : " · lot " + l.LotCode)}",
+            $"{PurchaseWords.Quantity(l.Quantity, l.UqcCode ?? string.Empty)}  ·  {PurchaseWords.Rupees((long)decimal.Round(l.Quantity * l.RateMinor))}")));
         // A serial box is added only for lines that carry at least one serial, one per such line.
         foreach (var r in receipt.Lines.Where(l => l.Serials is { Count: > 0 }))
         {
@@ -136,20 +136,20 @@ public partial class PurchasesView : UserControl
             PaneFacts.Note(this, DetailHost, "Received without an order.");
         // Several lines can sit on the same bill, so ids are made distinct to give one link per
         // bill.
-        foreach (var billId in receipt.Lines.Where(l => l.BillLineId is not null)
-                     .Select(l => l.BillLineId!.Value).Distinct())
+        foreach (var billId in receipt.Lines.Where(l => l.BilledByBillId is not null)
+                     .Select(l => l.BilledByBillId!.Value).Distinct())
         {
             // The bill may be missing from the loaded book; the link still shows, with a plain
             // label in place of its number and total.
-            var bill = book?.Bills.FirstOrDefault(b => b.Id == billId);
+            var bill = book?.Bills.FirstOrDefault(b => b.BillId == billId);
             Link("bill", billId, bill is null ? "On a bill" : $"On bill {bill.Number}  ·  {PurchaseWords.Rupees(bill.TotalMinor)}");
         }
         // The note appears only for a posted receipt with no billed line; other states say nothing
         // here.
-        if (!receipt.Lines.Any(l => l.BillLineId is not null) && receipt.State == "posted")
+        if (!receipt.Lines.Any(l => l.BilledByBillId is not null) && receipt.State == "posted")
             PaneFacts.Note(this, DetailHost, "Not on a supplier bill yet.");
         // Returns are matched by receipt id in the loaded book; with no book none are listed.
-        foreach (var ret in (book?.Returns ?? []).Where(r => r.Receipt == receipt.Id))
+        foreach (var ret in (book?.Returns ?? []).Where(r => r.ReceiptId == receipt.ReceiptId))
             Link("return", ret.ReturnId, $"Return {ret.Number}  ·  {PurchaseWords.Rupees(ret.ValueMinor)}");
     }
 }

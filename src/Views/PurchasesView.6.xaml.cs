@@ -64,8 +64,8 @@ public partial class PurchasesView : UserControl
             return;
         }
 
-        var receiptLines = await BillLinesAsync();
-        // BillLinesAsync yields null when the receipts could not be read and an empty list when
+        var receiptLines = await ReceiptLinesToBillAsync();
+        // ReceiptLinesToBillAsync yields null when the receipts could not be read and an empty list when
         // none are ticked; the two are told apart so the cashier is either asked to retry or asked
         // to tick a delivery.
         if (!IsCurrent(read))
@@ -138,70 +138,6 @@ public partial class PurchasesView : UserControl
         Recorded(summary, "bill", result.Value.BillId);
     }
 
-    /// <summary>
-    /// Pays a supplier, allocating the amount against one or more of its bills.
-    /// </summary>
-    private async Task RecordPaymentAsync(LegalEntity scope, IPurchaseReader purchases)
-    {
-        var read = CaptureFormRead();
-        if (read is null)
-            return;
-
-        if (PartyInput.SelectedItem is not SupplierChoice supplier)
-        {
-            ShowWriteResult("Choose the supplier being paid.", true);
-            return;
-        }
-        if (!TryRupees(Amount1Input.Text, out var totalMinor) || totalMinor <= 0)
-        {
-            ShowWriteResult("Enter the amount paid in rupees.", true);
-            return;
-        }
-        if (ToAccountInput.SelectedItem is not AccountChoice account)
-        {
-            ShowWriteResult("Choose the account the money left.", true);
-            return;
-        }
-
-        if (!TryAllocations(out var allocations, out var allocationFailure))
-        {
-            ShowWriteResult(allocationFailure, true);
-            return;
-        }
-
-        var receiptNumber = Text1Input.Text.Trim();
-        // The payment id and the second new id are both made here, so each attempt to record a
-        // payment carries fresh identities.
-        var command = new NewSupplierPayment(
-            Guid.CreateVersion7(),
-            scope.LegalEntityId,
-            supplier.Id,
-            totalMinor,
-            account.Id,
-            Guid.CreateVersion7(),
-            DateOnly.FromDateTime(DateTime.Today),
-            allocations,
-            receiptNumber.Length > 0 ? receiptNumber : null,
-            NotesInput.Text);
-
-        var result = await purchases.RecordPaymentAsync(command);
-        if (!IsCurrent(read))
-            return;
-        if (!result.Ok)
-        {
-            Refused(result.Failure!);
-            return;
-        }
-        // The amount shown is the sum of the allocations and not totalMinor, so the message
-        // reports what was set against bills; checked long arithmetic throws on overflow.
-        var recorded = allocations.Sum(allocation => checked((long)allocation.AmountMinor));
-        Recorded(
-            $"Paid {PurchaseWords.Rupees(recorded)} to {supplier.Name} against {T("{0} bill(s)", allocations.Count)}" +
-            $" from {account.Name}.",
-            PurchaseReferenceKinds.Payment,
-            result.Value!.PaymentId);
-    }
-
     /// <summary>Raises a purchase order to a supplier.</summary>
     private async Task RecordOrderAsync(LegalEntity scope, IPurchaseReader purchases)
     {
@@ -224,7 +160,7 @@ public partial class PurchasesView : UserControl
             }
             expected = parsed;
         }
-        if (!TryCollectLines(readReceived: false, out var lines, out var failure))
+        if (!TryCollectLines(againstOrder: false, out var lines, out var failure))
         {
             ShowWriteResult(failure, true);
             return;

@@ -9,7 +9,6 @@ using System.Windows.Data;
 using Dalvodor.Windows.ClientGate.Domain;
 using Dalvodor.Windows.ClientGate.Domain.Ledger;
 using Dalvodor.Windows.ClientGate.Domain.Purchase;
-using Dalvodor.Windows.ClientGate.ViewModels;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
@@ -246,7 +245,7 @@ public partial class PurchasesView : UserControl
         // The receipt the goods came back from is evicted from the cache, since its returnable
         // quantities have changed.
         receiptCache.Remove(receiptId);
-        var receipt = book?.Receipts.FirstOrDefault(summary => summary.Id == receiptId);
+        var receipt = book?.Receipts.FirstOrDefault(summary => summary.ReceiptId == receiptId);
         // The debit note figure is worked out here from quantity times the line's rate, rounded
         // per line to whole minor units, then summed; 2.5 at 1,999 minor units gives 4,997.5,
         // which rounds to 4,998. It is only what is shown in the message, not the note's own

@@ -62,7 +62,6 @@ namespace Dalvodor.Windows.ClientGate.Views
 
             this.lineDrafts.Clear();
             this.LinesHost.ItemsSource = this.lineDrafts;
-            this.RebuildOrderChoices(order?.OrderId);
 
             // Without an order, one line is seeded, preferring the item set aside for this form.
             // That item is looked up again in the current list so the combo box finds the same
@@ -74,9 +73,9 @@ namespace Dalvodor.Windows.ClientGate.Views
                     this.pendingItem is null
                         ? null
                         : this.items.Find(item => item.Id == this.pendingItem.Id) ?? this.pendingItem,
-                    preferTracked: true,
-                    excessQuantity: null,
-                    preserveQuantity: true);
+                    canChooseItem: true,
+                    orderLineNo: null,
+                    tracked: true);
                 if (line.Item is not null)
                 {
                     line.Hint = TrackingHint(line.Item);
@@ -88,6 +87,9 @@ namespace Dalvodor.Windows.ClientGate.Views
                 _ = this.LoadSerialModelsAsync(line);
             }
 
+            // The order choices come after the seeded line, so choosing "no order" keeps it
+            // rather than adding a blank line beside it.
+            this.RebuildOrderChoices(order?.OrderId);
             this.FormSubmit.Content = "Record delivery";
             this.Text1Input.Focus();
         }
@@ -99,7 +101,7 @@ namespace Dalvodor.Windows.ClientGate.Views
             // it when the chosen order is not in the list.
             List<OrderChoice> choices = [new(null, "No order  ·  receive as it comes")];
             foreach (PurchaseOrderSummary order in (this.book?.Orders ?? [])
-                .Where(order => supplierId is Guid id && order.SupplierId == id && order.State == "issued")
+                .Where(order => supplierId is Guid id && order.SupplierId == id && order.State is "open" or "partly_received")
                 .OrderBy(order => order.OrderedOn))
             {
                 choices.Add(new OrderChoice(
@@ -118,7 +120,7 @@ namespace Dalvodor.Windows.ClientGate.Views
             switch (this.form)
             {
                 case PurchaseForm.NewOrder:
-                    await this.ReadSupplierAsync();
+                    await this.RenderOrderBarAsync();
                     break;
 
                 case PurchaseForm.Receive:
@@ -134,7 +136,7 @@ namespace Dalvodor.Windows.ClientGate.Views
 
                 case PurchaseForm.Pay:
                     this.RebuildBillChecks(null);
-                    this.RenderAllocation(resetAmount: true);
+                    this.RenderAllocation(defaultAmount: true);
                     break;
             }
         }
@@ -174,7 +176,7 @@ namespace Dalvodor.Windows.ClientGate.Views
             // models are dropped.
             int generation = ++this.serialModelReadGeneration;
             this.serialModelReads[draft] = generation;
-            CellResult<Item> result = await this.masters.GetItemAsync(item.Id);
+            CellResult<Domain.Masters.Item> result = await this.masters.GetItemAsync(item.Id);
             // The form, the line list or the line's item may have changed while the read was out.
             // Results are applied only if all of them still match what the read was started for.
             if (this.form != PurchaseForm.Receive || !this.lineDrafts.Contains(draft)
@@ -204,7 +206,7 @@ namespace Dalvodor.Windows.ClientGate.Views
         private void OnAddLineClicked(object sender, System.Windows.RoutedEventArgs e) =>
             this.lineDrafts.Add(this.form == PurchaseForm.NewOrder
                 ? NewOrderLine()
-                : new LineDraft(this.items, null, preferTracked: true, excessQuantity: null, preserveQuantity: true));
+                : new LineDraft(this.items, null, canChooseItem: true, orderLineNo: null, tracked: true));
 
         private void OnRemoveLineClicked(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -219,7 +221,7 @@ namespace Dalvodor.Windows.ClientGate.Views
             {
                 this.lineDrafts.Add(this.form == PurchaseForm.NewOrder
                     ? NewOrderLine()
-                    : new LineDraft(this.items, null, preferTracked: true, excessQuantity: null, preserveQuantity: true));
+                    : new LineDraft(this.items, null, canChooseItem: true, orderLineNo: null, tracked: true));
             }
 
             this.RenderOrderPreview();
@@ -313,7 +315,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     break;
 
                 case PurchaseForm.Pay:
-                    this.RenderAllocation(resetAmount: true);
+                    this.RenderAllocation(defaultAmount: true);
                     break;
             }
         }
@@ -337,7 +339,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     break;
 
                 case PurchaseForm.Pay:
-                    this.RenderAllocation(resetAmount: false);
+                    this.RenderAllocation(defaultAmount: false);
                     break;
             }
         }
@@ -410,7 +412,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                 return;
             }
 
-            List<BillLineInput>? lines = await this.BillLinesAsync();
+            List<BillLineInput>? lines = await this.ReceiptLinesToBillAsync();
             if (generation != this.previewGeneration)
             {
                 return;

@@ -7,14 +7,6 @@ using System.Windows.Media;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
-internal sealed record StoreChoice(Guid Id, string? Code, string Label, string? StateCode = null)
-{
-    /// <summary>
-    /// Pickers show the label rather than the record's member dump.
-    /// </summary>
-    public override string ToString() => Label;
-}
-
 internal sealed record StatusChoice(string? Key, string Label)
 {
     public override string ToString() => Label;
