@@ -1367,7 +1367,7 @@ public partial class MainWindow : Window
 
         // The first visible, enabled box with one of these names, in this order, gets focus and
         // has its text selected.
-        string[] roles = ["SearchInput", "SearchBox", "ProductSearch", "LegalName"];
+        string[] roles = ["SearchInput", "SearchBox", "FindBox", "ProductSearch", "LegalName"];
         foreach (var role in roles)
             if (view.FindName(role) is TextBox { IsVisible: true, IsEnabled: true } target)
             {
