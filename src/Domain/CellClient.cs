@@ -114,24 +114,7 @@ public sealed class CellClient(HttpClient cell, Guid tenantId, Func<Cancellation
     }
 
     /// <summary>The <c>detail</c> member of an <c>application/problem+json</c> body, when there is one.</summary>
-    static string? ProblemDetail(string? body)
-    {
-        if (string.IsNullOrWhiteSpace(body))
-            return null;
-        try
-        {
-            using var document = JsonDocument.Parse(body);
-            return document.RootElement.ValueKind is JsonValueKind.Object
-                && document.RootElement.TryGetProperty("detail", out var detail)
-                && detail.ValueKind is JsonValueKind.String
-                    ? detail.GetString()
-                    : null;
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-    }
+    static string? ProblemDetail(string? body) => ApiProblem.Member(body, "detail");
 }
 
 public sealed record CellFailure(int Status, string Code, string Detail)
@@ -159,7 +142,10 @@ public static class FailureStatus
 public static class ApiProblem
 {
     /// <summary>The body's <c>code</c> member, or null when there is none or the body is not JSON.</summary>
-    public static string? CodeOf(string? body)
+    public static string? CodeOf(string? body) => Member(body, "code");
+
+    /// <summary>A string member of a JSON object body, or null.</summary>
+    internal static string? Member(string? body, string name)
     {
         if (string.IsNullOrWhiteSpace(body))
             return null;
@@ -167,9 +153,9 @@ public static class ApiProblem
         {
             using var document = JsonDocument.Parse(body);
             return document.RootElement.ValueKind is JsonValueKind.Object
-                && document.RootElement.TryGetProperty("code", out var code)
-                && code.ValueKind is JsonValueKind.String
-                    ? code.GetString()
+                && document.RootElement.TryGetProperty(name, out var member)
+                && member.ValueKind is JsonValueKind.String
+                    ? member.GetString()
                     : null;
         }
         catch (JsonException)
