@@ -28,9 +28,9 @@ public sealed class ProtectedSessionStore(string folder) : ISessionStore
 
     public void Save(SessionScope scope, StoredSession session) => Write(FileFor(Key(scope)), session);
 
-    public void Clear(Uri issuer) => File.Delete(FileFor(issuer.AbsoluteUri));
+    public void Clear(Uri issuer) => Delete(FileFor(issuer.AbsoluteUri));
 
-    public void Clear(SessionScope scope) => File.Delete(FileFor(Key(scope)));
+    public void Clear(SessionScope scope) => Delete(FileFor(Key(scope)));
 
     public async Task<IDisposable> LockAsync(CancellationToken cancellationToken)
     {
@@ -55,6 +55,12 @@ public sealed class ProtectedSessionStore(string folder) : ISessionStore
 
     private string FileFor(string key) =>
         Path.Combine(folder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))) + ".session");
+
+    // File.Delete throws for a folder that was never made, which means nothing was stored.
+    private static void Delete(string path)
+    {
+        if (File.Exists(path)) File.Delete(path);
+    }
 
     private static StoredSession? Read(string path)
     {
