@@ -56,6 +56,7 @@ public sealed record SalesInvoice(Guid InvoiceId, string Number, Guid LegalEntit
     public long TaxMinor => CgstMinor + SgstMinor + IgstMinor;
     public long SettledMinor => TotalMinor - OutstandingMinor;
     public long OutstandingMinor => Ledger.Open(Ledger.Find(VoucherId)!);
+    public string State => "posted";
     public string DispatchState => "dispatched";
     public bool Returned => Lines.Any(line => line.ReturnedQuantity > 0);
     public IEnumerable<object> Settlements => Ledger.Allocations.Where(allocation => allocation.To == VoucherId).Select(allocation => new
