@@ -358,7 +358,7 @@ public static class BusinessPrints
 				new PrintedColumn("GST", 80, true),
 				new PrintedColumn("Amount", 92, true),
 			],
-			rows, totals, IndianWords.Rupees(checked(goods + tax)), notes, null, false, [string.Empty]);
+			rows, totals, IndianWords.Rupees(checked(goods + tax)), notes, body.PurchaseTerms, false, [string.Empty]);
 	}
 
 	/// <summary>
