@@ -77,10 +77,7 @@ public sealed record PlatformTenantContext(
                 || context.AccessId == Guid.Empty
                 || contract.GetProperty("tenantId").GetString() != context.TenantId.ToString("D")
                 || contract.GetProperty("accessId").GetString() != context.AccessId.ToString("D")
-                || !context.ActorSubject.StartsWith(WorkforcePrefix, StringComparison.Ordinal)
-                || context.ActorSubject.Length != WorkforcePrefix.Length + 64
-                || !context.ActorSubject[WorkforcePrefix.Length..].All(
-                    character => character is >= '0' and <= '9' or >= 'a' and <= 'f')
+                || !TenantContext.IsHashedSubject(context.ActorSubject, WorkforcePrefix)
                 || context.Permissions.Count == 0
                 || !context.Permissions.All(permission => !string.IsNullOrWhiteSpace(permission))
                 || string.IsNullOrWhiteSpace(context.TenantKey)

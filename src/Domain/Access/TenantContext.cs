@@ -52,11 +52,7 @@ public sealed record TenantContext(
                 || context.TenantId == Guid.Empty
                 || context.Roles is null
                 || context.Permissions is null
-                || context.ActorSubject is null
-                || !context.ActorSubject.StartsWith(TenantPrefix, StringComparison.Ordinal)
-                || context.ActorSubject.Length != TenantPrefix.Length + 64
-                || !context.ActorSubject[TenantPrefix.Length..].All(
-                    character => character is >= '0' and <= '9' or >= 'a' and <= 'f')
+                || !IsHashedSubject(context.ActorSubject, TenantPrefix)
                 || context.Permissions.Count == 0
                 || !context.Permissions.All(permission => !string.IsNullOrWhiteSpace(permission))
                 || string.IsNullOrWhiteSpace(context.TenantKey)
@@ -76,6 +72,16 @@ public sealed record TenantContext(
             return null;
         }
     }
+
+    /// <summary>
+    /// Whether a subject is the prefix followed by 64 lowercase hex characters, the signed
+    /// (ID-006) form both the tenant and the workforce subjects take.
+    /// </summary>
+    internal static bool IsHashedSubject(string? subject, string prefix) =>
+        subject is not null
+        && subject.StartsWith(prefix, StringComparison.Ordinal)
+        && subject.Length == prefix.Length + 64
+        && subject[prefix.Length..].All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f');
 
     /// <summary>
     /// The principal the window shows: the roles, permissions and flags the cell read for this
