@@ -36,7 +36,7 @@ public partial class App : Application
         {
             Connection = ProductionTenant.Read(settings);
         }
-        catch (Exception problem) when (problem is IOException or UnauthorizedAccessException
+        catch (Exception problem) when (problem is IOException or InvalidDataException or UnauthorizedAccessException
                                             or System.Text.Json.JsonException or ArgumentException or UriFormatException)
         {
             MessageBox.Show($"Dalvodor cannot start: the connection settings in {settings} are missing or not valid.\n\n{problem.Message}",

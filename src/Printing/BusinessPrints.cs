@@ -330,7 +330,7 @@ public static class BusinessPrints
 				line.LineNo.ToString(India),
 				(line.ItemName ?? line.ItemCode) + "\n" + line.ItemCode + (line.HsnCode is { Length: > 0 } hsn ? "  ·  HSN " + hsn : string.Empty),
 				Quantity(line.Quantity, line.UqcCode),
-				Rate(line.RateMinor) + (line.DiscountBp > 0 ? "\nless " + Percent(line.DiscountBp) : string.Empty),
+				Rate(line.ListRateMinor ?? line.RateMinor) + (line.DiscountBp > 0 ? "\nless " + Percent(line.DiscountBp) : string.Empty),
 				Money(g),
 				line.TaxRateBp is { } shown ? Percent(shown) + "\n" + Money(t) : "—",
 				Money(checked(g + t)),

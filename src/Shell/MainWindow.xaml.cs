@@ -106,6 +106,19 @@ public partial class MainWindow : Window
             throw new InvalidOperationException(
                 "A production setup connection is required before opening Dalvodor.");
 
+        FocusFindCommand = new RelayCommand(FocusWorkspaceSearch);
+        ToggleSidebarCommand = new RelayCommand(ToggleSidebar);
+        PrimaryActionCommand = new RelayCommand(InvokePrimaryAction);
+        PrintCommand = new RelayCommand(InvokePrint);
+        FindNextCommand = new RelayCommand(() => OnRegisterView(view => view.Find(forward: true)));
+        FindPreviousCommand = new RelayCommand(() => OnRegisterView(view => view.Find(forward: false)));
+        GoToRowCommand = new RelayCommand(() => OnRegisterView(view => view.GoToRow()));
+        RegenerateCommand = new RelayCommand(RefreshWorkspace);
+        GoToOverviewCommand = new RelayCommand(() => OverviewNav.IsChecked = true);
+        // The Register shortcut does nothing in production, where its nav entry is always
+        // collapsed.
+        GoToRegisterCommand = new RelayCommand(() => { if (!IsProduction) RegisterNav.IsChecked = true; });
+
         InitializeComponent();
         TextScale.Attach(Root);
         AdoptPageChrome();
@@ -159,19 +172,6 @@ public partial class MainWindow : Window
             live?.ChooseSignIn(administrator: !live.SignsInAsAdministrator);
             BeginSignIn(refresh: false);
         };
-
-        FocusFindCommand = new RelayCommand(FocusWorkspaceSearch);
-        ToggleSidebarCommand = new RelayCommand(ToggleSidebar);
-        PrimaryActionCommand = new RelayCommand(InvokePrimaryAction);
-        PrintCommand = new RelayCommand(InvokePrint);
-        FindNextCommand = new RelayCommand(() => OnRegisterView(view => view.Find(forward: true)));
-        FindPreviousCommand = new RelayCommand(() => OnRegisterView(view => view.Find(forward: false)));
-        GoToRowCommand = new RelayCommand(() => OnRegisterView(view => view.GoToRow()));
-        RegenerateCommand = new RelayCommand(RefreshWorkspace);
-        GoToOverviewCommand = new RelayCommand(() => OverviewNav.IsChecked = true);
-        // The Register shortcut does nothing in production, where its nav entry is always
-        // collapsed.
-        GoToRegisterCommand = new RelayCommand(() => { if (!IsProduction) RegisterNav.IsChecked = true; });
 
         EvidencePathText.Text = evidence.Path;
         Register.UseEvidence(evidence);
@@ -1023,6 +1023,12 @@ public partial class MainWindow : Window
             access.Current.Can("manufacturing.bom.read") ? live.Boms : null,
             access.Current, entity.LegalEntityId);
         BindHome(access.Current);
+        Import.Bind(
+            access.Current.Can("masters.read") ? live.Masters : null,
+            access.Current.Can("inventory.read") && (!IsProduction || ModuleEnabled("inventory")) ? live.Inventory : null,
+            access.Current,
+            entity,
+            live.Tenant.TenantId);
 
         // Reading is replay protected by origin, route and principal; a freshly chosen
         // optional entity is a different surface, so the matching cache is released here.
