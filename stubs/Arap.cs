@@ -89,7 +89,8 @@ public static class Arap
             {
                 legalEntityId, partyId, partyCode = party.PartyCode, partyName = party.Name, side, from, to, openingMinor = opening, lines, closingMinor = balance,
                 unallocatedMinor = vouchers.Where(voucher => !voucher.Money!.Document).Sum(Ledger.Open),
-                openItems = vouchers.Where(voucher => voucher.Money!.Document && Ledger.Open(voucher) != 0).Select(Item),
+                openItems = vouchers.Where(voucher => (voucher.Money!.Document || voucher.VoucherType is "receipt" or "payment") && Ledger.Open(voucher) != 0)
+                    .Select(Item),
             };
         });
         arap.MapGet("/chase", (Guid legalEntityId, DateOnly asAt) => AsAt(legalEntityId, "receivable", asAt)

@@ -27,7 +27,7 @@ public sealed class Bom
     [JsonIgnore] public object Detail => new
     {
         summary = this, authorSubject = AuthorSubject, submittedBySubject = SubmittedBySubject, approvedBySubject = ApprovedBySubject,
-        components = Components, events = Events, previousVersion = ApprovedVersion, previousComponents = ApprovedComponents,
+        components = Components, events = Events, previousVersion = ApprovedVersion, previousComponents = ApprovedComponents ?? [],
     };
 
     public void Happened(string kind, string? reason)
@@ -82,7 +82,7 @@ public static class Boms
                 _ => "bom_request_invalid",
             };
             Cell.Check(refusal is null, refusal!, 409);
-            bom.Happened(action, body.Reason);
+            bom.Happened(bom.State, body.Reason);
             return bom.Detail;
         });
     }

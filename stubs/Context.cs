@@ -1,5 +1,6 @@
 // Stand-in for the cell's tenant routes: the signed-in person's context (a company administrator
-// of the configured tenant), the released modules and the company's legal entities.
+// of the configured tenant, or on the administrator sign-in a platform super-admin grant for it),
+// the released modules and the company's legal entities.
 namespace Stubs;
 
 public static class Context
@@ -14,6 +15,8 @@ public static class Context
         "tenant.people.manage",
     ];
 
+    static readonly Guid AccessId = Guid.NewGuid();
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/api/v1/context", () => new
@@ -22,6 +25,16 @@ public static class Context
             cellId = "stand-in", databaseName = "in-memory", actorSubject = Cell.Actor,
             membershipRevision = 1, roles = new[] { "tenant-admin" }, permissions = AdminPermissions,
             enabledFlags = Array.Empty<string>(),
+        });
+        app.MapGet("/api/v1/platform-context", () =>
+        {
+            Cell.Check(Cell.Actor.StartsWith("workforce:", StringComparison.Ordinal), "tenant_access_denied", 403);
+            return new
+            {
+                directoryEpoch = 1, tenantId = Cell.TenantId, tenantKey = Cell.TenantKey, placementEpoch = 1, cellId = "stand-in",
+                databaseName = "in-memory", actorSubject = Cell.Actor, role = "super-admin", membershipRevision = (long?)null,
+                permissions = AdminPermissions, accessKind = "platform-super-admin", accessId = AccessId,
+            };
         });
         app.MapGet("/api/v1/capabilities", () => new
         {

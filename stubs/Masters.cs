@@ -313,11 +313,26 @@ public static class Masters
         rejectedCount = outcomes.Count(outcome => outcome is not null), replayed = false,
         rows = outcomes.Select((outcome, index) => new
         {
-            rowNo = index + 1, outcome = outcome is null ? "accepted" : "rejected", message = outcome ?? "",
+            rowNo = index + 1, outcome = outcome is null ? "accepted" : "rejected", message = outcome is null ? "" : Words(outcome),
         }),
     };
 
-    static string Value(Dictionary<string, string> row, string key) => row.TryGetValue(key, out var value) ? value.Trim() : "";
+    /// <summary>A cell of the row, trimmed; a missing or null cell (a brand sent as none) is blank.</summary>
+    static string Value(Dictionary<string, string> row, string key) => row.GetValueOrDefault(key)?.Trim() ?? "";
+
+    /// <summary>A row's problem in plain words, as the import screen shows it.</summary>
+    static string Words(string code) => code switch
+    {
+        "masters_code_taken" => "That code is already in use, in the company or in an earlier row of this file.",
+        "masters_item_invalid" => "The item needs a code and a name.",
+        "masters_category_unknown" => "The category is not one of the company's categories.",
+        "masters_unit_unknown" => "The unit is not one of the GST units, such as NOS, PCS or KGS.",
+        "masters_party_invalid" => "The row needs a code, a legal name and a role of customer, supplier or both.",
+        "inventory_item_unknown" => "No item has that item code. Import the items first.",
+        "inventory_warehouse_unknown" => "No store has that code. If two sites share it, write SITE/STORE.",
+        "inventory_quantity_invalid" => "The quantity must be a number greater than zero.",
+        _ => "This kind of import is not known.",
+    };
 
     /// <summary>Why an import row cannot be applied (earlier rows of the same file count as taken), or null.</summary>
     static string? Check(string kind, Dictionary<string, string> row, IEnumerable<Dictionary<string, string>> earlier) => kind switch

@@ -88,6 +88,7 @@ public static class People
             permissions = Context.AdminPermissions.Select(key => new
             {
                 key, name = Words(key), feature = key.Split('.')[0], description = Words(key), assignableToCustomRole = Assignable(key),
+                requiredPermissions = Array.Empty<string>(),
             }),
         });
         people.MapPost("/roles", (RoleBody body) =>

@@ -31,8 +31,8 @@ namespace Stubs
     }
 
     /// <summary>Stand-in: what every cell route shares — the bearer and tenant check, one request
-    /// at a time, the first answer kept for each idempotency key, and refusals as problem+json
-    /// (a refused request leaves no stock movement behind).</summary>
+    /// at a time, the first successful answer kept for each idempotency key, and refusals as
+    /// problem+json (a refused request leaves no stock movement behind).</summary>
     public static class Cell
     {
         public static Guid TenantId;
@@ -45,8 +45,8 @@ namespace Stubs
         public static DateTimeOffset Now => DateTimeOffset.Now;
         public static DateOnly Today => DateOnly.FromDateTime(DateTime.Now);
 
-        public static string ActorOf(string subject) =>
-            "tenant:oidc-sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(subject)));
+        public static string ActorOf(string subject, string kind = "tenant") =>
+            kind + ":oidc-sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(subject)));
 
         public static IResult Fail(int status, string code) =>
             Results.Problem(code.Replace('_', ' '), statusCode: status, extensions: new Dictionary<string, object?> { ["code"] = code });
@@ -64,14 +64,14 @@ namespace Stubs
         {
             if (!http.Request.Path.StartsWithSegments("/api")) { await next(http); return; }
             var bearer = http.Request.Headers.Authorization.ToString();
-            var subject = bearer.StartsWith("Bearer ", StringComparison.Ordinal) ? Identity.SubjectOf(bearer[7..]) : null;
-            if (subject is null) { await Fail(401, "token_invalid").ExecuteAsync(http); return; }
+            var actor = bearer.StartsWith("Bearer ", StringComparison.Ordinal) ? Identity.ActorOf(bearer[7..]) : null;
+            if (actor is null) { await Fail(401, "token_invalid").ExecuteAsync(http); return; }
             if (http.Request.Headers["X-Tenant-Id"] != TenantId.ToString("D"))
             { await Fail(403, "tenant_access_denied").ExecuteAsync(http); return; }
             await Turn.WaitAsync();
             try
             {
-                Actor = ActorOf(subject);
+                Actor = actor;
                 var key = http.Request.Headers["Idempotency-Key"].ToString();
                 if (Replies.TryGetValue(key, out var first))
                 {
@@ -91,7 +91,7 @@ namespace Stubs
                     await Fail(refusal.Status, refusal.Message).ExecuteAsync(http);
                 }
                 finally { http.Response.Body = real; }
-                if (key.Length > 0) Replies[key] = (http.Response.StatusCode, http.Response.ContentType, buffer.ToArray());
+                if (key.Length > 0 && http.Response.StatusCode < 300) Replies[key] = (http.Response.StatusCode, http.Response.ContentType, buffer.ToArray());
                 await real.WriteAsync(buffer.ToArray());
             }
             finally { Turn.Release(); }

@@ -14,13 +14,14 @@ public abstract record Supplied(Guid LegalEntityId, Guid SupplierId)
     public string CreatedBySubject { get; } = Cell.Actor;
 }
 
-public sealed record OrderLine(int LineNo, Guid ItemId, decimal Quantity, string UqcCode, decimal RateMinor, int DiscountBp, int? TaxRateBp)
+public sealed record OrderLine(int LineNo, Guid ItemId, decimal Quantity, string UqcCode, decimal ListRateMinor, int DiscountBp, int? TaxRateBp)
 {
     public string ItemCode => Masters.ItemOf(ItemId)!.ItemCode;
     public string ItemName => Masters.ItemOf(ItemId)!.Name;
     public decimal ReceivedQuantity { get; set; }
     public string? HsnCode => Masters.ItemOf(ItemId)!.HsnSacCode;
-    public decimal NetRate => RateMinor * (10000 - DiscountBp) / 10000;
+    /// <summary>The agreed rate: the list rate less the line's discount.</summary>
+    public decimal RateMinor => ListRateMinor * (10000 - DiscountBp) / 10000;
 }
 
 public sealed record PurchaseOrder(Guid OrderId, string Number, Guid LegalEntityId, Guid SupplierId, DateOnly OrderedOn, DateOnly? ExpectedOn,
@@ -29,8 +30,8 @@ public sealed record PurchaseOrder(Guid OrderId, string Number, Guid LegalEntity
     public string State => Ended ?? (Lines.All(line => line.ReceivedQuantity >= line.Quantity) ? "received"
         : Lines.Any(line => line.ReceivedQuantity > 0) ? "partly_received" : "open");
     public string? CloseReason { get; set; }
-    public long TotalMinor => Lines.Sum(line => Cell.Minor(line.Quantity * line.NetRate));
-    public long ReceivedMinor => Lines.Sum(line => Cell.Minor(line.ReceivedQuantity * line.NetRate));
+    public long TotalMinor => Lines.Sum(line => Cell.Minor(line.Quantity * line.RateMinor));
+    public long ReceivedMinor => Lines.Sum(line => Cell.Minor(line.ReceivedQuantity * line.RateMinor));
     public int LineCount => Lines.Count;
     public string? DeliverToWarehouseCode => DeliverToWarehouseId is { } id ? Masters.WarehouseOf(id)?.WarehouseCode : null;
     [JsonIgnore] public string? Ended { get; set; }
@@ -82,8 +83,8 @@ public sealed record SupplierBill(Guid BillId, string Number, Guid LegalEntityId
     });
 }
 
-public sealed record SupplierPayment(Guid PaymentId, Guid LegalEntityId, Guid SupplierId, Guid VoucherId, DateOnly PaidOn, Guid FromAccountId,
-    long AmountMinor, string Reference, string Notes) : Supplied(LegalEntityId, SupplierId)
+public sealed record SupplierPayment(Guid PaymentId, Guid LegalEntityId, Guid SupplierId, Guid VoucherId, long? FiscalNumber, string? SeriesPrefix,
+    DateOnly PaidOn, Guid FromAccountId, long AmountMinor, string Reference, string Notes) : Supplied(LegalEntityId, SupplierId)
 {
     public string FromAccountCode => Ledger.Accounts.First(account => account.AccountId == FromAccountId).AccountCode;
     public long AllocatedMinor => AmountMinor - Ledger.Open(Ledger.Find(VoucherId)!);
@@ -194,14 +195,15 @@ public static class Purchases
             Cell.Check(bills.Zip(body.Allocations).All(pair => pair.First.OutstandingMinor >= pair.Second.AmountMinor), "posting_allocation_exceeds_outstanding");
             var paymentId = Key(request);
             var paidOn = body.PaidOn ?? Cell.Today;
+            var series = Ledger.SeriesFor(body.LegalEntityId, "payment", paidOn);
             var voucher = Ledger.Post(body.LegalEntityId, "payment", paidOn,
                 [new(settings.PayablesAccountId, true, body.AmountMinor), new(from, false, body.AmountMinor)],
-                new Money(body.SupplierId, "payable", false, body.AmountMinor, null, body.Reference, paymentId));
+                new Money(body.SupplierId, "payable", false, body.AmountMinor, null, body.Reference, paymentId), series);
             foreach (var (bill, allocation) in bills.Zip(body.Allocations))
                 Ledger.Allocations.Add(new(Guid.NewGuid(), voucher.VoucherId, bill.VoucherId, allocation.AmountMinor, paidOn));
-            Payments.Add(new SupplierPayment(paymentId, body.LegalEntityId, body.SupplierId, voucher.VoucherId, paidOn, from, body.AmountMinor,
-                body.Reference ?? "", body.Notes ?? ""));
-            return new { paymentId, voucher.VoucherId };
+            Payments.Add(new SupplierPayment(paymentId, body.LegalEntityId, body.SupplierId, voucher.VoucherId, voucher.FiscalNumber, series?.Prefix,
+                paidOn, from, body.AmountMinor, body.Reference ?? "", body.Notes ?? ""));
+            return new { paymentId, voucher.VoucherId, voucher.FiscalNumber };
         });
 
         purchase.MapGet("/returns", (Guid legalEntityId, Guid? supplierId) => Returns.Where(item => Mine(item, legalEntityId, supplierId)));
@@ -276,7 +278,7 @@ public static class Purchases
         Cell.Check(body.Lines.All(line => Masters.ItemOf(line.ItemId) is not null), "purchase_item_unknown");
         var number = $"GRN-{Receipts.Count + 1:D4}";
         var date = body.ReceivedOn ?? Cell.Today;
-        var rates = body.Lines.Select(line => line.RateMinor ?? (line.OrderLineNo is { } no ? order!.Lines[no - 1].NetRate : 0)).ToList();
+        var rates = body.Lines.Select(line => line.RateMinor ?? (line.OrderLineNo is { } no ? order!.Lines[no - 1].RateMinor : 0)).ToList();
         var value = body.Lines.Zip(rates).Sum(pair => pair.First.Quantity * pair.Second);
         var lines = body.Lines.Select((line, index) =>
         {

@@ -204,8 +204,10 @@ public static class Sales
         });
         sales.MapGet("/accounting-references", (Guid legalEntityId) =>
             new { accounts = Purchases.Accounts(legalEntityId), series = Ledger.AllSeries.Where(series => series.LegalEntityId == legalEntityId) });
-        sales.MapGet("/print-settings", (Guid legalEntityId) =>
-            Cell.Need(Prints.LastOrDefault(print => print.LegalEntityId == legalEntityId), "sales_print_settings_unset"));
+        // Once the sales settings exist, the print settings are kept beside them, empty until first saved.
+        sales.MapGet("/print-settings", (Guid legalEntityId) => Cell.Need(Prints.LastOrDefault(print => print.LegalEntityId == legalEntityId)
+            ?? (SettingsOf(legalEntityId) is null ? null : new PrintSettings(legalEntityId, null, null, null, null, null, null, null, null, null, null, null, null)),
+            "sales_print_settings_unset"));
         sales.MapPut("/print-settings", (PrintSettings body) =>
         {
             Prints.Add(body with { UpdatedAt = Cell.Now });
@@ -243,7 +245,8 @@ public static class Sales
         var series = Cell.Need(Ledger.SeriesFor(body.LegalEntityId, "invoice", date), "sales_series_unavailable", 422);
         var siteState = Masters.SiteOf(warehouse).StateCode;
         Cell.Check(series.Gstin.StartsWith(siteState, StringComparison.Ordinal), "sales_series_gstin_mismatch");
-        Cell.Check(body.Lines.Count > 0 && body.Lines.All(line => line.Quantity > 0 && line.RateMinor is null or >= 0), "sales_value_invalid");
+        // A typed line with no item may carry a negative rate: a discount, its sign moved off the quantity.
+        Cell.Check(body.Lines.Count > 0 && body.Lines.All(line => line.Quantity > 0 && (line.RateMinor is null or >= 0 || line.ItemId is null)), "sales_value_invalid");
         var split = place == siteState ? "intra" : "inter";
         var lines = new List<InvoiceLine>();
         var nonStock = new List<NonStockLine>();
