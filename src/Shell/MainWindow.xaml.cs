@@ -677,16 +677,18 @@ public partial class MainWindow : Window
             entity?.LegalEntityId);
         CompanySetup.Bind(who.Can("masters.read") ? live.CompanySetup : null, who, entities);
         BindHome(who);
+        BindImport(who);
+    }
 
-        // Import is company owned too: filing an opening balance before the backend has
-        // resolved the chosen legal entity would sign it over someone else's books.
+    // Import is company owned too: filing an opening balance before the backend has
+    // resolved the chosen legal entity would sign it over someone else's books.
+    private void BindImport(Principal who) =>
         Import.Bind(
-            who.Can("masters.read") ? live.Masters : null,
-            who.Can("inventory.read") && (!IsProduction || ModuleEnabled("inventory")) ? live.Inventory : null,
+            who.Can("masters.read") ? live?.Masters : null,
+            who.Can("inventory.read") && (!IsProduction || ModuleEnabled("inventory")) ? live?.Inventory : null,
             who,
             entity,
-            live.Tenant.TenantId);
-    }
+            live?.Tenant.TenantId ?? Guid.Empty);
 
     /// <summary>
     /// One of the three steps not everyone signs in with — holding a generic door is not
@@ -1023,12 +1025,7 @@ public partial class MainWindow : Window
             access.Current.Can("manufacturing.bom.read") ? live.Boms : null,
             access.Current, entity.LegalEntityId);
         BindHome(access.Current);
-        Import.Bind(
-            access.Current.Can("masters.read") ? live.Masters : null,
-            access.Current.Can("inventory.read") && (!IsProduction || ModuleEnabled("inventory")) ? live.Inventory : null,
-            access.Current,
-            entity,
-            live.Tenant.TenantId);
+        BindImport(access.Current);
 
         // Reading is replay protected by origin, route and principal; a freshly chosen
         // optional entity is a different surface, so the matching cache is released here.
