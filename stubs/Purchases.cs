@@ -337,7 +337,7 @@ public static class Purchases
         var billDate = body.BillDate ?? Cell.Today;
         var dueOn = body.DueOn ?? billDate.AddDays(Masters.PartyOf(body.SupplierId)!.CurrentSupplierTerms?.CreditDays ?? settings.DueDays ?? 30);
         var number = $"PB-{Bills.Count + 1:D4}";
-        var voucher = Ledger.Post(body.LegalEntityId, "purchase", billDate,
+        var voucher = Ledger.Post(body.LegalEntityId, "bill", billDate,
         [
             new(settings.PurchasesAccountId, true, figures.TaxableMinor), new(settings.InputCgstAccountId, true, figures.CgstMinor),
             new(settings.InputSgstAccountId, true, figures.SgstMinor), new(settings.InputIgstAccountId, true, figures.IgstMinor),
