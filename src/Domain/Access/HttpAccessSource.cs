@@ -818,7 +818,7 @@ public sealed partial class HttpAccessSource : IAccessSource, IDisposable
         }
     }
 
-    private long reconnectGeneration;
+    private long reconnectGeneration = -1;
 
     /// <summary>One reconnect loop per holder generation: the loop finds the
     /// session by whichever road still works — a live token against the cell,

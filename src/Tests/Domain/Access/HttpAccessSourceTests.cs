@@ -53,13 +53,14 @@ public sealed class HttpAccessSourceTests
          "permissions":["inventory.read","sales.read"],"enabledFlags":[]}
         """;
 
-    private static (HttpAccessSource Source, MemoryStore Store) SignedInAs(Func<HttpRequestMessage, HttpResponseMessage> cell)
+    private static (HttpAccessSource Source, MemoryStore Store) SignedInAs(Func<HttpRequestMessage, HttpResponseMessage> cell,
+        TimeSpan? reconnectAfter = null)
     {
         var store = new MemoryStore();
         store.Save(Issuer, new StoredSession("r1", Subject));
         var source = new HttpAccessSource(Tenant, (_, _) => Task.CompletedTask, store, IdentityService(), new CellStub(cell))
         {
-            ReconnectDelays = [TimeSpan.FromHours(1)],
+            ReconnectDelays = [reconnectAfter ?? TimeSpan.FromHours(1)],
         };
         return (source, store);
     }
@@ -113,5 +114,23 @@ public sealed class HttpAccessSourceTests
         Assert.Equal(SessionState.Unreachable, source.Report.State);
         Assert.True(source.Report.SessionKept);
         Assert.NotNull(store.Load(Issuer));
+    }
+
+    [Fact]
+    public async Task TheFirstSessionOfAStartReconnectsOnItsOwnOnceTheCellAnswers()
+    {
+        var reachable = false;
+        var (source, _) = SignedInAs(request => !reachable ? throw new HttpRequestException("Connection refused")
+            : request.RequestUri!.AbsolutePath == "/api/v1/capabilities"
+                ? CellStub.Reply(HttpStatusCode.OK, $$"""{"tenantId":"{{CellStub.Tenant:D}}","modules":["sales"]}""")
+                : CellStub.Reply(HttpStatusCode.OK, Context()), TimeSpan.FromMilliseconds(20));
+        using var __ = source;
+        await source.TrySilentSignInAsync();
+        Assert.Equal(SessionState.Unreachable, source.Report.State);
+
+        reachable = true;
+        for (var waited = 0; waited < 100 && source.Report.State != SessionState.SignedIn; waited++) await Task.Delay(50);
+
+        Assert.Equal(SessionState.SignedIn, source.Report.State);
     }
 }
