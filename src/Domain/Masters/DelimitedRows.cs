@@ -157,9 +157,9 @@ public static class ImportColumns
     {
         ArgumentNullException.ThrowIfNull(rows);
 
-        // Only "parties" switches columns; every other kind, "opening" included, is re-keyed with
-        // the item columns.
-        var columns = kind == "parties" ? Parties : Items;
+        // "parties" and "opening" switch columns; every other kind is re-keyed with the item
+        // columns.
+        var columns = kind == "parties" ? Parties : kind == "opening" ? OpeningStock : Items;
         var canonical = new List<IReadOnlyDictionary<string, string>>(rows.Count);
         foreach (var row in rows)
         {
