@@ -373,7 +373,7 @@ public sealed class SamplePurchases
         var receiptSummaries = goodsReceipts.OrderByDescending(receipt => receipt.ReceivedOn).ThenByDescending(receipt => receipt.Number, StringComparer.Ordinal)
             .Select(receipt => new GoodsReceiptSummary(receipt.ReceiptId, receipt.Number, receipt.LegalEntityId, receipt.SupplierId, receipt.SupplierCode, receipt.SupplierName,
                 receipt.OrderId, receipt.OrderNumber, receipt.WarehouseId, receipt.WarehouseCode, receipt.ChallanNumber, receipt.ChallanDate,
-                receipt.ReceivedOn, receipt.ChargesMinor, receipt.State, receipt.Lines.Count, receipt.ValueMinor, receipt.Lines.Any(line => line.LotCode is not null),
+                receipt.ReceivedOn, receipt.ChargesMinor, receipt.State, receipt.Lines.Count, receipt.ValueMinor, billOfReceipt.ContainsKey(receipt.ReceiptId),
                 receipt.Lines.Any(line => line.ReturnedQuantity > 0), receipt.CreatedAt))
             .ToList();
         var billSummaries = bills.OrderByDescending(bill => bill.BillDate).ThenByDescending(bill => bill.Number, StringComparer.Ordinal)
