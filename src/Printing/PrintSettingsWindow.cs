@@ -94,6 +94,7 @@ public sealed partial class PrintSettingsWindow : Window
     private async Task LoadAsync()
     {
         status.Text = "Reading…";
+        save.IsEnabled = false;
         var settings = await Letterheads.ReadSettingsAsync(legalEntityId);
         var pictures = await Letterheads.PicturesAsync();
 
@@ -129,6 +130,7 @@ public sealed partial class PrintSettingsWindow : Window
         // The status is cleared unless there are no pictures to choose from, in which case it
         // carries the upload hint.
         status.Text = pictures.Count == 0 ? "To print a logo, upload a PNG or JPEG of it to Files first." : string.Empty;
+        save.IsEnabled = true;
         phone.Focus();
     }
 
