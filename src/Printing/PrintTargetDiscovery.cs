@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Printing;
+using System.Text.RegularExpressions;
 
 namespace Dalvodor.Windows.ClientGate.Printing;
 
@@ -25,7 +26,7 @@ public sealed record PrintTarget(string Name, string Driver, string Port, string
                 return PrintTargetKind.ThermalLabelZpl;
             }
 
-            if (descriptor.Contains("POS", StringComparison.Ordinal) ||
+            if (Regex.IsMatch(descriptor, "(?<![A-Z])POS(?![A-Z])", RegexOptions.CultureInvariant) ||
                 descriptor.Contains("THERMAL", StringComparison.Ordinal) ||
                 descriptor.Contains("RECEIPT", StringComparison.Ordinal) ||
                 descriptor.Contains("TVS RP", StringComparison.Ordinal))
