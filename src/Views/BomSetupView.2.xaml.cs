@@ -21,6 +21,7 @@ public partial class BomSetupView : UserControl
     private BomDetail? current;
     private Guid newBomId;
     private bool choosing;
+    private long opening;
     private readonly List<MaterialRow> materials = [];
     private readonly List<ItemChoice> knownItems = [];
     private readonly Dictionary<Guid, string> itemCodes = [];
@@ -95,8 +96,10 @@ public partial class BomSetupView : UserControl
         if (boms is null)
             return;
         // Sites load first because the BOM filter below keeps only rows whose site is in
-        // SiteInput. If the site load fails while a company is bound, no BOM rows are shown.
+        // SiteInput. If the sites could not be loaded, every row is kept.
+        var sitesBefore = SiteInput.ItemsSource;
         await LoadSitesAsync();
+        bool sitesLoaded = !ReferenceEquals(sitesBefore, SiteInput.ItemsSource);
         var reader = boms;
         var result = await reader.ListAsync();
         // The reader is captured before the await and compared after it. If Bind switched to
@@ -113,7 +116,7 @@ public partial class BomSetupView : UserControl
         choosing = true;
         var selected = current?.Summary.BomId;
         BomList.ItemsSource = result.Value!
-            .Where(row => entityId is null || SiteInput.ItemsSource?.OfType<SiteChoice>().Any(site => site.Site!.SiteId == row.SiteId) == true)
+            .Where(row => entityId is null || !sitesLoaded || SiteInput.ItemsSource?.OfType<SiteChoice>().Any(site => site.Site!.SiteId == row.SiteId) == true)
             .Select(row => new BomRow(row)).ToList();
         // Reselects by id because the rows are new objects. Because choosing is set, this does not
         // reopen the BOM or prompt.
@@ -190,8 +193,9 @@ public partial class BomSetupView : UserControl
         if (boms is null)
             return;
         var reader = boms;
+        long request = ++opening;
         var result = await reader.GetAsync(summary.BomId);
-        if (!ReferenceEquals(reader, boms))
+        if (request != opening || !ReferenceEquals(reader, boms))
             return;
         if (!result.Ok)
         {
@@ -199,6 +203,8 @@ public partial class BomSetupView : UserControl
             return;
         }
         await LearnCodesAsync(result.Value!);
+        if (request != opening || !ReferenceEquals(reader, boms))
+            return;
         ShowDetail(result.Value!);
     }
 
@@ -430,9 +436,12 @@ public partial class BomSetupView : UserControl
         SaveButton.IsEnabled = false;
         // Passes the revision the edits were based on, with 0 for a draft never saved. newBomId is
         // fresh for a new draft and equals the opened BOM's id otherwise.
-        var result = await boms.SaveAsync(newBomId, current?.Summary.CurrentVersion ?? 0,
+        var reader = boms;
+        var result = await reader.SaveAsync(newBomId, current?.Summary.CurrentVersion ?? 0,
             new BomDraft(product.Item!.ItemId, site.Site!.SiteId, materials.Select(row => row.Component).ToList(),
                 string.IsNullOrWhiteSpace(ReasonInput.Text) ? null : ReasonInput.Text.Trim()));
+        if (!ReferenceEquals(reader, boms))
+            return;
         if (!result.Ok)
         {
             ShowFailure(result.Failure!);
@@ -458,7 +467,10 @@ public partial class BomSetupView : UserControl
             Hint("A reason is required for this decision.");
             return;
         }
-        var result = await boms.TransitionAsync(current.Summary.BomId, current.Summary.CurrentVersion, action, reason);
+        var reader = boms;
+        var result = await reader.TransitionAsync(current.Summary.BomId, current.Summary.CurrentVersion, action, reason);
+        if (!ReferenceEquals(reader, boms))
+            return;
         if (!result.Ok)
         {
             ShowFailure(result.Failure!);
