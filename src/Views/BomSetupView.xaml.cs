@@ -30,6 +30,7 @@ public partial class BomSetupView : UserControl
     private Guid newBomId;
     private bool choosing;
     private long generation;
+    private long opening;
 
     public BomSetupView()
     {
@@ -121,7 +122,9 @@ public partial class BomSetupView : UserControl
         if (boms is null) return;
         var reader = boms;
         long ticket = generation;
+        var sitesBefore = SiteInput.ItemsSource;
         await LoadSitesAsync();
+        bool sitesLoaded = !ReferenceEquals(sitesBefore, SiteInput.ItemsSource);
         // Checked after each await because Bind, Save or a decision may have swapped the reader or
         // bumped generation while the call was pending.
         if (ticket != generation || !ReferenceEquals(reader, boms)) return;
@@ -133,9 +136,10 @@ public partial class BomSetupView : UserControl
         choosing = true;
         var selected = current?.Summary.BomId;
         // Sites load first because this filter keeps only BOMs whose site is among the active
-        // sites of the entity; with no entity every row is kept.
+        // sites of the entity; with no entity, or when the sites could not be loaded, every row
+        // is kept.
         BomList.ItemsSource = result.Value
-            .Where(row => entityId is null || (SiteInput.ItemsSource?.OfType<SiteChoice>() ?? [])
+            .Where(row => entityId is null || !sitesLoaded || (SiteInput.ItemsSource?.OfType<SiteChoice>() ?? [])
                 .Any(site => site.Site.SiteId == row.SiteId))
             .Select(row => new BomRow(row))
             .ToList();
@@ -222,11 +226,12 @@ public partial class BomSetupView : UserControl
         if (boms is null) return;
         var reader = boms;
         long ticket = generation;
+        long request = ++opening;
         var detail = await reader.GetAsync(summary.BomId);
-        if (ticket != generation || !ReferenceEquals(reader, boms)) return;
+        if (ticket != generation || request != opening || !ReferenceEquals(reader, boms)) return;
         if (!detail.Ok) { ShowFailure(detail.Failure); return; }
         await LearnCodesAsync(detail.Value);
-        if (ticket != generation || !ReferenceEquals(reader, boms)) return;
+        if (ticket != generation || request != opening || !ReferenceEquals(reader, boms)) return;
         ShowDetail(detail.Value);
     }
 
