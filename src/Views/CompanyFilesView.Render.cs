@@ -84,7 +84,9 @@ public partial class CompanyFilesView
         // Shown even when there is nothing in it.
         FolderList.Items.Add(FolderItem(BinGlyph, "Bin", binned, Bin, 0));
         // The earlier view is found again, a folder by its FolderId; when it is gone the first
-        // row, All files, is selected.
+        // row, All files, is selected and becomes the view.
+        if (!FolderList.Items.OfType<ListBoxItem>().Any(item => Same(item.Tag, view)))
+            view = AllFiles;
         FolderList.SelectedItem = FolderList.Items.OfType<ListBoxItem>()
                                         .FirstOrDefault(item => Same(item.Tag, view))
                                   ?? (object)FolderList.Items[0];
