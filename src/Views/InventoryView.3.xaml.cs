@@ -360,10 +360,18 @@ namespace Dalvodor.Windows.ClientGate.Views
 
             // The file is written in the register's CSV encoding and overwrites whatever file the
             // dialog chose.
-            System.IO.File.WriteAllText(
-                dialog.FileName,
-                StockValuationCsv.Write(organisationName, exportedOn, rows),
-                RegisterCsv.FileEncoding);
+            try
+            {
+                System.IO.File.WriteAllText(
+                    dialog.FileName,
+                    StockValuationCsv.Write(organisationName, exportedOn, rows),
+                    RegisterCsv.FileEncoding);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Security.SecurityException)
+            {
+                this.ActionNote.Text = $"The valuation could not be written to {dialog.FileName}: {ex.Message}";
+                return;
+            }
             // The note totals ValueRupees across all exported rows, not only the visible ones, so
             // it can differ from the header total shown for a filtered view.
             this.ActionNote.Text = $"Valuation of {rows.Count:N0} items, ₹{rows.Sum(row => row.ValueRupees):N0}, exported to {dialog.FileName}.";
