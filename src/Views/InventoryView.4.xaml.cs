@@ -403,7 +403,7 @@ public partial class InventoryView : UserControl
         FormCard.IsEnabled = !busy;
         FormCancel.IsEnabled = allowed;
         StoreRow.IsEnabled = ToStoreRow.IsEnabled = LotRow.IsEnabled = SerialsRow.IsEnabled = allowed;
-        StatusRow.IsEnabled = QuantityRow.IsEnabled = ReferenceRow.IsEnabled = ReasonRow.IsEnabled = allowed;
+        StatusRow.IsEnabled = ToStatusRow.IsEnabled = QuantityRow.IsEnabled = CostRow.IsEnabled = ReferenceRow.IsEnabled = ReasonRow.IsEnabled = allowed;
         ItemList.IsEnabled = ViewList.IsEnabled = FindBox.IsEnabled = SortBox.IsEnabled = allowed;
         RefreshButton.IsEnabled = allowed;
         RecordActions.IsEnabled = allowed;
