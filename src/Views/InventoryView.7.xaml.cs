@@ -300,7 +300,7 @@ public partial class InventoryView : UserControl
         // undone, never part of it.
         var reversal = new NewMovement(Guid.CreateVersion7(), "reversal", movement.Store.Id, line.ItemId!.Value,
             movement.Quantity, movement.MovementId, null, null, null, null, null, null, null,
-            "mistake", ReasonInput.Text.Trim().Length > 0 ? ReasonInput.Text.Trim() : null);
+            "mistake", null, ReasonInput.Text.Trim().Length > 0 ? ReasonInput.Text.Trim() : null);
 
         // Unlike other movements, a reversal is not kept for retry; each attempt builds a new one
         // with a new request number.
