@@ -182,8 +182,15 @@ public partial class DevicesView : UserControl
         // A cancelled dialog writes nothing and leaves the result text unchanged.
         if (dialog.ShowDialog(Window.GetWindow(this)) == true)
         {
-            File.WriteAllBytes(dialog.FileName, payload);
-            ResultText.Text = $"Wrote {payload.Length:N0} bytes to {dialog.FileName}.";
+            try
+            {
+                File.WriteAllBytes(dialog.FileName, payload);
+                ResultText.Text = $"Wrote {payload.Length:N0} bytes to {dialog.FileName}.";
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                ResultText.Text = $"The file could not be written: {ex.Message}";
+            }
         }
     }
 }

@@ -1087,7 +1087,15 @@ public partial class InventoryView : UserControl
                 line.ReorderLevel, line.IsBelowReorder))
             .ToList();
         var document = StockValuationCsv.Write(drawn, taken, rows);
-        File.WriteAllText(dialog.FileName, document, RegisterCsv.FileEncoding);
+        try
+        {
+            File.WriteAllText(dialog.FileName, document, RegisterCsv.FileEncoding);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ActionNote.Text = $"The file could not be written: {ex.Message}";
+            return;
+        }
         ActionNote.Text =
             $"Valuation of {rows.Count:N0} items, ₹{rows.Sum(static row => row.ValueRupees):N0}, exported to {dialog.FileName}.";
     }

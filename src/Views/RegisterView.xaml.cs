@@ -292,11 +292,16 @@ public partial class RegisterView : UserControl
         }
 
         // The wait cursor is reset in finally, so a failed write does not leave the pointer stuck;
-        // the failure itself still propagates.
+        // the failure itself is said in place of the summary.
         Mouse.OverrideCursor = Cursors.Wait;
         try
         {
             File.WriteAllText(dialog.FileName, RegisterCsv.Write(visible), RegisterCsv.FileEncoding);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MeasurementText.Text = $"The file could not be written: {ex.Message}";
+            return;
         }
         finally
         {
