@@ -39,6 +39,7 @@ public partial class LedgerView
     private Period? period;
 
     private readonly List<VoucherSummary> register = [];
+    private string? registerType;
     private string? nextCursor;
     private IReadOnlyList<DraftSummary> queue = [];
     private TrialBalance? balance;
@@ -201,6 +202,7 @@ public partial class LedgerView
         var queueTask = reader.ListDraftsAsync(entity.LegalEntityId, "awaiting_approval", token);
         var approvedTask = reader.ListDraftsAsync(entity.LegalEntityId, "approved", token);
         var balanceTask = reader.ReadTrialBalanceAsync(entity.LegalEntityId, period.PeriodId, token);
+        var pageType = SelectedType();
         var pageTask = reader.ListVouchersAsync(entity.LegalEntityId, Filter(null), token);
         await Task.WhenAll(queueTask, approvedTask, balanceTask, pageTask);
 
@@ -229,6 +231,7 @@ public partial class LedgerView
         balance = balanceResult.Value;
 
         register.Clear();
+        registerType = pageType;
         nextCursor = null;
         if (pageResult.Value is { } page)
         {
@@ -663,7 +666,7 @@ public partial class LedgerView
     {
         if (ViewList.SelectedItem is not LedgerViewOption option) return;
 
-        var previousFilter = view?.VoucherType;
+        var previousFilter = registerType;
         var wasAwaiting = view?.IsQueue ?? false;
         view = option;
         ActionNote.Text = string.Empty;
@@ -702,8 +705,11 @@ public partial class LedgerView
         // Disabled while the page is fetched, so a second click cannot ask for the same cursor
         // twice and append its page twice.
         LoadMoreButton.IsEnabled = false;
+        var owner = loading;
         var result = await reader.ListVouchersAsync(entity.LegalEntityId, Filter(nextCursor));
         LoadMoreButton.IsEnabled = true;
+        // A page asked for before the period, register or entity changed belongs to none of them now.
+        if (!ReferenceEquals(owner, loading) || owner is { IsCancellationRequested: true }) return;
 
         if (!result.Ok)
         {
