@@ -40,6 +40,7 @@ public partial class OverviewView : UserControl
         // theme would keep a reference to the view and keep redrawing it after it leaves the
         // screen.
         Unloaded += (_, _) => Theme.Changed -= OnThemeChanged;
+        Loaded += (_, _) => { Theme.Changed -= OnThemeChanged; Theme.Changed += OnThemeChanged; };
         SizeChanged += OnSizeChanged;
     }
 
