@@ -592,9 +592,8 @@ public partial class PeopleView
 
     private void OnCancelClicked(object sender, RoutedEventArgs e)
     {
-        // While a save runs Save is disabled, and cancelling then would reset the pane under a
-        // save still in flight.
-        if (!SaveButton.IsEnabled) return;
+        // While a save runs, cancelling would reset the pane under a save still in flight.
+        if (writing) return;
         ShowPerson();
         AddButton.Focus();
     }
