@@ -80,6 +80,8 @@ public sealed class SalesLineDraft : INotifyPropertyChanged, ILineAmount
             Raise(nameof(HsnLabel));
             Raise(nameof(LotVisibility));
             Raise(nameof(SerialsVisibility));
+            Raise(nameof(IsComingBack));
+            Raise(nameof(IsPriced));
         }
     }
 
