@@ -82,6 +82,7 @@ public partial class PurchasesView
         accounts = chart.OrderBy(account => account.AccountCode, StringComparer.Ordinal)
             .Select(account => new AccountChoice(account.AccountId, account.AccountCode, account.AccountName))
             .ToList();
+        var readAny = suppliers.Count > 0 || items.Count > 0 || accounts.Count > 0;
         // The book's suppliers are appended after the sorted active list, so they fall at the end
         // unsorted. The Id check keeps each supplier listed once.
         foreach (var known in book?.Suppliers ?? [])
@@ -95,7 +96,7 @@ public partial class PurchasesView
 
         // The load counts as done only if something came back, so a failed or empty fetch is
         // retried on the next call. Stores alone do not count.
-        referencesLoaded = suppliers.Count > 0 || items.Count > 0 || accounts.Count > 0;
+        referencesLoaded = readAny;
         return referencesLoaded;
     }
 

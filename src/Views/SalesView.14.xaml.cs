@@ -414,6 +414,8 @@ public partial class SalesView : UserControl
             .OrderBy(account => account.AccountCode, StringComparer.Ordinal)
             .Select(account => new AccountChoice(account.AccountId, account.AccountCode, account.AccountName))];
 
+        var readAny = customers.Count > 0 || items.Count > 0 || accounts.Count > 0;
+
         // A partner placed against the book, inactive, or beyond the pages read —
         // the posting has to name somebody, so they appear rather than being lost.
         foreach (var known in book?.Customers ?? [])
@@ -427,7 +429,7 @@ public partial class SalesView : UserControl
         // Loaded counts as true when any one list came back, so a partial read still opens a form;
         // with all three empty the flag stays false and the next open reads again instead of
         // caching nothing.
-        referencesLoaded = customers.Count > 0 || items.Count > 0 || accounts.Count > 0;
+        referencesLoaded = readAny;
         return referencesLoaded;
     }
 
