@@ -369,7 +369,7 @@ public partial class PurchasesView
         }
         // The view in hand stays when it already holds the document; otherwise the search is
         // cleared and everything is shown.
-        if (ViewList.SelectedItem is not PurchaseView view || !rows.Where(view.Match).Any(row => row.Id == id))
+        if (ViewList.SelectedItem is not PurchaseView || !visible.Any(row => row.Id == id))
         {
             FindBox.Text = string.Empty;
             Open("Everything");

@@ -281,8 +281,8 @@ public partial class SalesView
         }
         //The view in hand stays when it already holds the document; otherwise the search is
         //cleared and everything is shown.
-        if (ViewList.SelectedItem is not SalesListView view
-            || !rows.Where(view.Match).Any(row => row.Id == id))
+        if (ViewList.SelectedItem is not SalesListView
+            || !visible.Any(row => row.Id == id))
         {
             // Clearing the search matters because a typed filter could still hide the document
             // under Everything.
