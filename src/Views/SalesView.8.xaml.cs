@@ -105,7 +105,7 @@ public partial class SalesView : UserControl
             {
                 // Rate and GST come from the newest source, so later sources at other rates do not
                 // change them.
-                each.Rate = (first.Line.RateMinor / 100).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
+                each.Rate = (first.Line.RateMinor / 100m).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
                 // Keeps the current GST choice when no choice has that rate.
                 each.Gst = Array.Find(GstChoices, choice => choice.RateBp == first.Line.TaxRateBp) ?? each.Gst;
             }
