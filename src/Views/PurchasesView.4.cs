@@ -142,6 +142,12 @@ public partial class PurchasesView
             return;
         }
 
+        if (order is null)
+        {
+            FormNote.Text = "This order could not be read. Refresh and try again.";
+            return;
+        }
+
         if (order?.DeliverToWarehouseId is { } deliverTo)
         {
             var store = stores.Find(store => store.Id == deliverTo);

@@ -83,6 +83,12 @@ public partial class SalesView : UserControl
             return;
         }
 
+        if (detail is null)
+        {
+            FormNote.Text = "This order could not be read. Refresh and try again.";
+            return;
+        }
+
         // Existing drafts are replaced, not merged, so lines from a previously chosen order never
         // linger.
         lineDrafts.Clear();
