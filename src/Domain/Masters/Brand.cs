@@ -4,8 +4,7 @@ using System.Text.Json.Serialization;
 namespace Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>
-/// One row of <c>ITEM.ITEM_BRAND</c>, wire-shaped by <c>GET /api/masters/brands</c>
-/// (PRINOVIO-806).
+/// One row of <c>ITEM.ITEM_BRAND</c>, wire-shaped by <c>GET /api/masters/brands</c>.
 /// </summary>
 public sealed record Brand(
     [property: JsonPropertyName("brandId")] Guid BrandId,

@@ -6,8 +6,8 @@ using System.Text;
 namespace Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>
-/// Which universe of columns a delimited feed's headings name — the item master's (PRINOVIO-811),
-/// the party master's (PRINOVIO-812) or the opening stock's. A kind the system has no columns of its
+/// Which universe of columns a delimited feed's headings name — the item master's,
+/// the party master's or the opening stock's. A kind the system has no columns of its
 /// own for reads as items.
 /// </summary>
 public static class ImportColumns
@@ -43,7 +43,7 @@ public static class ImportColumns
         ["alsoknownas"] = "alias",
         ["oemcode"] = "alias",
 
-        // The source spreadsheet's own headings (PRINOVIO-859). "Items" is the category, and the
+        // The source spreadsheet's own headings. "Items" is the category, and the
         // item's own name is therefore the sheet's "Description for DALVODOR and Other".
         ["teksusorothermodelno"] = "itemCode",
         ["modelno"] = "itemCode",
@@ -129,7 +129,7 @@ public static class ImportColumns
         return columns.Values.FirstOrDefault(value => string.Equals(Squash(value), squashed, StringComparison.Ordinal)) is { } canonical
             ? canonical
             : kind == "items" && squashed.StartsWith("description", StringComparison.Ordinal)
-                // A source spreadsheet's description column (PRINOVIO-864) is an item's name,
+                // A source spreadsheet's description column is an item's name,
                 // whatever its longer form — "Description for DALVODOR and Other" still
                 // answering to its own exact key above.
                 ? "name"

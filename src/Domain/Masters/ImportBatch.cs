@@ -5,8 +5,8 @@ using System.Text.Json.Serialization;
 namespace Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>
-/// One validated import, parsed, checked and (when applied) recorded under a batch id by
-/// PRINOVIO-810 — the acknowledge-then-report receipt PRINOVIO-814 renders. <see cref="IsPreview"/> is
+/// One validated import, parsed, checked and (when applied) recorded under a batch id — the
+/// acknowledge-then-report receipt. <see cref="IsPreview"/> is
 /// true for a validate-only importer, which reports what an apply would do and records nothing.
 /// <paramref name="Replayed"/> is true when an applied batch under the same client-chosen id
 /// already existed and this call merely returned it rather than recording it twice.

@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 namespace Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>
-/// One row of <c>ITEM.ITEM_CATEGORY</c>, wire-shaped by <c>GET /api/masters/categories</c>
-/// (PRINOVIO-805). The category names what an item is, not only what gets tracked about it.
+/// One row of <c>ITEM.ITEM_CATEGORY</c>, wire-shaped by <c>GET /api/masters/categories</c>.
+/// The category names what an item is, not only what gets tracked about it.
 /// </summary>
 public sealed record ItemCategory(
     [property: JsonPropertyName("categoryKey")] string CategoryKey,

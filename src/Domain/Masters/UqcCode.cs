@@ -4,7 +4,7 @@ namespace Dalvodor.Windows.ClientGate.Domain.Masters;
 
 /// <summary>
 /// One row of <c>ITEM.UQC_MASTER</c>: the checked vocabulary of unit-of-measurement codes,
-/// wire-shaped by <c>GET /api/masters/uqc-codes</c> (PRINOVIO-803).
+/// wire-shaped by <c>GET /api/masters/uqc-codes</c>.
 /// </summary>
 public sealed record UqcCode(
     [property: JsonPropertyName("uqcCode")] string Code,
