@@ -55,7 +55,7 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
         if (p.RoundOffMinor != 0)
         {
             // Round-off is in paise with a sign, so -37 shows as −0.37 and 50 as +0.50.
-            body += $", rounded by {(decimal)p.RoundOffMinor / 100m:+0.00;−0.00}";
+            body += $", rounded by {p.RoundOffMinor / 100m:+0.00;−0.00}";
         }
 
         body += $". Numbered {p.SeriesPrefix}… under {p.SellerGstin}; due {p.DueOn:dd MMM yyyy}.";

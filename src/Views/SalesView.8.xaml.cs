@@ -89,12 +89,12 @@ public partial class SalesView : UserControl
                     taken += take;
                     // Value is in minor units, rounded half away from zero: 2.5 at 1999 gives
                     // 4997.5, so 4998.
-                    long value = (long)decimal.Round(take * (decimal)line.RateMinor, MidpointRounding.AwayFromZero);
+                    long value = (long)decimal.Round(take * line.RateMinor, MidpointRounding.AwayFromZero);
                     // An intra split takes half the rate twice, each half rounded, so the tax is
                     // always even. At value 4998 and 1800 bp, half is 449.82, rounded to 450,
                     // giving 900; otherwise 899.64 rounds to 900.
-                    long tax = detail.TaxSplit == "intra" ? 2 * (long)decimal.Round((decimal)(value * line.TaxRateBp) / 20000, MidpointRounding.AwayFromZero)
-                                                          : (long)decimal.Round((decimal)(value * line.TaxRateBp) / 10000, MidpointRounding.AwayFromZero);
+                    long tax = detail.TaxSplit == "intra" ? 2 * (long)decimal.Round(value * line.TaxRateBp / 20000m, MidpointRounding.AwayFromZero)
+                                                          : (long)decimal.Round(value * line.TaxRateBp / 10000m, MidpointRounding.AwayFromZero);
                     sources.Add(new ReturnSource(invoice.InvoiceId, detail.Number, line, take, value + tax));
                 }
             }

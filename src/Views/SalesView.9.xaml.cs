@@ -55,7 +55,7 @@ public partial class SalesView : UserControl
             return;
         }
 
-        if (form != SalesForm.Invoice || ((Selector)OrderInput).SelectedItem is not SalesOrderChoice choice)
+        if (form != SalesForm.Invoice || OrderInput.SelectedItem is not SalesOrderChoice choice)
         {
             return;
         }
@@ -78,7 +78,7 @@ public partial class SalesView : UserControl
         // The chosen order may have changed while the detail loaded, so only the order still
         // selected may fill the lines.
         if (!IsCurrent(read) || form != SalesForm.Invoice
-            || (((Selector)OrderInput).SelectedItem as SalesOrderChoice)?.Order?.OrderId != order.OrderId)
+            || (OrderInput.SelectedItem as SalesOrderChoice)?.Order?.OrderId != order.OrderId)
         {
             return;
         }
@@ -132,7 +132,7 @@ public partial class SalesView : UserControl
 
     private async void OpenButton_Click(object sender, RoutedEventArgs e)
     {
-        if (((Selector)DocumentList).SelectedItem is not SalesRow row)
+        if (DocumentList.SelectedItem is not SalesRow row)
         {
             return;
         }
