@@ -108,7 +108,7 @@ public partial class SalesView : UserControl
             return false;
         }
 
-        var listed = await books.ListSeriesAsync(scope.LegalEntityId, default);
+        var listed = await books.ListSeriesAsync(scope.LegalEntityId);
         if (listed is not { Ok: true, Value: { } series } || NumberSeries.Current(series) is not { } current)
         {
             return false;
@@ -131,7 +131,7 @@ public partial class SalesView : UserControl
         }
 
         var (opened, problem) = await NumberSeries.OpenYearAsync(books, scope.LegalEntityId, year,
-            current.Item1, current.Item2, () => IsCurrent(read), default);
+            current.Item1, current.Item2, () => IsCurrent(read));
         // Success needs the form still current, no problem reported, and at least one series
         // actually opened; zero opened counts as failure so the call is not retried.
         return IsCurrent(read) && problem is null && opened > 0;
