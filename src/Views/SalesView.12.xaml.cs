@@ -79,7 +79,7 @@ public partial class SalesView : UserControl
         var subjectDetail = detail.Value;
         // If the invoice was recorded but its detail could not be read, the message falls back to
         // the number returned when it was recorded, without totals or GST.
-        var invoiceSubject = detail.Ok && subjectDetail is not null
+        var subject = detail.Ok && subjectDetail is not null
             ? $"Invoiced {customerName} as {subjectDetail.Number}: " +
               $"{SalesWords.Rupees(subjectDetail.TotalMinor)} including " +
               $"{SalesWords.Rupees(subjectDetail.CgstMinor + subjectDetail.SgstMinor + subjectDetail.IgstMinor)}" +
@@ -87,8 +87,6 @@ public partial class SalesView : UserControl
               "and it is posted to the ledger."
             : $"Invoiced {customerName} as {invoiced.Value.Number}. The goods have left " +
               $"{storeCode} and it is posted to the ledger.";
-
-        var subject = invoiceSubject;
 
         // What was paid now is recorded against the invoice just made.
         if (received.Count > 0)

@@ -311,13 +311,12 @@ public partial class SalesView : System.Windows.Controls.UserControl, System.Win
     private void PrepareOrderChange(SalesForm kind)
     {
         var who = (DocumentList.SelectedItem as SalesRow)?.Number ?? "this";
-        (string Title, string Description, string Submit) prepared = kind switch
+        var (title, description, submit) = kind switch
         {
             SalesForm.Confirm => ($"Confirm {who}", "The customer has agreed to it. It becomes an order, ready to invoice as the goods go.", "Confirm it"),
             SalesForm.CloseOrder => ($"Close {who}", "Nothing more will be invoiced against it; what has been invoiced stays. Say why, if you like.", "Close it"),
             _ => ($"Cancel {who}", "It is withdrawn before anything was invoiced. The number stays. Say why, if you like.", "Cancel it")
         };
-        var (title, description, submit) = prepared;
         FormTitle.Text = title;
         FormNote.Text = description;
         FormSubmit.Content = submit;

@@ -169,10 +169,9 @@ public partial class SalesView : UserControl
         }
 
         ActionNote.Text = string.Empty;
-        var scope = entity;
         // The letterhead is offered only with a known company and live letterheads; the entity is
         // captured so the letterhead opened is this one's even if it changes later.
-        PrintPreviewWindow.Show(document, scope is { } owner && Letterheads.Live
+        PrintPreviewWindow.Show(document, entity is { } owner && Letterheads.Live
             ? () => PrintSettingsWindow.Show(owner.LegalEntityId, owner.EntityName)
             : null);
     }

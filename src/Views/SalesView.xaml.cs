@@ -115,8 +115,7 @@ public partial class SalesView : UserControl
     {
         // With an open order selected the form starts with it attached. Any other selection
         // opens a bare invoice.
-        Guid? subject = (DocumentList.SelectedItem as SalesRow)?.Data is { IsToInvoice: true } d ? d.Id : null;
-        formTarget = subject;
+        formTarget = (DocumentList.SelectedItem as SalesRow)?.Data is { IsToInvoice: true } d ? d.Id : null;
         OpenForm(SalesView.SalesForm.Invoice);
     }
 
@@ -136,8 +135,7 @@ public partial class SalesView : UserControl
     {
         // Only an unpaid invoice becomes the target; paid invoices and other kinds open the form
         // with nothing attached.
-        Guid? subject = (DocumentList.SelectedItem as SalesRow)?.Data is { Kind: "invoice", IsUnpaid: true } d ? d.Id : null;
-        formTarget = subject;
+        formTarget = (DocumentList.SelectedItem as SalesRow)?.Data is { Kind: "invoice", IsUnpaid: true } d ? d.Id : null;
         OpenForm(SalesView.SalesForm.Receive);
     }
 
