@@ -23,30 +23,30 @@ public partial class SalesView
     {
         views =
         [
-            new("Everything", "\uE71D", "Ink2", "Documents", _ => true, true, null),
-            new("Quotations", "\uE8BD", "Accent", "Documents", row => row.Kind == "quotation", false, null),
-            new("Orders to invoice", "\uE7BF", "Warn", "Documents", row => row.IsToInvoice, false, null),
-            new("Invoices", "\uE8A5", "Ink2", "Documents", row => row.Kind == "invoice", false, null),
-            new("Unpaid", "\uE8A5", "Accent", "Documents", row => row.IsUnpaid, false, null),
+            new("Everything", EverythingGlyph, "Ink2", "Documents", _ => true, true, null),
+            new("Quotations", QuotationGlyph, "Accent", "Documents", row => row.Kind == "quotation", false, null),
+            new("Orders to invoice", OrderGlyph, "Warn", "Documents", row => row.IsToInvoice, false, null),
+            new("Invoices", InvoiceGlyph, "Ink2", "Documents", row => row.Kind == "invoice", false, null),
+            new("Unpaid", InvoiceGlyph, "Accent", "Documents", row => row.IsUnpaid, false, null),
         ];
         // The Overdue view only exists while some row is overdue; Open("Overdue") finds nothing
         // otherwise and leaves the selection as it is.
         if (rows.Any(row => row.IsOverdue))
         {
-            views.Add(new("Overdue", "\uE7BA", "Crit", "Documents", row => row.IsOverdue, false, null));
+            views.Add(new("Overdue", OverdueGlyph, "Crit", "Documents", row => row.IsOverdue, false, null));
         }
-        views.Add(new("Payments received", "\uE8C7", "Ok", "Documents", row => row.Kind == "receipt", false, null));
+        views.Add(new("Payments received", ReceiptGlyph, "Ok", "Documents", row => row.Kind == "receipt", false, null));
         // Returns, like Overdue, appear only when the rows hold one, so the list stays short when
         // a kind is absent.
         if (rows.Any(row => row.Kind == "return"))
         {
-            views.Add(new("Returns", "\uE7A7", "Warn", "Documents", row => row.Kind == "return", false, null));
+            views.Add(new("Returns", ReturnGlyph, "Warn", "Documents", row => row.Kind == "return", false, null));
         }
         if (rows.Any(row => row.Kind == "order"))
         {
             // Inserted after the fixed list is built, so "All orders" lands fourth, just after
             // "Orders to invoice", ahead of any optional view added above.
-            views.Insert(3, new("All orders", "\uE7BF", "Ink2", "Documents", row => row.Kind == "order", false, null));
+            views.Insert(3, new("All orders", OrderGlyph, "Ink2", "Documents", row => row.Kind == "order", false, null));
         }
         foreach (var view in views)
         {
@@ -65,7 +65,7 @@ public partial class SalesView
         {
             var id = account.CustomerId;
             views.Add(new(
-                account.CustomerName ?? account.CustomerCode, "\uE716",
+                account.CustomerName ?? account.CustomerCode, CustomerGlyph,
                 account.OverLimit || account.OverdueMinor > 0 ? "Crit"
                     : account.OutstandingMinor > 0 ? "Accent"
                     : "Muted",

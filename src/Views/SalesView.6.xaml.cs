@@ -167,11 +167,11 @@ public partial class SalesView
     /// </summary>
     private static (string Glyph, string Tone, string Soft) Look(string kind) => kind switch
     {
-        "quotation" => ("\uE8BD", "Accent", "AccentSoft"),
-        "order" => ("\uE7BF", "Series1", "SeriesTrack"),
-        "invoice" => ("\uE8A5", "Ink2", "Surface2"),
-        "receipt" => ("\uE8C7", "Ok", "OkSoft"),
-        _ => ("\uE7A7", "Warn", "WarnSoft"),
+        "quotation" => (QuotationGlyph, "Accent", "AccentSoft"),
+        "order" => (OrderGlyph, "Series1", "SeriesTrack"),
+        "invoice" => (InvoiceGlyph, "Ink2", "Surface2"),
+        "receipt" => (ReceiptGlyph, "Ok", "OkSoft"),
+        _ => (ReturnGlyph, "Warn", "WarnSoft"),
     };
 
     private SalesRow Dress(SalesRowData data)
