@@ -55,11 +55,11 @@ public partial class SalesView : UserControl
                 continue;
             }
 
-            string valnumber = recordedReceipt.Value.FiscalNumber is { } atValuation
-                ? $" as {NumberSeries.Numbered(settings?.ReceiptSeriesPrefix ?? "RCT", invoice.InvoiceDate ?? asAt, atValuation)}"
+            string serial = recordedReceipt.Value.FiscalNumber is { } fiscalNumber
+                ? $" as {NumberSeries.Numbered(settings?.ReceiptSeriesPrefix ?? "RCT", invoice.InvoiceDate ?? asAt, fiscalNumber)}"
                 : string.Empty;
             string spare = amount > recorded ? $", {SalesWords.Rupees(amount - recorded)} of it on account" : string.Empty;
-            notes.Add($"Received {SalesWords.Rupees(amount)} {HowPaid(method.Key)}{(account is null ? string.Empty : $" into {account.Code}")}{valnumber}{spare}.");
+            notes.Add($"Received {SalesWords.Rupees(amount)} {HowPaid(method.Key)}{(account is null ? string.Empty : $" into {account.Code}")}{serial}{spare}.");
         }
 
         // Without a posted invoice, left starts as the sum of the payments, so no credit line is

@@ -65,10 +65,10 @@ public partial class SalesView : UserControl
             // Only a stock shortfall gets the extra stock note. It is appended to the refusal and
             // shown only if the form is still current.
             if (invoiced.Failure.Code == "inventory_insufficient_stock"
-                && await StockWarningAsync(invoice, storeCode) is { } stockRelief)
+                && await StockWarningAsync(invoice, storeCode) is { } stockWarning)
             {
                 if (!IsCurrent(formAtAsk)) return;
-                WriteResultText.Text += $" {stockRelief}";
+                WriteResultText.Text += $" {stockWarning}";
             }
             return;
         }

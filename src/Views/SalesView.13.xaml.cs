@@ -171,8 +171,8 @@ public partial class SalesView : UserControl
     /// <param name="backs">Each item taken back, with the invoice lines it is taken back from.</param>
     private async Task<string> RecordReturnsAsync(ISalesReader sales, List<(ItemChoice item, IReadOnlyList<ReturnSource> sources)> backs, NewSalesInvoice invoice, string number)
     {
-        FormRead? form = CaptureFormRead();
-        if (form is null)
+        FormRead? read = CaptureFormRead();
+        if (read is null)
         {
             return string.Empty;
         }
@@ -188,7 +188,7 @@ public partial class SalesView : UserControl
                 new NewSalesReturn(Guid.CreateVersion7(), group.Key, invoice.InvoiceDate, $"Exchanged on {number}", [.. group.Select(part => new SalesReturnLineInput(part.source.Line.LineNo, part.source.Quantity, ReturnStatuses[0].Key, null))]));
             // Returns already recorded stay recorded; only the summary is dropped when the form is
             // stale.
-            if (!IsCurrent(form))
+            if (!IsCurrent(read))
             {
                 return string.Empty;
             }

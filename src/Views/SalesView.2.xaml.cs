@@ -183,7 +183,7 @@ public partial class SalesView
     {
         FormNote.Text = string.Empty;
         Show(CustomerRow, StoreRow, OrderRow, DatesRow, LinesRow, NotesRow);
-        var order = formTarget is { } orderId ? book?.Orders.FirstOrDefault(a => a.OrderId == orderId) : null;
+        var order = formTarget is { } orderId ? book?.Orders.FirstOrDefault(candidate => candidate.OrderId == orderId) : null;
         CustomerInput.ItemsSource = customers;
         CustomerInput.SelectedItem = order is null
             ? SelectedRowCustomer() ?? customers.FirstOrDefault()
@@ -222,13 +222,13 @@ public partial class SalesView
     {
         var customerId = (CustomerInput.SelectedItem as CustomerChoice)?.Id;
         var list = new List<SalesOrderChoice> { new(null, "No order  ·  invoice as it goes") };
-        foreach (var order in (book?.Orders ?? []).Where(a => a.CustomerId == customerId)
+        foreach (var order in (book?.Orders ?? []).Where(order => order.CustomerId == customerId)
             .OrderBy(order => order.OrderedOn))
             list.Add(new SalesOrderChoice(order, $"{order.Number}  ·  {order.OrderedOn:dd MMM}  ·  {SalesWords.Rupees(order.TotalMinor - order.InvoicedMinor)} to invoice"));
         OrderInput.ItemsSource = list;
         // Falls back to the "No order" entry when the chosen order is not among this customer's
         // orders.
-        OrderInput.SelectedItem = list.Find(a => a.Order?.OrderId == chosen) ?? list[0];
+        OrderInput.SelectedItem = list.Find(choice => choice.Order?.OrderId == chosen) ?? list[0];
     }
 
     private async void OnCustomerChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

@@ -215,11 +215,11 @@ public partial class SalesView : UserControl
     async void Load()
     {
         // Load() runs as a fire-and-forget after a save or a deactivation, and
-        // any of those can unbind the court while the round trip is still
+        // any of those can unbind the entity while the round trip is still
         // running. Once unbound the tenant isn't ours to read, so a page load
         // that finishes later must not put its result on the screen or clear
         // the spinner of whatever the user moved on to.
-        if (reader is not { } source || entity is not { } court)
+        if (reader is not { } source || entity is not { } scope)
         {
             return;
         }
@@ -234,13 +234,13 @@ public partial class SalesView : UserControl
         try
         {
             // The workbench is assembled in parallel so no widget can hide behind another's slow answer.
-            var summaryTask = source.SummarizeAsync(court.LegalEntityId, token);
-            var ordersTask = source.ListOrdersAsync(court.LegalEntityId, null, null, token);
-            var invoicesTask = source.ListInvoicesAsync(court.LegalEntityId, null, false, token);
-            var receiptsTask = source.ListReceiptsAsync(court.LegalEntityId, null, token);
-            var returnsTask = source.ListReturnsAsync(court.LegalEntityId, null, token);
-            var customersTask = source.ListCustomersAsync(court.LegalEntityId, token);
-            var settingsTask = source.GetSettingsAsync(court.LegalEntityId, token);
+            var summaryTask = source.SummarizeAsync(scope.LegalEntityId, token);
+            var ordersTask = source.ListOrdersAsync(scope.LegalEntityId, null, null, token);
+            var invoicesTask = source.ListInvoicesAsync(scope.LegalEntityId, null, false, token);
+            var receiptsTask = source.ListReceiptsAsync(scope.LegalEntityId, null, token);
+            var returnsTask = source.ListReturnsAsync(scope.LegalEntityId, null, token);
+            var customersTask = source.ListCustomersAsync(scope.LegalEntityId, token);
+            var settingsTask = source.GetSettingsAsync(scope.LegalEntityId, token);
             await Task.WhenAll(summaryTask, ordersTask, invoicesTask, receiptsTask, returnsTask, customersTask, settingsTask);
             // A save or a deactivation that landed meanwhile has bumped the generation; drop this answer rather than
             // overwrite what that pass put up.

@@ -423,7 +423,7 @@ public partial class SalesView : UserControl
             return;
         }
 
-        var changed = await WithNumberingAsync(() => sales.PreviewInvoiceAsync(invoice), invoice.InvoiceDate);
+        var previewed = await WithNumberingAsync(() => sales.PreviewInvoiceAsync(invoice), invoice.InvoiceDate);
         // The server call can take a while, so both the generation and the form are checked again
         // before anything is shown.
         if (generation != previewGeneration || form != SalesForm.Invoice)
@@ -432,8 +432,8 @@ public partial class SalesView : UserControl
         }
 
         // A failed preview leaves no figures behind, only the failure.
-        preview = changed.Ok ? changed.Value : null;
-        RenderInvoicePreview(null, changed.Ok ? null : changed.Failure);
+        preview = previewed.Ok ? previewed.Value : null;
+        RenderInvoicePreview(null, previewed.Ok ? null : previewed.Failure);
         RenderPayments();
     }
 }

@@ -11,8 +11,8 @@ public partial class SalesView : UserControl
 {
     private async Task RecordReceiptAsync(ISalesReader sales, LegalEntity scope)
     {
-        var form = CaptureFormRead();
-        if (form is null) return;
+        var read = CaptureFormRead();
+        if (read is null) return;
         if (CustomerInput.SelectedItem is not CustomerChoice payer) { ShowWriteResult("Choose the customer who paid.", true); return; }
         if (!TryRupees(AmountInput.Text, out var amount) || amount <= 0) { ShowWriteResult("Enter the amount received, in rupees.", true); return; }
         if (!TryDate(Date1Input.Text, out var receivedOn)) { ShowWriteResult("Enter the day it was received as day, month and year.", true); return; }
@@ -42,11 +42,11 @@ public partial class SalesView : UserControl
         var result = await WithNumberingAsync(() => sales.RecordReceiptAsync(receipt), receipt.ReceivedOn);
         // A form read captured before the await; if the user moved on to another record meanwhile,
         // the result is dropped so it is not shown against the wrong form.
-        if (!IsCurrent(form)) return;
+        if (!IsCurrent(read)) return;
         if (!result.Ok) { Refused(result.Failure); return; }
 
         var settled = applied.Sum(allocation => allocation.AmountMinor);
-        var profile = string.Join("",
+        var against = string.Join("",
             applied.Count == 0 ? "on account"
             : applied.Count == 1 ? $"against {InvoiceNumber(applied[0].InvoiceId)}"
             : $"against {applied.Count} invoices");
@@ -59,12 +59,12 @@ public partial class SalesView : UserControl
         var serial = result.Value.FiscalNumber is { } received
             ? $" as {NumberSeries.Numbered(settings?.ReceiptSeriesPrefix ?? "RCT", receivedOn, received)}" : "";
         var account = receivedInto is null ? "" : $" into {receivedInto.Code}";
-        Recorded($"Received {SalesWords.Rupees(amount)} from {payer.Name} {HowPaid(mode.Key)}{account}{serial}, {profile}{remainder}.", "receipt", result.Value.ReceiptId);
+        Recorded($"Received {SalesWords.Rupees(amount)} from {payer.Name} {HowPaid(mode.Key)}{account}{serial}, {against}{remainder}.", "receipt", result.Value.ReceiptId);
     }
 
     private async Task ReturnGoodsAsync(ISalesReader sales)
     {
-        var form = CaptureFormRead(); if (form is null) return;
+        var read = CaptureFormRead(); if (read is null) return;
         var invoiceId = formTarget; if (invoiceId is null) return;
         var reason = ReasonInput.Text.Trim();
         if (reason.Length == 0) { ShowWriteResult("Say why the goods came back, in a few words.", true); return; }
@@ -91,7 +91,7 @@ public partial class SalesView : UserControl
 
         var request = new NewSalesReturn(Guid.CreateVersion7(), invoiceId.Value, returnedOn, reason, lines);
         var result = await sales.ReturnGoodsAsync(request);
-        if (!IsCurrent(form)) return;
+        if (!IsCurrent(read)) return;
         if (!result.Ok) { Refused(result.Failure); return; }
 
         // The cached invoice is dropped so its remaining quantities are read again after the

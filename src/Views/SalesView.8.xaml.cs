@@ -165,11 +165,11 @@ public partial class SalesView : UserControl
             {
                 // Suggests the lot holding the most on hand in this store; lots without a code are
                 // skipped.
-                StockLocation? oldest = held.Where(location => location.LotCode is { Length: > 0 }).OrderByDescending(location => location.OnHand).FirstOrDefault();
-                draft.Lot = oldest?.LotCode ?? string.Empty;
-                if (oldest is not null)
+                StockLocation? largest = held.Where(location => location.LotCode is { Length: > 0 }).OrderByDescending(location => location.OnHand).FirstOrDefault();
+                draft.Lot = largest?.LotCode ?? string.Empty;
+                if (largest is not null)
                 {
-                    situation += $"  ·  lot {oldest.LotCode} has {SalesWords.Quantity(oldest.OnHand, item.Unit)}";
+                    situation += $"  ·  lot {largest.LotCode} has {SalesWords.Quantity(largest.OnHand, item.Unit)}";
                 }
             }
         }

@@ -151,9 +151,9 @@ public partial class SalesView : UserControl
             "receipt" => book?.Receipts.FirstOrDefault(receipt => receipt.ReceiptId == row.Data.Id) is { } receipt
                 ? await BusinessPrints.ReceiptVoucherAsync(receipt, company)
                 : null,
-            "return" when book?.Returns.FirstOrDefault(item => item.ReturnId == row.Data.Id) is { } woven =>
-                await BusinessPrints.SalesReturnAsync(woven,
-                    await ShowInvoiceAsync(woven.InvoiceId), company),
+            "return" when book?.Returns.FirstOrDefault(item => item.ReturnId == row.Data.Id) is { } salesReturn =>
+                await BusinessPrints.SalesReturnAsync(salesReturn,
+                    await ShowInvoiceAsync(salesReturn.InvoiceId), company),
             _ => null
         };
         // A reload while the document was being read makes this row stale, so nothing is shown.
