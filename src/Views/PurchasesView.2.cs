@@ -32,7 +32,7 @@ public partial class PurchasesView : System.Windows.Controls.UserControl
             : summary.IgstMinor > 0 ? $"IGST {PurchaseWords.Rupees(summary.IgstMinor)}" : "no GST";
         var text = $"Comes to {PurchaseWords.Rupees(summary.TotalMinor)}: goods {PurchaseWords.Rupees(summary.TaxableMinor)} + {gst}";
         if (summary.RoundOffMinor != 0)
-            text += $", rounded by {(decimal)summary.RoundOffMinor / 100:+0.00;−0.00}";
+            text += $", rounded by {summary.RoundOffMinor / 100m:+0.00;−0.00}";
         text += ".";
         if (billLinesAsOrdered > 0)
             text += billLinesAsOrdered == 1
@@ -139,7 +139,7 @@ public partial class PurchasesView : System.Windows.Controls.UserControl
         // An empty or zero owing clears the amount box instead of writing 0, so the hint below
         // falls back to the owing text.
         if (defaultAmount)
-            AmountInput.Text = owing > 0 ? ((decimal)owing / 100).ToString("0.##") : string.Empty;
+            AmountInput.Text = owing > 0 ? (owing / 100m).ToString("0.##") : string.Empty;
 
         // Text that does not parse or is not positive gets only the owing hint, and nothing is
         // allocated.

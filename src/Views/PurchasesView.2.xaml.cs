@@ -60,7 +60,7 @@ public partial class PurchasesView : UserControl
         var accountingReferences = referencesTask is null
             ? [.. ledgerAccounts?.Value?.Select(account => new AccountingAccountReference(account.AccountId, account.AccountCode, account.AccountName)) ?? []]
             : !referencesComplete
-            ? (IReadOnlyList<AccountingAccountReference>)[]
+            ? []
             : scopedAccounts!.Value!.Accounts!;
         var usefulSites = sitesTask is null ? [] : (await sitesTask).Value ?? [];
         var siteStates = usefulSites.ToDictionary(site => site.SiteId, site => site.StateCode);

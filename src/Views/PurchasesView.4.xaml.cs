@@ -143,14 +143,14 @@ namespace Dalvodor.Windows.ClientGate.Views
             if (line.DiscountBp > 0)
             {
                 terms +=
-                    $" less {(decimal)line.DiscountBp / 100m:0.##}%";
+                    $" less {line.DiscountBp / 100m:0.##}%";
             }
 
             // A null tax rate leaves out the GST part, whereas a zero rate still prints GST 0%.
             if (line.TaxRateBp is { } tax)
             {
                 terms +=
-                    $"  ·  GST {(decimal)tax / 100m:0.##}%";
+                    $"  ·  GST {tax / 100m:0.##}%";
             }
 
             if (line.HsnCode is { Length: > 0 } hsn)

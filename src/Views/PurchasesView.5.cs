@@ -155,7 +155,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     // The first registration's state code stands for the supplier; a party with
                     // none is treated as unregistered, which the hint below reports as charging no
                     // GST.
-                    supplierState = supplier == null || supplier.Registrations == null || supplier.Registrations.Count <= 0 ? (string?)null : supplier.Registrations[0].StateCode;
+                    supplierState = supplier == null || supplier.Registrations == null || supplier.Registrations.Count <= 0 ? null : supplier.Registrations[0].StateCode;
                     orderTermsText = supplier?.CurrentSupplierTerms == null ? "Payment on the company's usual terms; set this supplier's own in Master data." : $"Payment within {supplier!.CurrentSupplierTerms!.CreditDays} days of the bill, the supplier's terms.";
                     // Both GSTIN branches index Registrations[0]; they are reached only when
                     // supplierState is non-null, which needs at least one registration.
@@ -185,8 +185,8 @@ namespace Dalvodor.Windows.ClientGate.Views
                     PaneFacts.Heading(this, DetailHost, "Invoice");
                     PaneFacts.PillFact(this, DetailHost, "State", row.StateLabel, Tone(row.StateTone));
                     PaneFacts.Fact(this, DetailHost, "Supplier's no.", $"{billDetail.SupplierInvoiceNumber} of {billDetail.SupplierInvoiceDate:dd MMM yyyy}", false);
-                    PaneFacts.Fact(this, DetailHost, "Bill date", billDetail.BillDate.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
-                    PaneFacts.Fact(this, DetailHost, "Due on", billDetail.DueOn.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
+                    PaneFacts.Fact(this, DetailHost, "Bill date", billDetail.BillDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture), false);
+                    PaneFacts.Fact(this, DetailHost, "Due on", billDetail.DueOn.ToString("dd MMM yyyy", CultureInfo.CurrentCulture), false);
                     PaneFacts.Fact(this, DetailHost, "Goods", PurchaseWords.Rupees(billDetail.TaxableMinor), false);
                     // TaxSplit picks the layout: "intra" shows CGST and SGST, "inter" shows IGST,
                     // and any other value shows no GST.
@@ -197,7 +197,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     else
                         PaneFacts.Fact(this, DetailHost, "GST", "none", false);
                     if (billDetail.RoundOffMinor != 0L)
-                        PaneFacts.Fact(this, DetailHost, "Round-off", ((Decimal)billDetail.RoundOffMinor / new Decimal(100)).ToString("+0.00;−0.00"), false);
+                        PaneFacts.Fact(this, DetailHost, "Round-off", (billDetail.RoundOffMinor / 100m).ToString("+0.00;−0.00"), false);
                     PaneFacts.Fact(this, DetailHost, "Total", PurchaseWords.Rupees(billDetail.TotalMinor), false);
                     // Paid and owing are shown only for posted bills; a reversed bill has nothing
                     // outstanding to chase.
@@ -215,14 +215,14 @@ namespace Dalvodor.Windows.ClientGate.Views
                     PaneFacts.Heading(this, DetailHost, "Lines");
                     // The item code stands in when a line has no name; the rate is in minor units,
                     // so 12550 shows as ₹125.50.
-                    this.Lines((IEnumerable<PaneLine>)billDetail.Lines.Select<SupplierBillLine, PaneLine>((Func<SupplierBillLine, PaneLine>)(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / new Decimal(100)):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax")))));
+                    this.Lines(billDetail.Lines.Select<SupplierBillLine, PaneLine>(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / 100m):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax"))));
                     PaneFacts.Heading(this, DetailHost, "Chain");
                     // Several lines can come from the same receipt, so each receipt is linked
                     // once, labelled with the number from its first line.
-                    foreach (Guid receiptId in billDetail.Lines.Select<SupplierBillLine, Guid>((Func<SupplierBillLine, Guid>)(line => line.ReceiptId)).Distinct<Guid>())
+                    foreach (Guid receiptId in billDetail.Lines.Select<SupplierBillLine, Guid>(line => line.ReceiptId).Distinct<Guid>())
                     {
                         Guid link = receiptId;
-                        string number = billDetail.Lines.First<SupplierBillLine>((Func<SupplierBillLine, bool>)(line => line.ReceiptId == link)).ReceiptNumber;
+                        string number = billDetail.Lines.First<SupplierBillLine>(line => line.ReceiptId == link).ReceiptNumber;
                         this.Link("receipt", link, $"Receipt {number}");
                     }
                     // Any state other than posted is worded as reversed here.
@@ -232,7 +232,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     {
                         // The payment number comes from the loaded book; when the book is absent
                         // or does not hold this payment the link falls back to the word "Payment".
-                        SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault<SupplierPayment>((Func<SupplierPayment, bool>)(payment => payment.PaymentId == settlement.PaymentId));
+                        SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault<SupplierPayment>(payment => payment.PaymentId == settlement.PaymentId);
                         string str = supplierPayment?.Number ?? "Payment";
                         DateOnly paidOn = settlement.PaidOn;
                         string text1 = paidOn.ToString("dd MMM");

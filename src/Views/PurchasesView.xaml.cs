@@ -164,7 +164,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	{
 		// Only an open order is taken as the target; any other selection opens a receive form with
 		// no order chosen.
-		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "order" } purchaseRowData && purchaseRowData.IsOpenOrder ? new Guid?(purchaseRowData.Id) : null;
+		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "order" } purchaseRowData && purchaseRowData.IsOpenOrder ? purchaseRowData.Id : null;
 		pendingItem = null;
 		pendingStore = null;
 		OpenForm(PurchaseForm.Receive);
@@ -189,7 +189,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	{
 		// Only a receipt not yet on a bill becomes the target; otherwise the bill form opens
 		// untargeted.
-		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "receipt" } purchaseRowData && purchaseRowData.IsUnbilled ? new Guid?(purchaseRowData.Id) : null;
+		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "receipt" } purchaseRowData && purchaseRowData.IsUnbilled ? purchaseRowData.Id : null;
 		OpenForm(PurchaseForm.Bill);
 	}
 
@@ -210,7 +210,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	{
 		// Only a bill with something still owing becomes the target; otherwise the pay form opens
 		// untargeted.
-		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "bill" } purchaseRowData && purchaseRowData.IsUnpaid ? new Guid?(purchaseRowData.Id) : null;
+		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "bill" } purchaseRowData && purchaseRowData.IsUnpaid ? purchaseRowData.Id : null;
 		OpenForm(PurchaseForm.Pay);
 	}
 
