@@ -31,7 +31,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                 if (sample == null)
                     value = null;
                 else
-                    value = sample.OrderDetails!.GetValueOrDefault<Guid, PurchaseOrderDetail>(orderId);
+                    value = sample.OrderDetails!.GetValueOrDefault(orderId);
                 return value;
             }
             else
@@ -68,7 +68,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                 if (sample == null)
                     value = null;
                 else
-                    value = sample.BillDetails!.GetValueOrDefault<Guid, SupplierBillDetail>(billId);
+                    value = sample.BillDetails!.GetValueOrDefault(billId);
                 return value;
             }
             else
@@ -100,7 +100,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                 if (sample == null)
                     value = null;
                 else
-                    value = sample.ReceiptDetails!.GetValueOrDefault<Guid, GoodsReceiptDetail>(receiptId);
+                    value = sample.ReceiptDetails!.GetValueOrDefault(receiptId);
                 return value;
             }
             else
@@ -215,14 +215,14 @@ namespace Dalvodor.Windows.ClientGate.Views
                     PaneFacts.Heading(this, DetailHost, "Lines");
                     // The item code stands in when a line has no name; the rate is in minor units,
                     // so 12550 shows as ₹125.50.
-                    this.Lines(billDetail.Lines.Select<SupplierBillLine, PaneLine>(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / 100m):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax"))));
+                    this.Lines(billDetail.Lines.Select(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / 100m):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax"))));
                     PaneFacts.Heading(this, DetailHost, "Chain");
                     // Several lines can come from the same receipt, so each receipt is linked
                     // once, labelled with the number from its first line.
-                    foreach (Guid receiptId in billDetail.Lines.Select<SupplierBillLine, Guid>(line => line.ReceiptId).Distinct<Guid>())
+                    foreach (Guid receiptId in billDetail.Lines.Select(line => line.ReceiptId).Distinct())
                     {
                         Guid link = receiptId;
-                        string number = billDetail.Lines.First<SupplierBillLine>(line => line.ReceiptId == link).ReceiptNumber;
+                        string number = billDetail.Lines.First(line => line.ReceiptId == link).ReceiptNumber;
                         this.Link("receipt", link, $"Receipt {number}");
                     }
                     // Any state other than posted is worded as reversed here.
@@ -232,7 +232,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     {
                         // The payment number comes from the loaded book; when the book is absent
                         // or does not hold this payment the link falls back to the word "Payment".
-                        SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault<SupplierPayment>(payment => payment.PaymentId == settlement.PaymentId);
+                        SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault(payment => payment.PaymentId == settlement.PaymentId);
                         string str = supplierPayment?.Number ?? "Payment";
                         DateOnly paidOn = settlement.PaidOn;
                         string text1 = paidOn.ToString("dd MMM");
