@@ -47,7 +47,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     // Captured before the await so the check after it can tell whether a reload
                     // started meanwhile.
                     int loadGeneration = this.loadGeneration;
-                    CellResult<PurchaseOrderDetail> cellResult = await reader.GetOrderAsync(orderId, default(CancellationToken));
+                    CellResult<PurchaseOrderDetail> cellResult = await reader.GetOrderAsync(orderId);
                     // The reply is dropped when the call failed, when a reload bumped
                     // loadGeneration while it was in flight, or when the reader was swapped; a
                     // stale detail from an earlier load must never reach the pane.
@@ -82,7 +82,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                 else
                 {
                     int loadGeneration = this.loadGeneration;
-                    CellResult<SupplierBillDetail> cellResult = await reader.GetBillAsync(billId, default(CancellationToken));
+                    CellResult<SupplierBillDetail> cellResult = await reader.GetBillAsync(billId);
                     supplierBillDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
                 return supplierBillDetail;
@@ -114,7 +114,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                 else
                 {
                     int loadGeneration = this.loadGeneration;
-                    CellResult<GoodsReceiptDetail> cellResult = await reader.GetReceiptAsync(receiptId, default(CancellationToken));
+                    CellResult<GoodsReceiptDetail> cellResult = await reader.GetReceiptAsync(receiptId);
                     goodsReceiptDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
                 return goodsReceiptDetail;
