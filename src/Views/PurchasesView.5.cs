@@ -26,21 +26,14 @@ namespace Dalvodor.Windows.ClientGate.Views
             // Sample mode needs no await, so no staleness check is made on this branch.
             if (!live)
             {
-                SamplePurchases? sample = this.sample;
-                PurchaseOrderDetail? value;
-                if (sample == null)
-                    value = null;
-                else
-                    value = sample.OrderDetails!.GetValueOrDefault(orderId);
-                return value;
+                return sample?.OrderDetails.GetValueOrDefault(orderId);
             }
             else
             {
                 IPurchaseReader? reader = this.reader;
-                PurchaseOrderDetail? purchaseOrderDetail;
                 if (reader == null)
                 {
-                    purchaseOrderDetail = null;
+                    return null;
                 }
                 else
                 {
@@ -51,9 +44,8 @@ namespace Dalvodor.Windows.ClientGate.Views
                     // The reply is dropped when the call failed, when a reload bumped
                     // loadGeneration while it was in flight, or when the reader was swapped; a
                     // stale detail from an earlier load must never reach the pane.
-                    purchaseOrderDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
+                    return cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
-                return purchaseOrderDetail;
             }
         }
         /// <summary>
@@ -63,29 +55,21 @@ namespace Dalvodor.Windows.ClientGate.Views
         {
             if (!live)
             {
-                SamplePurchases? sample = this.sample;
-                SupplierBillDetail? value;
-                if (sample == null)
-                    value = null;
-                else
-                    value = sample.BillDetails!.GetValueOrDefault(billId);
-                return value;
+                return sample?.BillDetails.GetValueOrDefault(billId);
             }
             else
             {
                 IPurchaseReader? reader = this.reader;
-                SupplierBillDetail? supplierBillDetail;
                 if (reader == null)
                 {
-                    supplierBillDetail = null;
+                    return null;
                 }
                 else
                 {
                     int loadGeneration = this.loadGeneration;
                     CellResult<SupplierBillDetail> cellResult = await reader.GetBillAsync(billId);
-                    supplierBillDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
+                    return cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
-                return supplierBillDetail;
             }
         }
         /// <summary>
@@ -95,29 +79,21 @@ namespace Dalvodor.Windows.ClientGate.Views
         {
             if (!live)
             {
-                SamplePurchases? sample = this.sample;
-                GoodsReceiptDetail? value;
-                if (sample == null)
-                    value = null;
-                else
-                    value = sample.ReceiptDetails!.GetValueOrDefault(receiptId);
-                return value;
+                return sample?.ReceiptDetails.GetValueOrDefault(receiptId);
             }
             else
             {
                 IPurchaseReader? reader = this.reader;
-                GoodsReceiptDetail? goodsReceiptDetail;
                 if (reader == null)
                 {
-                    goodsReceiptDetail = null;
+                    return null;
                 }
                 else
                 {
                     int loadGeneration = this.loadGeneration;
                     CellResult<GoodsReceiptDetail> cellResult = await reader.GetReceiptAsync(receiptId);
-                    goodsReceiptDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
+                    return cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
-                return goodsReceiptDetail;
             }
         }
         /// <summary>
@@ -221,9 +197,8 @@ namespace Dalvodor.Windows.ClientGate.Views
                     // once, labelled with the number from its first line.
                     foreach (Guid receiptId in billDetail.Lines.Select(line => line.ReceiptId).Distinct())
                     {
-                        Guid link = receiptId;
-                        string number = billDetail.Lines.First(line => line.ReceiptId == link).ReceiptNumber;
-                        this.Link("receipt", link, $"Receipt {number}");
+                        string number = billDetail.Lines.First(line => line.ReceiptId == receiptId).ReceiptNumber;
+                        this.Link("receipt", receiptId, $"Receipt {number}");
                     }
                     // Any state other than posted is worded as reversed here.
                     if (billDetail.Settlements.Count == 0)
@@ -234,8 +209,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                         // or does not hold this payment the link falls back to the word "Payment".
                         SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault(payment => payment.PaymentId == settlement.PaymentId);
                         string str = supplierPayment?.Number ?? "Payment";
-                        DateOnly paidOn = settlement.PaidOn;
-                        string text1 = paidOn.ToString("dd MMM");
+                        string text1 = settlement.PaidOn.ToString("dd MMM");
                         string text2 = PurchaseWords.Rupees(settlement.AmountMinor);
                         string reference = settlement.Reference;
                         // The reference is appended only when present, so no dangling separator is

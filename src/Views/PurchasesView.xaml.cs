@@ -124,13 +124,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 		// selected entity means stale.
 		if (live && referenceGeneration == read.Generation && reader == read.Reader && masters == read.Masters && ledger == read.Ledger)
 		{
-			Guid? legalEntityId = entity?.LegalEntityId;
-			Guid entityId = read.EntityId;
-			if (legalEntityId.HasValue)
-			{
-				return legalEntityId.GetValueOrDefault() == entityId;
-			}
-			return false;
+			return entity?.LegalEntityId == read.EntityId;
 		}
 		return false;
 	}
