@@ -83,9 +83,9 @@ public partial class PurchasesView : UserControl
         // The screen is usable when any one list has entries, but the result is cached only when
         // the accounts also came through cleanly, so a later call retries after an account
         // failure.
-        var complete = suppliers.Count > 0 || items.Count > 0 || accounts.Count > 0;
-        referencesLoaded = complete && accountingReferenceFailure is null;
-        return complete;
+        var usable = suppliers.Count > 0 || items.Count > 0 || accounts.Count > 0;
+        referencesLoaded = usable && accountingReferenceFailure is null;
+        return usable;
     }
 
     async Task<IReadOnlyList<PartySummary>> PagePartiesAsync(ReferenceRead read)

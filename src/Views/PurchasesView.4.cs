@@ -17,8 +17,8 @@ public partial class PurchasesView
     /// </summary>
     private async Task<List<BillLineInput>?> ReceiptLinesToBillAsync()
     {
-        var form = CaptureFormRead();
-        if (form is null)
+        var read = CaptureFormRead();
+        if (read is null)
         {
             return null;
         }
@@ -36,7 +36,7 @@ public partial class PurchasesView
             var receipt = await CachedReceiptAsync(check.Id);
             // Each await can outlast the form it was started for; a stale capture abandons the
             // whole build.
-            if (!IsCurrent(form))
+            if (!IsCurrent(read))
             {
                 return null;
             }
@@ -51,7 +51,7 @@ public partial class PurchasesView
             var order = receipt.OrderId is { } orderId && tax.Split != "none"
                 ? await CachedOrderAsync(orderId)
                 : null;
-            if (!IsCurrent(form))
+            if (!IsCurrent(read))
             {
                 return null;
             }
@@ -97,8 +97,8 @@ public partial class PurchasesView
     /// </summary>
     private async void OrderChanged(object sender, SelectionChangedEventArgs e)
     {
-        var form = CaptureFormRead();
-        if (form is null)
+        var read = CaptureFormRead();
+        if (read is null)
         {
             return;
         }
@@ -134,7 +134,7 @@ public partial class PurchasesView
         var order = await ReadOrderAsync(choice.Order.OrderId);
         // The selection may have moved on while the order was read; only the order still selected
         // may replace the drafts.
-        if (!IsCurrent(form)
+        if (!IsCurrent(read)
             || this.form != PurchaseForm.Receive
             || (OrderInput.SelectedItem as OrderChoice)?.Order?.OrderId
             != choice.Order.OrderId)

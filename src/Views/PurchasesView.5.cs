@@ -208,14 +208,14 @@ namespace Dalvodor.Windows.ClientGate.Views
                         // The payment number comes from the loaded book; when the book is absent
                         // or does not hold this payment the link falls back to the word "Payment".
                         SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault(payment => payment.PaymentId == settlement.PaymentId);
-                        string str = supplierPayment?.Number ?? "Payment";
-                        string text1 = settlement.PaidOn.ToString("dd MMM");
-                        string text2 = PurchaseWords.Rupees(settlement.AmountMinor);
+                        string paymentNumber = supplierPayment?.Number ?? "Payment";
+                        string paidOn = settlement.PaidOn.ToString("dd MMM");
+                        string amount = PurchaseWords.Rupees(settlement.AmountMinor);
                         string reference = settlement.Reference;
                         // The reference is appended only when present, so no dangling separator is
                         // left.
-                        string str1 = reference != null && reference.Length > 0 ? "  ·  " + settlement.Reference : string.Empty;
-                        this.Link("payment", settlement.PaymentId, $"{str}  ·  {text1}  ·  {text2}{str1}");
+                        string referencePart = reference != null && reference.Length > 0 ? "  ·  " + settlement.Reference : string.Empty;
+                        this.Link("payment", settlement.PaymentId, $"{paymentNumber}  ·  {paidOn}  ·  {amount}{referencePart}");
                     }
                 }
             }

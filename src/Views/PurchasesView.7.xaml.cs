@@ -16,8 +16,8 @@ public partial class PurchasesView : UserControl
 {
     private async Task SaveReceiptAsync(LegalEntity scope, IPurchaseReader purchases)
     {
-        var form = CaptureFormRead();
-        if (form is null)
+        var read = CaptureFormRead();
+        if (read is null)
         {
             return;
         }
@@ -124,7 +124,7 @@ public partial class PurchasesView : UserControl
         var result = await purchases.ReceiveGoodsAsync(receipt);
         // The await lets the user switch forms; if this form is no longer the one captured, the
         // result is dropped so it never lands on a different form.
-        if (!IsCurrent(form))
+        if (!IsCurrent(read))
         {
             return;
         }
@@ -152,8 +152,8 @@ public partial class PurchasesView : UserControl
 
     private async Task SaveReturnAsync(IPurchaseReader purchases)
     {
-        var form = CaptureFormRead();
-        if (form is null)
+        var read = CaptureFormRead();
+        if (read is null)
         {
             return;
         }
@@ -231,7 +231,7 @@ public partial class PurchasesView : UserControl
             new NewPurchaseReturn(Guid.CreateVersion7(), receiptId, returnedOn, reason, inputs));
         // Same guard as for receipts: a form changed during the await must not show this return's
         // outcome.
-        if (!IsCurrent(form))
+        if (!IsCurrent(read))
         {
             return;
         }
@@ -267,8 +267,8 @@ public partial class PurchasesView : UserControl
 
     private async Task SaveSettingsAsync(IPurchaseReader purchases, LegalEntity scope)
     {
-        var form = CaptureFormRead();
-        if (form is null)
+        var read = CaptureFormRead();
+        if (read is null)
         {
             return;
         }
@@ -304,7 +304,7 @@ public partial class PurchasesView : UserControl
             dueDays));
         // A settings result arriving after the form changed is dropped, so neither the message nor
         // the stored settings are touched.
-        if (!IsCurrent(form))
+        if (!IsCurrent(read))
         {
             return;
         }

@@ -415,44 +415,44 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 
 	private void DescribeSetup()
 	{
-		List<string> list = [];
+		List<string> notes = [];
 		// `and` binds tighter than `or`, so the supplier condition only applies to Pay; NewOrder,
 		// Receive and Bill always add this note.
 		if (form is PurchaseForm.NewOrder or PurchaseForm.Receive or PurchaseForm.Bill or PurchaseForm.Pay && suppliers.Count == 0)
 		{
-			list.Add("Add an active supplier in Master data → Customers / suppliers.");
+			notes.Add("Add an active supplier in Master data → Customers / suppliers.");
 		}
 		// Likewise, NewOrder always adds the item note; the empty item check only applies to
 		// Receive.
 		if (form is PurchaseForm.NewOrder or PurchaseForm.Receive && items.Count == 0)
 		{
-			list.Add("Add an active item in Master data before entering lines.");
+			notes.Add("Add an active item in Master data before entering lines.");
 		}
 		if (form == PurchaseForm.Receive && stores.Count == 0)
 		{
-			list.Add("Add a warehouse in Company → Warehouses.");
+			notes.Add("Add a warehouse in Company → Warehouses.");
 		}
 		if (form is PurchaseForm.Pay or PurchaseForm.Settings)
 		{
 			if (accountingReferenceFailure != null)
 			{
-				list.Add("The account choices could not be verified. Close this form and try again.");
+				notes.Add("The account choices could not be verified. Close this form and try again.");
 			}
 			else if (accounts.Count == 0)
 			{
-				list.Add("Ask the finance administrator to set up the company’s ledger accounts.");
+				notes.Add("Ask the finance administrator to set up the company’s ledger accounts.");
 			}
 		}
 		if (form == PurchaseForm.Bill && settings == null)
 		{
-			list.Add("Refresh or complete Where purchases post before recording a bill.");
+			notes.Add("Refresh or complete Where purchases post before recording a bill.");
 		}
-		SetupNote.Text = string.Join(" ", list);
+		SetupNote.Text = string.Join(" ", notes);
 		// Submit is enabled only when no setup note was added.
-		FormSubmit.IsEnabled = list.Count == 0;
+		FormSubmit.IsEnabled = notes.Count == 0;
 		// The same precedence means a NewOrder with no setup problems shows the single warehouse
 		// label even when the store count is not one.
-		if (list.Count == 0 && form is PurchaseForm.NewOrder or PurchaseForm.Receive && stores.Count == 1)
+		if (notes.Count == 0 && form is PurchaseForm.NewOrder or PurchaseForm.Receive && stores.Count == 1)
 		{
 			SetupNote.Text = "Warehouse: " + stores[0].Label + ".";
 		}
@@ -480,9 +480,9 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	/// </summary>
 	private void HideRows()
 	{
-		foreach (FrameworkElement obj in FormRows)
+		foreach (FrameworkElement row in FormRows)
 		{
-			obj.Visibility = Visibility.Collapsed;
+			row.Visibility = Visibility.Collapsed;
 		}
 		Date1Row.Visibility = Visibility.Visible;
 		Date2Row.Visibility = Visibility.Visible;
@@ -505,9 +505,9 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 
 	private static void Show(params FrameworkElement[] rows)
 	{
-		foreach (FrameworkElement obj in rows)
+		foreach (FrameworkElement row in rows)
 		{
-			obj.Visibility = Visibility.Visible;
+			row.Visibility = Visibility.Visible;
 		}
 	}
 }
