@@ -124,13 +124,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 		// selected entity means stale.
 		if (live && referenceGeneration == read.Generation && reader == read.Reader && masters == read.Masters && ledger == read.Ledger)
 		{
-			Guid? legalEntityId = entity?.LegalEntityId;
-			Guid entityId = read.EntityId;
-			if (legalEntityId.HasValue)
-			{
-				return legalEntityId.GetValueOrDefault() == entityId;
-			}
-			return false;
+			return entity?.LegalEntityId == read.EntityId;
 		}
 		return false;
 	}
@@ -164,7 +158,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	{
 		// Only an open order is taken as the target; any other selection opens a receive form with
 		// no order chosen.
-		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "order" } purchaseRowData && purchaseRowData.IsOpenOrder ? new Guid?(purchaseRowData.Id) : null;
+		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "order" } purchaseRowData && purchaseRowData.IsOpenOrder ? purchaseRowData.Id : null;
 		pendingItem = null;
 		pendingStore = null;
 		OpenForm(PurchaseForm.Receive);
@@ -189,7 +183,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	{
 		// Only a receipt not yet on a bill becomes the target; otherwise the bill form opens
 		// untargeted.
-		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "receipt" } purchaseRowData && purchaseRowData.IsUnbilled ? new Guid?(purchaseRowData.Id) : null;
+		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "receipt" } purchaseRowData && purchaseRowData.IsUnbilled ? purchaseRowData.Id : null;
 		OpenForm(PurchaseForm.Bill);
 	}
 
@@ -210,7 +204,7 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	{
 		// Only a bill with something still owing becomes the target; otherwise the pay form opens
 		// untargeted.
-		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "bill" } purchaseRowData && purchaseRowData.IsUnpaid ? new Guid?(purchaseRowData.Id) : null;
+		formTarget = (DocumentList.SelectedItem as PurchaseRow)?.Data is { Kind: "bill" } purchaseRowData && purchaseRowData.IsUnpaid ? purchaseRowData.Id : null;
 		OpenForm(PurchaseForm.Pay);
 	}
 
@@ -421,44 +415,44 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 
 	private void DescribeSetup()
 	{
-		List<string> list = [];
+		List<string> notes = [];
 		// `and` binds tighter than `or`, so the supplier condition only applies to Pay; NewOrder,
 		// Receive and Bill always add this note.
 		if (form is PurchaseForm.NewOrder or PurchaseForm.Receive or PurchaseForm.Bill or PurchaseForm.Pay && suppliers.Count == 0)
 		{
-			list.Add("Add an active supplier in Master data → Customers / suppliers.");
+			notes.Add("Add an active supplier in Master data → Customers / suppliers.");
 		}
 		// Likewise, NewOrder always adds the item note; the empty item check only applies to
 		// Receive.
 		if (form is PurchaseForm.NewOrder or PurchaseForm.Receive && items.Count == 0)
 		{
-			list.Add("Add an active item in Master data before entering lines.");
+			notes.Add("Add an active item in Master data before entering lines.");
 		}
 		if (form == PurchaseForm.Receive && stores.Count == 0)
 		{
-			list.Add("Add a warehouse in Company → Warehouses.");
+			notes.Add("Add a warehouse in Company → Warehouses.");
 		}
 		if (form is PurchaseForm.Pay or PurchaseForm.Settings)
 		{
 			if (accountingReferenceFailure != null)
 			{
-				list.Add("The account choices could not be verified. Close this form and try again.");
+				notes.Add("The account choices could not be verified. Close this form and try again.");
 			}
 			else if (accounts.Count == 0)
 			{
-				list.Add("Ask the finance administrator to set up the company’s ledger accounts.");
+				notes.Add("Ask the finance administrator to set up the company’s ledger accounts.");
 			}
 		}
 		if (form == PurchaseForm.Bill && settings == null)
 		{
-			list.Add("Refresh or complete Where purchases post before recording a bill.");
+			notes.Add("Refresh or complete Where purchases post before recording a bill.");
 		}
-		SetupNote.Text = string.Join(" ", list);
+		SetupNote.Text = string.Join(" ", notes);
 		// Submit is enabled only when no setup note was added.
-		FormSubmit.IsEnabled = list.Count == 0;
+		FormSubmit.IsEnabled = notes.Count == 0;
 		// The same precedence means a NewOrder with no setup problems shows the single warehouse
 		// label even when the store count is not one.
-		if (list.Count == 0 && form is PurchaseForm.NewOrder or PurchaseForm.Receive && stores.Count == 1)
+		if (notes.Count == 0 && form is PurchaseForm.NewOrder or PurchaseForm.Receive && stores.Count == 1)
 		{
 			SetupNote.Text = "Warehouse: " + stores[0].Label + ".";
 		}
@@ -486,9 +480,9 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 	/// </summary>
 	private void HideRows()
 	{
-		foreach (FrameworkElement obj in FormRows)
+		foreach (FrameworkElement row in FormRows)
 		{
-			obj.Visibility = Visibility.Collapsed;
+			row.Visibility = Visibility.Collapsed;
 		}
 		Date1Row.Visibility = Visibility.Visible;
 		Date2Row.Visibility = Visibility.Visible;
@@ -511,9 +505,9 @@ public partial class PurchasesView : UserControl, IComponentConnector, IStyleCon
 
 	private static void Show(params FrameworkElement[] rows)
 	{
-		foreach (FrameworkElement obj in rows)
+		foreach (FrameworkElement row in rows)
 		{
-			obj.Visibility = Visibility.Visible;
+			row.Visibility = Visibility.Visible;
 		}
 	}
 }

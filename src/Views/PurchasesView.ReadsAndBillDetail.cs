@@ -26,34 +26,26 @@ namespace Dalvodor.Windows.ClientGate.Views
             // Sample mode needs no await, so no staleness check is made on this branch.
             if (!live)
             {
-                SamplePurchases? sample = this.sample;
-                PurchaseOrderDetail? value;
-                if (sample == null)
-                    value = null;
-                else
-                    value = sample.OrderDetails!.GetValueOrDefault<Guid, PurchaseOrderDetail>(orderId);
-                return value;
+                return sample?.OrderDetails.GetValueOrDefault(orderId);
             }
             else
             {
                 IPurchaseReader? reader = this.reader;
-                PurchaseOrderDetail? purchaseOrderDetail;
                 if (reader == null)
                 {
-                    purchaseOrderDetail = null;
+                    return null;
                 }
                 else
                 {
                     // Captured before the await so the check after it can tell whether a reload
                     // started meanwhile.
                     int loadGeneration = this.loadGeneration;
-                    CellResult<PurchaseOrderDetail> cellResult = await reader.GetOrderAsync(orderId, default(CancellationToken));
+                    CellResult<PurchaseOrderDetail> cellResult = await reader.GetOrderAsync(orderId);
                     // The reply is dropped when the call failed, when a reload bumped
                     // loadGeneration while it was in flight, or when the reader was swapped; a
                     // stale detail from an earlier load must never reach the pane.
-                    purchaseOrderDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
+                    return cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
-                return purchaseOrderDetail;
             }
         }
         /// <summary>
@@ -63,29 +55,21 @@ namespace Dalvodor.Windows.ClientGate.Views
         {
             if (!live)
             {
-                SamplePurchases? sample = this.sample;
-                SupplierBillDetail? value;
-                if (sample == null)
-                    value = null;
-                else
-                    value = sample.BillDetails!.GetValueOrDefault<Guid, SupplierBillDetail>(billId);
-                return value;
+                return sample?.BillDetails.GetValueOrDefault(billId);
             }
             else
             {
                 IPurchaseReader? reader = this.reader;
-                SupplierBillDetail? supplierBillDetail;
                 if (reader == null)
                 {
-                    supplierBillDetail = null;
+                    return null;
                 }
                 else
                 {
                     int loadGeneration = this.loadGeneration;
-                    CellResult<SupplierBillDetail> cellResult = await reader.GetBillAsync(billId, default(CancellationToken));
-                    supplierBillDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
+                    CellResult<SupplierBillDetail> cellResult = await reader.GetBillAsync(billId);
+                    return cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
-                return supplierBillDetail;
             }
         }
         /// <summary>
@@ -95,29 +79,21 @@ namespace Dalvodor.Windows.ClientGate.Views
         {
             if (!live)
             {
-                SamplePurchases? sample = this.sample;
-                GoodsReceiptDetail? value;
-                if (sample == null)
-                    value = null;
-                else
-                    value = sample.ReceiptDetails!.GetValueOrDefault<Guid, GoodsReceiptDetail>(receiptId);
-                return value;
+                return sample?.ReceiptDetails.GetValueOrDefault(receiptId);
             }
             else
             {
                 IPurchaseReader? reader = this.reader;
-                GoodsReceiptDetail? goodsReceiptDetail;
                 if (reader == null)
                 {
-                    goodsReceiptDetail = null;
+                    return null;
                 }
                 else
                 {
                     int loadGeneration = this.loadGeneration;
-                    CellResult<GoodsReceiptDetail> cellResult = await reader.GetReceiptAsync(receiptId, default(CancellationToken));
-                    goodsReceiptDetail = cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
+                    CellResult<GoodsReceiptDetail> cellResult = await reader.GetReceiptAsync(receiptId);
+                    return cellResult.Ok && loadGeneration == this.loadGeneration && reader == this.reader ? cellResult.Value : null;
                 }
-                return goodsReceiptDetail;
             }
         }
         /// <summary>
@@ -155,7 +131,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     // The first registration's state code stands for the supplier; a party with
                     // none is treated as unregistered, which the hint below reports as charging no
                     // GST.
-                    supplierState = supplier == null || supplier.Registrations == null || supplier.Registrations.Count <= 0 ? (string?)null : supplier.Registrations[0].StateCode;
+                    supplierState = supplier == null || supplier.Registrations == null || supplier.Registrations.Count <= 0 ? null : supplier.Registrations[0].StateCode;
                     orderTermsText = supplier?.CurrentSupplierTerms == null ? "Payment on the company's usual terms; set this supplier's own in Master data." : $"Payment within {supplier!.CurrentSupplierTerms!.CreditDays} days of the bill, the supplier's terms.";
                     // Both GSTIN branches index Registrations[0]; they are reached only when
                     // supplierState is non-null, which needs at least one registration.
@@ -185,8 +161,8 @@ namespace Dalvodor.Windows.ClientGate.Views
                     PaneFacts.Heading(this, DetailHost, "Invoice");
                     PaneFacts.PillFact(this, DetailHost, "State", row.StateLabel, Tone(row.StateTone));
                     PaneFacts.Fact(this, DetailHost, "Supplier's no.", $"{billDetail.SupplierInvoiceNumber} of {billDetail.SupplierInvoiceDate:dd MMM yyyy}", false);
-                    PaneFacts.Fact(this, DetailHost, "Bill date", billDetail.BillDate.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
-                    PaneFacts.Fact(this, DetailHost, "Due on", billDetail.DueOn.ToString("dd MMM yyyy", (IFormatProvider)CultureInfo.CurrentCulture), false);
+                    PaneFacts.Fact(this, DetailHost, "Bill date", billDetail.BillDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture), false);
+                    PaneFacts.Fact(this, DetailHost, "Due on", billDetail.DueOn.ToString("dd MMM yyyy", CultureInfo.CurrentCulture), false);
                     PaneFacts.Fact(this, DetailHost, "Goods", PurchaseWords.Rupees(billDetail.TaxableMinor), false);
                     // TaxSplit picks the layout: "intra" shows CGST and SGST, "inter" shows IGST,
                     // and any other value shows no GST.
@@ -197,7 +173,7 @@ namespace Dalvodor.Windows.ClientGate.Views
                     else
                         PaneFacts.Fact(this, DetailHost, "GST", "none", false);
                     if (billDetail.RoundOffMinor != 0L)
-                        PaneFacts.Fact(this, DetailHost, "Round-off", ((Decimal)billDetail.RoundOffMinor / new Decimal(100)).ToString("+0.00;−0.00"), false);
+                        PaneFacts.Fact(this, DetailHost, "Round-off", (billDetail.RoundOffMinor / 100m).ToString("+0.00;−0.00"), false);
                     PaneFacts.Fact(this, DetailHost, "Total", PurchaseWords.Rupees(billDetail.TotalMinor), false);
                     // Paid and owing are shown only for posted bills; a reversed bill has nothing
                     // outstanding to chase.
@@ -215,15 +191,14 @@ namespace Dalvodor.Windows.ClientGate.Views
                     PaneFacts.Heading(this, DetailHost, "Lines");
                     // The item code stands in when a line has no name; the rate is in minor units,
                     // so 12550 shows as ₹125.50.
-                    this.Lines((IEnumerable<PaneLine>)billDetail.Lines.Select<SupplierBillLine, PaneLine>((Func<SupplierBillLine, PaneLine>)(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / new Decimal(100)):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax")))));
+                    this.Lines(billDetail.Lines.Select(line => new PaneLine(line.ItemName ?? line.ItemCode, string.Create(CultureInfo.CurrentCulture, $"{PurchaseWords.Quantity(line.Quantity, line.UqcCode)} × ₹{(line.RateMinor / 100m):N2}  ·  {PurchaseWords.TaxRateLabel(line.TaxRateBp)}"), PurchaseWords.Rupees(line.TaxableMinor), string.Create(CultureInfo.CurrentCulture, $"+ {PurchaseWords.Rupees(line.TaxMinor)} tax"))));
                     PaneFacts.Heading(this, DetailHost, "Chain");
                     // Several lines can come from the same receipt, so each receipt is linked
                     // once, labelled with the number from its first line.
-                    foreach (Guid receiptId in billDetail.Lines.Select<SupplierBillLine, Guid>((Func<SupplierBillLine, Guid>)(line => line.ReceiptId)).Distinct<Guid>())
+                    foreach (Guid receiptId in billDetail.Lines.Select(line => line.ReceiptId).Distinct())
                     {
-                        Guid link = receiptId;
-                        string number = billDetail.Lines.First<SupplierBillLine>((Func<SupplierBillLine, bool>)(line => line.ReceiptId == link)).ReceiptNumber;
-                        this.Link("receipt", link, $"Receipt {number}");
+                        string number = billDetail.Lines.First(line => line.ReceiptId == receiptId).ReceiptNumber;
+                        this.Link("receipt", receiptId, $"Receipt {number}");
                     }
                     // Any state other than posted is worded as reversed here.
                     if (billDetail.Settlements.Count == 0)
@@ -232,16 +207,15 @@ namespace Dalvodor.Windows.ClientGate.Views
                     {
                         // The payment number comes from the loaded book; when the book is absent
                         // or does not hold this payment the link falls back to the word "Payment".
-                        SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault<SupplierPayment>((Func<SupplierPayment, bool>)(payment => payment.PaymentId == settlement.PaymentId));
-                        string str = supplierPayment?.Number ?? "Payment";
-                        DateOnly paidOn = settlement.PaidOn;
-                        string text1 = paidOn.ToString("dd MMM");
-                        string text2 = PurchaseWords.Rupees(settlement.AmountMinor);
+                        SupplierPayment? supplierPayment = book?.Payments.FirstOrDefault(payment => payment.PaymentId == settlement.PaymentId);
+                        string paymentNumber = supplierPayment?.Number ?? "Payment";
+                        string paidOn = settlement.PaidOn.ToString("dd MMM");
+                        string amount = PurchaseWords.Rupees(settlement.AmountMinor);
                         string reference = settlement.Reference;
                         // The reference is appended only when present, so no dangling separator is
                         // left.
-                        string str1 = reference != null && reference.Length > 0 ? "  ·  " + settlement.Reference : string.Empty;
-                        this.Link("payment", settlement.PaymentId, $"{str}  ·  {text1}  ·  {text2}{str1}");
+                        string referencePart = reference != null && reference.Length > 0 ? "  ·  " + settlement.Reference : string.Empty;
+                        this.Link("payment", settlement.PaymentId, $"{paymentNumber}  ·  {paidOn}  ·  {amount}{referencePart}");
                     }
                 }
             }
