@@ -527,7 +527,7 @@ internal sealed class Composer
         // width when its field shows again.
         GridLength[] original = grid.ColumnDefinitions.Select(column => column.Width).ToArray();
         DependencyPropertyDescriptor watch = DependencyPropertyDescriptor.FromProperty(UIElement.VisibilityProperty, typeof(UIElement));
-        foreach (UIElement child in ((Panel)grid).Children.OfType<UIElement>())
+        foreach (UIElement child in grid.Children.OfType<UIElement>())
         {
             watch.AddValueChanged(child, Restretch);
         }
@@ -540,13 +540,13 @@ internal sealed class Composer
             // This collects the columns of children that are not visible. For example, with four
             // columns, a hidden field in column 2 and nothing in column 3, both get width 0. Once
             // no child is hidden, all four columns return to their original widths.
-            HashSet<int> populated = [.. ((Panel)grid).Children.OfType<UIElement>()
+            HashSet<int> populated = [.. grid.Children.OfType<UIElement>()
                 .Where(child => child.Visibility != Visibility.Visible)
                 .Select(Grid.GetColumn)];
             bool fused = populated.Count > 0;
             for (int column = 0; column < original.Length; column++)
             {
-                bool hasChild = ((Panel)grid).Children.OfType<UIElement>()
+                bool hasChild = grid.Children.OfType<UIElement>()
                     .Any(child => Grid.GetColumn(child) == column);
                 // A column holding a hidden field collapses; while any does, so do empty columns.
                 grid.ColumnDefinitions[column].Width = populated.Contains(column) ? new GridLength(0)

@@ -38,7 +38,7 @@ public static class BusinessPrints
 	/// <summary>
 	/// Rates are in basis points, e.g. 1800 becomes "18%" and 250 becomes "2.5%".
 	/// </summary>
-	private static string Percent(int basisPoints) => ((decimal)basisPoints / 100).ToString("0.##", India) + "%";
+	private static string Percent(int basisPoints) => (basisPoints / 100m).ToString("0.##", India) + "%";
 
 	/// <summary>
 	/// A prefix ending in '/' or '-' is joined directly, e.g. "DN/" and 12 give "DN/12"; otherwise
@@ -189,7 +189,7 @@ public static class BusinessPrints
 			var g = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
 			// The product is in checked long arithmetic before the division, so an overflow throws
 			// instead of printing a wrapped amount.
-			var t = (long)decimal.Round((decimal)checked(g * line.TaxRateBp) / 10_000, 0, MidpointRounding.AwayFromZero);
+			var t = (long)decimal.Round(checked(g * line.TaxRateBp) / 10_000m, 0, MidpointRounding.AwayFromZero);
 			goods = checked(goods + g);
 			tax = checked(tax + t);
 			rows.Add(
@@ -322,7 +322,7 @@ public static class BusinessPrints
 		foreach (var line in order.Lines)
 		{
 			var g = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
-			var t = line.TaxRateBp is { } rate ? (long)decimal.Round((decimal)checked(g * rate) / 10_000, 0, MidpointRounding.AwayFromZero) : 0;
+			var t = line.TaxRateBp is { } rate ? (long)decimal.Round(checked(g * rate) / 10_000m, 0, MidpointRounding.AwayFromZero) : 0;
 			goods = checked(goods + g);
 			tax = checked(tax + t);
 			rows.Add(

@@ -1148,7 +1148,7 @@ public partial class MainWindow : Window
                      : report.Detail.Contains("no longer accepted", StringComparison.Ordinal) ||
                        report.Detail.Contains("has ended", StringComparison.Ordinal)
                        ? "Your earlier sign-in has ended. Please sign in again."
-                       : (string?)null;
+                       : null;
 
         Gate.Render(
             mode,

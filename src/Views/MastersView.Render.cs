@@ -771,7 +771,7 @@ public partial class MastersView
     /// that rounds half away from zero.
     /// </summary>
     private static string LedgerMoney(long minor)
-        => "₹" + ((decimal)minor / 100m).ToString("N0", CultureInfo.CurrentCulture);
+        => "₹" + (minor / 100m).ToString("N0", CultureInfo.CurrentCulture);
 
     private StackPanel Section(string title, IReadOnlyList<(string Label, string Text)> rows)
     {
