@@ -322,7 +322,7 @@ public partial class MastersView
         // Detail and its revision history are two reads, each guarded against
         // a reload or another selection landing in between.
         var generation = bindingGeneration;
-        var detail = await masters.GetItemAsync(row.ItemId, CancellationToken.None);
+        var detail = await masters.GetItemAsync(row.ItemId);
         if (generation != bindingGeneration || !ReferenceEquals(masters, reader)
             || ItemGrid.SelectedItem is not ItemSummary current
             || current.ItemId != row.ItemId)
@@ -330,7 +330,7 @@ public partial class MastersView
             return;
         }
 
-        var history = await masters.ListItemRevisionsAsync(row.ItemId, CancellationToken.None);
+        var history = await masters.ListItemRevisionsAsync(row.ItemId);
         if (generation != bindingGeneration || !ReferenceEquals(masters, reader)
             || ItemGrid.SelectedItem is not ItemSummary again
             || again.ItemId != row.ItemId)
@@ -367,7 +367,7 @@ public partial class MastersView
 
         // Party selection does not check the binding generation, only that the reader and the
         // selected row are unchanged.
-        var detail = await masters.GetPartyAsync(row.PartyId, CancellationToken.None);
+        var detail = await masters.GetPartyAsync(row.PartyId);
         if (!ReferenceEquals(masters, reader)
             || PartyGrid.SelectedItem is not PartySummary current
             || current.PartyId != row.PartyId)
@@ -719,8 +719,7 @@ public partial class MastersView
                     selected.PartyId,
                     key,
                     DateOnly.FromDateTime(dateValue),
-                    creditDays,
-                    default);
+                    creditDays);
                 // If the binding moved while the save was in flight, nothing here is touched; the
                 // save button stays disabled on the abandoned panel.
                 if (generation != bindingGeneration || !canWrite
@@ -744,7 +743,7 @@ public partial class MastersView
                 // without a full reload.
                 if (result.Ok && this.party?.PartyId == selected.PartyId)
                 {
-                    var reread = await masters.GetPartyAsync(selected.PartyId, default);
+                    var reread = await masters.GetPartyAsync(selected.PartyId);
                     if (generation != bindingGeneration || !canWrite
                         || reader is null || !ReferenceEquals(masters, reader))
                     {
