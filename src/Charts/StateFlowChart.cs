@@ -92,7 +92,6 @@ internal static class StateFlowChart
             Grid.SetColumn(counts, 2);
             row.Children.Add(counts);
 
-            var state0 = state;
             // The whole row is the drill target, and it opens the register filtered to this
             // state's name.
             host.Children.Add(ChartPrimitives.Action(
@@ -100,7 +99,7 @@ internal static class StateFlowChart
                 row,
                 $"Show the {state.Count:N0} cells in the {state.State} state",
                 $"Show the {state.Count:N0} cells in the {state.State} state",
-                () => onDrill(new RegisterDrill(DrillDimension.State, state0.State))));
+                () => onDrill(new RegisterDrill(DrillDimension.State, state.State))));
         }
 
         return host;

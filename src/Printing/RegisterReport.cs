@@ -192,8 +192,7 @@ internal sealed class RegisterReport : DocumentPaginator
 			row.Children.Add(cell);
 		}
 
-		var border = new Border { Child = row, BorderBrush = RuleBrush, BorderThickness = new Thickness(0, 0, 0, 0.8) };
-		return border;
+		return new Border { Child = row, BorderBrush = RuleBrush, BorderThickness = new Thickness(0, 0, 0, 0.8) };
 	}
 
 	private static Grid Row(CellUnitRow source)

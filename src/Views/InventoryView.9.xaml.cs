@@ -266,7 +266,7 @@ public partial class InventoryView : UserControl
             var summaryTask = stock.SummarizeAsync(entityLoaded.LegalEntityId);
             var locationTask = stock.ListLocationsAsync(entityLoaded.LegalEntityId, null);
             var registerTask = stock.ListMovementsAsync(new MovementFilter(entityLoaded.LegalEntityId, Limit: 200));
-            var storeTask = masters is null ? null : masters.ListWarehousesAsync(null);
+            var storeTask = masters?.ListWarehousesAsync(null);
             await Task.WhenAll(storeTask is null
                 ? new Task[] { summaryTask, locationTask, registerTask }
                 : new Task[] { summaryTask, locationTask, registerTask, storeTask });
