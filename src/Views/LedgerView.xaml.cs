@@ -61,7 +61,7 @@ public partial class LedgerView
 
         // The day book is grouped by business date. The period and the register decide what it shows,
         // so changing either refreshes from the cell rather than filtering what is already here.
-        ((CollectionView)VoucherGrid.Items).GroupDescriptions.Add(new PropertyGroupDescription(nameof(VoucherSummary.BusinessDate)));
+        VoucherGrid.Items.GroupDescriptions.Add(new PropertyGroupDescription(nameof(VoucherSummary.BusinessDate)));
 
         Theme.Changed += OnThemeChanged;
         Unloaded += (_, _) =>
