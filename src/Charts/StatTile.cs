@@ -29,14 +29,14 @@ internal static class StatTile
         var stack = new StackPanel();
         stack.Children.Add(ChartPrimitives.Text(scope, label, "TileLabel"));
 
-        var value0 = ChartPrimitives.Text(scope, value, "TileValue");
+        var figure = ChartPrimitives.Text(scope, value, "TileValue");
         // A Neutral tile keeps TileValue's own colour.
         if (tone != TileTone.Neutral)
         {
-            value0.SetResourceReference(TextBlock.ForegroundProperty, InkFor(tone));
+            figure.SetResourceReference(TextBlock.ForegroundProperty, InkFor(tone));
         }
 
-        stack.Children.Add(value0);
+        stack.Children.Add(figure);
 
         // The annotation's own line, and its own mark when the tile has a tone.
         if (note is not null)

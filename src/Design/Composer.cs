@@ -197,13 +197,13 @@ internal sealed class Composer
             .FirstOrDefault(child => child is TextBlock block && block.Name == "PreviewNote");
 
         // The footer: the summary band on the left, the buttons on the right.
-        var band2 = new Border
+        var footer = new Border
         {
             BorderThickness = new Thickness(0, 1, 0, 0),
             Padding = new Thickness(0, 12, 0, 0),
             Margin = new Thickness(0, 12, 0, 0),
         };
-        band2.SetResourceReference(Border.BorderBrushProperty, "Line");
+        footer.SetResourceReference(Border.BorderBrushProperty, "Line");
 
         var foot = new Grid();
         foot.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -239,7 +239,7 @@ internal sealed class Composer
             Grid.SetColumn(bar, 1);
             foot.Children.Add(bar);
         }
-        band2.Child = foot;
+        footer.Child = foot;
 
         var workspace = new StackPanel();
         WrapPanel? fieldGroup = null;
@@ -344,13 +344,13 @@ internal sealed class Composer
         };
         // DockPanel fills with its last child, so the scroller, added last, takes the height left
         // between the title block at the top and the footer at the bottom.
-        var recto = new DockPanel();
+        var layout = new DockPanel();
         DockPanel.SetDock(inner, Dock.Top);
-        DockPanel.SetDock(band2, Dock.Bottom);
-        recto.Children.Add(inner);
-        recto.Children.Add(band2);
-        recto.Children.Add(scroller);
-        card.Child = recto;
+        DockPanel.SetDock(footer, Dock.Bottom);
+        layout.Children.Add(inner);
+        layout.Children.Add(footer);
+        layout.Children.Add(scroller);
+        card.Child = layout;
         card.Padding = new Thickness(20, 16, 24, 16);
         card.Margin = new Thickness(0);
     }
@@ -540,16 +540,16 @@ internal sealed class Composer
             // This collects the columns of children that are not visible. For example, with four
             // columns, a hidden field in column 2 and nothing in column 3, both get width 0. Once
             // no child is hidden, all four columns return to their original widths.
-            HashSet<int> populated = [.. grid.Children.OfType<UIElement>()
+            HashSet<int> hidden = [.. grid.Children.OfType<UIElement>()
                 .Where(child => child.Visibility != Visibility.Visible)
                 .Select(Grid.GetColumn)];
-            bool fused = populated.Count > 0;
+            bool fused = hidden.Count > 0;
             for (int column = 0; column < original.Length; column++)
             {
                 bool hasChild = grid.Children.OfType<UIElement>()
                     .Any(child => Grid.GetColumn(child) == column);
                 // A column holding a hidden field collapses; while any does, so do empty columns.
-                grid.ColumnDefinitions[column].Width = populated.Contains(column) ? new GridLength(0)
+                grid.ColumnDefinitions[column].Width = hidden.Contains(column) ? new GridLength(0)
                     : !hasChild && fused ? new GridLength(0)
                     : original[column];
             }

@@ -186,21 +186,21 @@ public static class BusinessPrints
 			// Each line value is rounded to whole paise before tax, and tax is worked on that
 			// rounded value, so the printed totals add up line by line. For example, 3 at 333.335
 			// paise gives 1000.005, rounded to 1000; at 1800 bp, tax is 1000 × 1800 / 10000 = 180.
-			var g = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
+			var lineValue = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
 			// The product is in checked long arithmetic before the division, so an overflow throws
 			// instead of printing a wrapped amount.
-			var t = (long)decimal.Round(checked(g * line.TaxRateBp) / 10_000m, 0, MidpointRounding.AwayFromZero);
-			goods = checked(goods + g);
-			tax = checked(tax + t);
+			var lineTax = (long)decimal.Round(checked(lineValue * line.TaxRateBp) / 10_000m, 0, MidpointRounding.AwayFromZero);
+			goods = checked(goods + lineValue);
+			tax = checked(tax + lineTax);
 			rows.Add(
 			[
 				line.LineNo.ToString(India),
 				(line.ItemName ?? line.ItemCode) + "\n" + line.ItemCode,
 				Quantity(line.Quantity, line.UqcCode),
 				Rate(line.RateMinor),
-				Money(g),
-				Percent(line.TaxRateBp) + "\n" + Money(t),
-				Money(checked(g + t)),
+				Money(lineValue),
+				Percent(line.TaxRateBp) + "\n" + Money(lineTax),
+				Money(checked(lineValue + lineTax)),
 			]);
 		}
 
@@ -321,19 +321,19 @@ public static class BusinessPrints
 		var rows = new List<IReadOnlyList<string>>();
 		foreach (var line in order.Lines)
 		{
-			var g = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
-			var t = line.TaxRateBp is { } rate ? (long)decimal.Round(checked(g * rate) / 10_000m, 0, MidpointRounding.AwayFromZero) : 0;
-			goods = checked(goods + g);
-			tax = checked(tax + t);
+			var lineValue = (long)decimal.Round(line.Quantity * line.RateMinor, 0, MidpointRounding.AwayFromZero);
+			var lineTax = line.TaxRateBp is { } rate ? (long)decimal.Round(checked(lineValue * rate) / 10_000m, 0, MidpointRounding.AwayFromZero) : 0;
+			goods = checked(goods + lineValue);
+			tax = checked(tax + lineTax);
 			rows.Add(
 			[
 				line.LineNo.ToString(India),
 				(line.ItemName ?? line.ItemCode) + "\n" + line.ItemCode + (line.HsnCode is { Length: > 0 } hsn ? "  ·  HSN " + hsn : string.Empty),
 				Quantity(line.Quantity, line.UqcCode),
 				Rate(line.ListRateMinor ?? line.RateMinor) + (line.DiscountBp > 0 ? "\nless " + Percent(line.DiscountBp) : string.Empty),
-				Money(g),
-				line.TaxRateBp is { } shown ? Percent(shown) + "\n" + Money(t) : "—",
-				Money(checked(g + t)),
+				Money(lineValue),
+				line.TaxRateBp is { } shown ? Percent(shown) + "\n" + Money(lineTax) : "—",
+				Money(checked(lineValue + lineTax)),
 			]);
 		}
 
@@ -472,11 +472,11 @@ public static class BusinessPrints
 
 		// With a posted debit note that carries an amount, the GST reversed and the debit print under
 		// the value; otherwise the value only.
-		var credit = posted?.CrossReferenceMinor is { } posted1 && posted1 > 0 ? posted1 : (long?)null;
+		var debit = posted?.CrossReferenceMinor is { } amount && amount > 0 ? amount : (long?)null;
 		// The pre-GST value is the bold line only when no debit amount follows it; otherwise
 		// "Debit" takes the bold.
-		var totals = new List<PrintedTotal> { new("Value before GST", Money(goods), credit is null) };
-		if (credit is { } total)
+		var totals = new List<PrintedTotal> { new("Value before GST", Money(goods), debit is null) };
+		if (debit is { } total)
 		{
 			// The reversed GST is taken as the posted debit less the summed line values, so any
 			// rounding in the posted note lands in this line rather than in the goods value.
@@ -502,7 +502,7 @@ public static class BusinessPrints
 				new PrintedColumn("Rate", 96, true),
 				new PrintedColumn("Value", 106, true),
 			],
-			rows, totals, IndianWords.Rupees(credit ?? goods),
+			rows, totals, IndianWords.Rupees(debit ?? goods),
 			new[]
 			{
 				"Reason: " + purchaseReturn.Reason,

@@ -54,13 +54,13 @@ public sealed class TenantDocumentRow
     {
         get
         {
-            var b = Document.SizeBytes;
+            var bytes = Document.SizeBytes;
             // For example, 1023 gives "1023 B", 2048 gives "2 KiB" and 1,572,864 gives "1.5 MiB".
-            return b switch
+            return bytes switch
             {
-                < 1024 => $"{b} B",
-                < 1024 * 1024 => $"{b / 1024.0:N0} KiB",
-                _ => $"{b / (1024.0 * 1024.0):N1} MiB",
+                < 1024 => $"{bytes} B",
+                < 1024 * 1024 => $"{bytes / 1024.0:N0} KiB",
+                _ => $"{bytes / (1024.0 * 1024.0):N1} MiB",
             };
         }
     }

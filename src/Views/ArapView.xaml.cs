@@ -75,10 +75,10 @@ public partial class ArapView : UserControl
         ArgumentNullException.ThrowIfNull(who);
         // Without ledger.read the view is bound with no reader, ledger or entity, so nothing can
         // be read or submitted.
-        var financialaccess = who.Can("ledger.read");
-        source = financialaccess ? source : null;
-        accounts = financialaccess ? accounts : null;
-        scope = financialaccess ? scope : null;
+        var canReadLedger = who.Can("ledger.read");
+        source = canReadLedger ? source : null;
+        accounts = canReadLedger ? accounts : null;
+        scope = canReadLedger ? scope : null;
         // Invalidates any reads or submissions still in flight against the previous binding.
         generation++;
         selection++;

@@ -185,8 +185,8 @@ public partial class CompanyFilesView : UserControl
     [SuppressMessage("Maintainability", "CA1502", Justification = "Lays out the tree, the counts and the empty states together.")]
     void Render()
     {
-        var document = listing;
-        StorageCard.Visibility = document is not null && !document.StorageConnected
+        var loaded = listing;
+        StorageCard.Visibility = loaded is not null && !loaded.StorageConnected
             ? Visibility.Visible : Visibility.Collapsed;
         RenderWriteAccess();
         RefreshButton.IsEnabled = reader is not null && !mutating;
@@ -195,20 +195,20 @@ public partial class CompanyFilesView : UserControl
         // assignment would run OnFolderChanged, which clears the chosen file.
         FolderList.SelectionChanged -= OnFolderChanged;
         FolderList.Items.Clear();
-        if (document is null)
+        if (loaded is null)
         {
             FileList.Items.Clear();
             FolderList.SelectionChanged += OnFolderChanged;
             return;
         }
 
-        var visible = document.Files.Where(file => file.State == "stored").ToArray();
-        var binned = document.Files.Count(file => file.State == "binned");
+        var visible = loaded.Files.Where(file => file.State == "stored").ToArray();
+        var binned = loaded.Files.Count(file => file.State == "binned");
         List<InsightItem> insights =
         [
             new InsightItem(visible.Length.ToString("N0", CultureInfo.CurrentCulture), visible.Length == 1 ? "file" : "files"),
             new InsightItem(FileTypes.Size(visible.Sum(file => file.SizeBytes)), "kept"),
-            new InsightItem(document.Folders.Count.ToString("N0", CultureInfo.CurrentCulture), document.Folders.Count == 1 ? "folder" : "folders"),
+            new InsightItem(loaded.Folders.Count.ToString("N0", CultureInfo.CurrentCulture), loaded.Folders.Count == 1 ? "folder" : "folders"),
         ];
         if (binned > 0)
         {
@@ -219,7 +219,7 @@ public partial class CompanyFilesView : UserControl
 
         // The smart folders first, then the real ones depth first.
         FolderList.Items.Add(FolderItem(AllGlyph, "All files", visible.Length, AllFiles));
-        foreach (var (folder, depth) in Tree(document.Folders))
+        foreach (var (folder, depth) in Tree(loaded.Folders))
         {
             FolderList.Items.Add(FolderItem(FolderGlyph, folder.Name,
                 visible.Count(file => file.FolderId == folder.FolderId), folder, depth));
@@ -271,21 +271,21 @@ public partial class CompanyFilesView : UserControl
 
     void RenderFiles()
     {
-        var company = listing;
+        var loaded = listing;
         // Clearing the list and setting SelectedItem both raise OnFileChanged, which overwrites
         // selected, so the chosen file is captured first.
         var keep = selected;
         FileList.Items.Clear();
-        if (company is null)
+        if (loaded is null)
         {
             return;
         }
 
         IEnumerable<StoredFile> files = view switch
         {
-            FileFolder folder => company.Files.Where(file => file.State == "stored" && file.FolderId == folder.FolderId),
-            _ when ReferenceEquals(view, Bin) => company.Files.Where(file => file.State == "binned"),
-            _ => company.Files.Where(file => file.State == "stored"),
+            FileFolder folder => loaded.Files.Where(file => file.State == "stored" && file.FolderId == folder.FolderId),
+            _ when ReferenceEquals(view, Bin) => loaded.Files.Where(file => file.State == "binned"),
+            _ => loaded.Files.Where(file => file.State == "stored"),
         };
         // An empty search matches every name, since Contains("") is true.
         var search = SearchInput.Text.Trim();
@@ -302,7 +302,7 @@ public partial class CompanyFilesView : UserControl
         EmptyText.Text = search.Length > 0
             ? "No file names match. Clear the search or choose another folder."
             : ReferenceEquals(view, Bin) ? "Nothing is in the bin."
-            : company.StorageConnected && canWrite
+            : loaded.StorageConnected && canWrite
             ? "No files here yet. Press Upload, or drag files from a folder on your computer and drop them here."
             : "No files here yet.";
         // Keep the chosen file if it is still shown, so the details pane does not jump about. No
@@ -469,7 +469,7 @@ public partial class CompanyFilesView : UserControl
         {
             // The shell hands the mail URI to the default email app. The returned process handle
             // is only disposed.
-            using var window = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            using var process = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
             ShowOutcome("An email draft was requested. Review it in your email app before sending. Dalvodor has not sent a report.", false);
         }
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)

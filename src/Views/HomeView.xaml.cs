@@ -260,9 +260,9 @@ public partial class HomeView : UserControl
         foreach (SetupStep step in steps)
         {
             number++;
-            bool done_ = step.Done;
-            Border marker = Chip(this, done_ ? "OkSoft" : "TintSetupSoft");
-            if (done_)
+            bool stepDone = step.Done;
+            Border marker = Chip(this, stepDone ? "OkSoft" : "TintSetupSoft");
+            if (stepDone)
             {
                 marker.Child = Glyph(this, "\uE73E", "Ok");
             }
@@ -278,8 +278,8 @@ public partial class HomeView : UserControl
             SetupSteps.Children.Add(Row(marker,
                 step.Title,
                 step.Detail,
-                word: done_ ? "Done" : "Open",
-                ink: done_ ? "Ok" : "Accent",
+                word: stepDone ? "Done" : "Open",
+                ink: stepDone ? "Ok" : "Accent",
                 step.Target));
         }
     }

@@ -1002,7 +1002,7 @@ public partial class InventoryView : UserControl
     /// </summary>
     async void OnPrintStockClicked(object sender, RoutedEventArgs e)
     {
-        var drawn = !live ? "Sample tenant" : entity?.EntityName ?? "Stock";
+        var entityName = !live ? "Sample tenant" : entity?.EntityName ?? "Stock";
         // The report takes every line in code order, whatever view or search is showing.
         var rows = lines
             .OrderBy(static line => line.Code, StringComparer.Ordinal)
@@ -1013,7 +1013,7 @@ public partial class InventoryView : UserControl
                 line.ReorderLevel, line.IsBelowReorder))
             .ToList();
         Guid? legalEntityId = live ? entity?.LegalEntityId : null;
-        var document = await BusinessPrints.StockListAsync(rows, legalEntityId, drawn, DateTimeOffset.Now);
+        var document = await BusinessPrints.StockListAsync(rows, legalEntityId, entityName, DateTimeOffset.Now);
         PrintPreviewWindow.Show(document);
     }
 
@@ -1066,10 +1066,10 @@ public partial class InventoryView : UserControl
     void OnExportClicked(object sender, RoutedEventArgs e)
     {
         var taken = DateTimeOffset.Now;
-        var drawn = live ? entity?.EntityName ?? "stock" : "sample tenant";
+        var entityName = live ? entity?.EntityName ?? "stock" : "sample tenant";
         var dialog = new SaveFileDialog
         {
-            FileName = StockValuationCsv.SuggestedFileName(drawn, taken),
+            FileName = StockValuationCsv.SuggestedFileName(entityName, taken),
             Filter = "Comma-separated values|*.csv|All files|*.*",
             DefaultExt = ".csv",
         };
@@ -1086,7 +1086,7 @@ public partial class InventoryView : UserControl
                 line.OnHold, line.Rejected, line.AverageCost, line.Value,
                 line.ReorderLevel, line.IsBelowReorder))
             .ToList();
-        var document = StockValuationCsv.Write(drawn, taken, rows);
+        var document = StockValuationCsv.Write(entityName, taken, rows);
         try
         {
             File.WriteAllText(dialog.FileName, document, RegisterCsv.FileEncoding);
@@ -1484,12 +1484,12 @@ public partial class InventoryView : UserControl
                 if (failure.Code == "inventory_insufficient_stock")
                 {
                     // What this screen last read for the position, beside the refusal.
-                    var withdrawn = OnHandThere(form is StockForm.Release or StockForm.Scrap
+                    var heldThere = OnHandThere(form is StockForm.Release or StockForm.Scrap
                         ? source?.Key ?? "available"
                         : "available");
                     // "is" is used only for exactly one unit; every other figure, zero included,
                     // reads "are".
-                    explained += $" {StockLine.Quantity(withdrawn, line.Uom)} {(withdrawn == decimal.One ? "is" : "are")} there now.";
+                    explained += $" {StockLine.Quantity(heldThere, line.Uom)} {(heldThere == decimal.One ? "is" : "are")} there now.";
                 }
                 ShowWriteResult(explained, refused: true, code: failure.Code);
                 return;

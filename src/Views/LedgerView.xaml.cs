@@ -591,11 +591,11 @@ public partial class LedgerView
         }
 
         // A voucher without a fiscal number is named by the start of its id — never a blank, never "#0".
-        var eraCode = voucher.FiscalNumber is { } fiscal
+        var numberLabel = voucher.FiscalNumber is { } fiscal
             ? $"#{fiscal}"
             : voucher.VoucherId.ToString("N")[..8];
 
-        DetailHeader.Children.Add(ChartPrimitives.Text(this, $"{LedgerLabels.VoucherType(voucher.VoucherType)} {eraCode}  ·  {voucher.BusinessDate:dd MMM yyyy}", "CardTitle"));
+        DetailHeader.Children.Add(ChartPrimitives.Text(this, $"{LedgerLabels.VoucherType(voucher.VoucherType)} {numberLabel}  ·  {voucher.BusinessDate:dd MMM yyyy}", "CardTitle"));
         var note = ChartPrimitives.Text(this, $"Posted {voucher.PostedAt.ToLocalTime():dd MMM yyyy HH:mm} by {LedgerLabels.Subject(voucher.ActorSubject)}{(voucher.ReversalOf is { } reversed ? $"  ·  reverses {reversed.ToString("N")[..8]}" : string.Empty)}", "CardNote");
         note.Margin = new Thickness(0, 3, 0, 0);
         DetailHeader.Children.Add(note);

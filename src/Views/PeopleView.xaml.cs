@@ -150,12 +150,12 @@ public partial class PeopleView
         RefreshButton.IsEnabled = false;
         // A null answer from the loader means this read produced nothing to show, and the screen
         // keeps its current state.
-        var load2 = await directory.ReadAsync();
+        var answer = await directory.ReadAsync();
         // Both checks are needed: the generation catches a newer read on the same reader, the
         // reference check catches a rebind that arrived between the read and its answer.
-        if (load2 is null || load != generation || !ReferenceEquals(source, reader)) return;
+        if (answer is null || load != generation || !ReferenceEquals(source, reader)) return;
         RefreshButton.IsEnabled = true;
-        var result = load2.People;
+        var result = answer.People;
         // The catalogue is reset only after the answer is known to be current, so a dropped answer
         // cannot wipe the catalogue of the newer read.
         roleCatalog = null;
@@ -179,16 +179,16 @@ public partial class PeopleView
             directoryReady = result.Ok;
         }
 
-        var cations = load2.Catalog;
+        var catalog = answer.Catalog;
         // A 404 on the catalogue is read as a server without custom roles; role assignment stays
         // possible through legacyRoleCatalog with built-in roles only.
-        if (cations.Failure?.Status == 404)
+        if (catalog.Failure?.Status == 404)
         {
             legacyRoleCatalog = true;
             RoleCatalogNote.Text = "This server does not support custom roles yet. The built-in job roles remain available.";
             RoleCatalogNote.Visibility = Visibility.Visible;
         }
-        else if (cations.Failure is { } failure)
+        else if (catalog.Failure is { } failure)
         {
             // The stronger sign-in card can come from the catalogue alone, and because
             // CanManagePeople checks that card, it disables actions even when the person list
@@ -199,8 +199,8 @@ public partial class PeopleView
             RoleCatalogNote.ToolTip = failure.Code;
             RoleCatalogNote.Visibility = Visibility.Visible;
         }
-        else if (RoleCatalogRules.IsUsable(cations.Value!))
-            roleCatalog = cations.Value;
+        else if (RoleCatalogRules.IsUsable(catalog.Value!))
+            roleCatalog = catalog.Value;
         else
         {
             RoleCatalogNote.Text = "The role catalogue could not be verified. Refresh People before changing access.";

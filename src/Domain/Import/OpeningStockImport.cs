@@ -125,9 +125,9 @@ public static class OpeningStockImport
 			// Counts identical lines in file order, so the first copy gets 1 and the second gets
 			// 2. The row number is left out, so moving rows keeps the same identities. Overflow
 			// past int.MaxValue throws instead of wrapping.
-			var occurrence_ = checked(occurrence.GetValueOrDefault(stable) + 1);
-			occurrence[stable] = occurrence_;
-			var identity = stable + US + occurrence_.ToString(CultureInfo.InvariantCulture);
+			var copyNumber = checked(occurrence.GetValueOrDefault(stable) + 1);
+			occurrence[stable] = copyNumber;
+			var identity = stable + US + copyNumber.ToString(CultureInfo.InvariantCulture);
 
 			lines.Add(new OpeningLine(row.RowNo, item, matches[0], quantity, unitCost, lot, MovementId(identity)));
 
