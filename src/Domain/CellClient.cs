@@ -57,7 +57,7 @@ public sealed class CellClient(HttpClient cell, Guid tenantId, Func<Cancellation
         {
             // Status 0 marks that no HTTP answer exists. Only HttpRequestException is folded here;
             // other failures of the bearer source still throw.
-            return new(default, new CellFailure(0, "unreachable", $"The issuer could not be reached: {unreachable.Message}"));
+            return new(default, new CellFailure(FailureStatus.Transport, "unreachable", $"The issuer could not be reached: {unreachable.Message}"));
         }
 
         // The path must be relative and resolves against the injected client's BaseAddress. An
@@ -82,11 +82,11 @@ public sealed class CellClient(HttpClient cell, Guid tenantId, Func<Cancellation
         }
         catch (HttpRequestException unreachable)
         {
-            return new(default, new CellFailure(0, "unreachable", $"The cell could not be reached: {unreachable.Message}"));
+            return new(default, new CellFailure(FailureStatus.Transport, "unreachable", $"The cell could not be reached: {unreachable.Message}"));
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return new(default, new CellFailure(0, "unreachable", "The cell did not answer in time."));
+            return new(default, new CellFailure(FailureStatus.Transport, "unreachable", "The cell did not answer in time."));
         }
 
         // Only 200 and 201 succeed. Any other 2xx is reported like a refusal, for example http_204

@@ -68,7 +68,7 @@ public sealed class CompanySetupWriter(CellClient client)
             cancellationToken);
         // A retry makes an accepted mutation ambiguous once its response is lost: ordinary transport
         // loss or a timeout after the unaborted write was sent. Prove the exact read projection first.
-        if (result.Ok || result.Failure?.Status is not (0 or 422)) return result;
+        if (result.Ok || result.Failure?.Status is not (FailureStatus.Transport or 422)) return result;
         // If this listing fails, Value is null, nothing matches and the original failure is
         // returned.
         var listed = await ListWarehousesAsync(cancellationToken);
@@ -96,7 +96,7 @@ public sealed class CompanySetupWriter(CellClient client)
             HttpMethod.Post, "api/v1/masters/sites", JsonSerializer.Serialize(site, CellClient.Json),
             cancellationToken);
         // Same ambiguity as above.
-        if (result.Ok || result.Failure?.Status is not (0 or 422)) return result;
+        if (result.Ok || result.Failure?.Status is not (FailureStatus.Transport or 422)) return result;
         // A failed listing falls through to the original failure, as it does for warehouses.
         var listed = await ListSitesAsync(cancellationToken);
         var exact = listed.Value?.FirstOrDefault(value => value.SiteId == site.SiteId);

@@ -357,7 +357,7 @@ public partial class LedgerView
                 ? "The cell could not be read."
                 : $"{entity.EntityName}  ·  the cell could not be read";
             ShowState(
-                failed.Status == 0 ? "The cell could not be reached" : $"The cell answered {failed.Status} {failed.Code}",
+                failed.Status == FailureStatus.Transport ? "The cell could not be reached" : $"The cell answered {failed.Status} {failed.Code}",
                 failed.Detail, failed.IsRefusal);
             return;
         }
@@ -900,7 +900,7 @@ public partial class LedgerView
         DecisionText.Text = $"Nothing was posted: {failed.Status switch
         {
             403 => "posting to the ledger needs the ledger-poster role. Ask your administrator if you need it.",
-            0 => "the company server could not be reached. Check the internet connection and try again.",
+            FailureStatus.Transport => "the company server could not be reached. Check the internet connection and try again.",
             409 => "someone changed or posted this draft meanwhile. Refresh to see where it stands.",
             _ => SalesWords.Describe(failed),
         }}";
@@ -947,7 +947,7 @@ public partial class LedgerView
         DecisionText.Text = failed.Status switch
         {
             403 => "You don't have permission to approve ledger entries. Ask your administrator if you need it.",
-            0 => "The company server could not be reached. Check the internet connection and try again.",
+            FailureStatus.Transport => "The company server could not be reached. Check the internet connection and try again.",
             _ when failed.Code.Contains("self", StringComparison.Ordinal) || failed.Code == "posting_approval_invalid"
                 => "Someone other than the person who prepared this entry must approve it. Ask a colleague who approves entries.",
             _ when failed.Code.Contains("conflict", StringComparison.Ordinal) || failed.Code.Contains("version", StringComparison.Ordinal)

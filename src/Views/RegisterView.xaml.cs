@@ -316,11 +316,11 @@ public partial class RegisterView : UserControl
     {
         // Over 2000 rows the print is refused before any report is built or dialog shown, so an
         // oversized view never reaches the spooler.
-        if (visible.Count > 2000)
+        if (visible.Count > RegisterReport.MaximumRows)
         {
             MeasurementText.Text =
                 $"{visible.Count:N0} rows is {RegisterReport.PagesFor(visible.Count):N0} pages, past the " +
-                $"{2000:N0}-row print limit. Filter the view down first.";
+                $"{RegisterReport.MaximumRows:N0}-row print limit. Filter the view down first.";
             return;
         }
 

@@ -350,7 +350,7 @@ public partial class RoleManagementWindow : Window
     {
         // Status 0, or a 2xx status that still came back as a failure, means the outcome is
         // unknown. The write may have happened, so edits stay locked.
-        bool known = failure.Status is 0 or >= 200 and < 300;
+        bool known = failure.Status is FailureStatus.Transport or >= 200 and < 300;
         // Revision and event-id conflicts also leave the server state unknown to this window. Only
         // a Refresh clears uncertain.
         uncertain = known || failure.Code is "roles_revision_conflict" or "roles_event_id_conflict";

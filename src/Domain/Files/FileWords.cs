@@ -43,7 +43,7 @@ public static class FileWords
             "files_request_invalid" or "files_argument_invalid" => "Dalvodor couldn't accept that. Check the name (no / or \\) and try again.",
             "files_unreadable" => "The file couldn't be read from this computer. If it is open in another program, close it there and try again.",
             "tenant_setup_only" => "Files aren't switched on for this company yet.",
-            _ => status >= 500 || status == 0 ? Unreachable : "Dalvodor couldn't do that just now. Refresh and try again.",
+            _ => status >= 500 || status == FailureStatus.Transport ? Unreachable : "Dalvodor couldn't do that just now. Refresh and try again.",
         };
     }
 }

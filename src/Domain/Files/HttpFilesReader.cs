@@ -71,7 +71,7 @@ public sealed class HttpFilesReader : IFilesReader, IDisposable
             size = new FileInfo(path).Length;
             // 52428800 is 50 × 1024 × 1024 (50 MiB). The size is checked before hashing, so an
             // oversized file is never read.
-            if (size > 52428800L)
+            if (size > FileTypes.MaximumBytes)
             {
                 return Failure<StoredFile>("files_too_large", 422);
             }
@@ -130,7 +130,7 @@ public sealed class HttpFilesReader : IFilesReader, IDisposable
                                           && !cancellationToken.IsCancellationRequested)
             {
                 // Status 0 means no HTTP answer was received at all.
-                return Failure<StoredFile>("files_upload_failed", 0);
+                return Failure<StoredFile>("files_upload_failed", FailureStatus.Transport);
             }
         }
 
@@ -201,7 +201,7 @@ public sealed class HttpFilesReader : IFilesReader, IDisposable
                 // Staging is invisible to anyone looking for the file; a leftover costs the customer a few bytes.
             }
 
-            return Failure<StoredFile>("files_download_failed", 0);
+            return Failure<StoredFile>("files_download_failed", FailureStatus.Transport);
         }
     }
 
@@ -237,7 +237,7 @@ public sealed class HttpFilesReader : IFilesReader, IDisposable
         catch (Exception e) when (e is HttpRequestException or IOException
                                       or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            return Failure<Stream>("files_download_failed", 0);
+            return Failure<Stream>("files_download_failed", FailureStatus.Transport);
         }
     }
 

@@ -21,7 +21,7 @@ namespace Dalvodor.Windows.ClientGate.Domain.Manufacturing
             }
 
             // Status 0 is read as the server never answering, whatever code it carries.
-            if (failure.Status == 0)
+            if (failure.Status == FailureStatus.Transport)
             {
                 return "The company server could not be reached. Check the internet connection and try again.";
             }

@@ -212,7 +212,7 @@ public sealed class CachedMastersReader : IMastersReader
 
             // Status 0 marks a failure without a server answer; real HTTP errors such as 404 pass
             // through and never fall back to the cache.
-            if (result.Failure is not null && result.Failure.Status == 0)
+            if (result.Failure is not null && result.Failure.Status == FailureStatus.Transport)
             {
                 CachedList<TItem>? cached = cache.Read<TItem>(key);
                 if (cached is not null)

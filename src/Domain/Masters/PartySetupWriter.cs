@@ -122,7 +122,7 @@ public sealed class PartySetupWriter(CellClient client)
             .SendAsync<TResult>(HttpMethod.Post, path, JsonSerializer.Serialize(command, CellClient.Json), cancellationToken);
         // Only a failure with no status (0) or a 422 can be a write that already landed; a success
         // or any other failure is returned unchanged.
-        if (result.Ok || result.Failure?.Status is not (0 or 422))
+        if (result.Ok || result.Failure?.Status is not (FailureStatus.Transport or 422))
         {
             return result;
         }
