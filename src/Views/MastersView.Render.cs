@@ -568,11 +568,10 @@ public partial class MastersView
         extraUnits.AddRange(selected.Units.Where(unit =>
             unit.FactorToBase != 1m
             || !string.Equals(unit.UqcCode, selected.CurrentRevision?.UqcCode, StringComparison.Ordinal)));
-        IReadOnlyList<Masters.ItemUnit> unitsActual = extraUnits;
-        if (unitsActual.Count > 0)
+        if (extraUnits.Count > 0)
         {
             DetailBody.Children.Add(Section("Alternate units",
-                unitsActual.Select(unit => (unit.UqcCode, unit.FactorToBase.ToString("0.####", CultureInfo.CurrentCulture) + " base units")).ToArray()));
+                extraUnits.Select(unit => (unit.UqcCode, unit.FactorToBase.ToString("0.####", CultureInfo.CurrentCulture) + " base units")).ToArray()));
         }
 
         DetailBody.Children.Add(Section("Known as",
