@@ -1150,8 +1150,7 @@ public partial class MastersView
         // and resubmit.
         if (failure is not null)
         {
-            var refusal = failure;
-            ShowWriteResult(refusal.IsRefusal ? "The cell refused: " + refusal.Code + ". " + refusal.Detail : refusal.Detail, refused: true);
+            ShowWriteResult(failure.IsRefusal ? "The cell refused: " + failure.Code + ". " + failure.Detail : failure.Detail, refused: true);
             return;
         }
 
