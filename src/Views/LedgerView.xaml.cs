@@ -61,7 +61,7 @@ public partial class LedgerView
 
         // The day book is grouped by business date. The period and the register decide what it shows,
         // so changing either refreshes from the cell rather than filtering what is already here.
-        ((CollectionView)VoucherGrid.Items).GroupDescriptions.Add(new PropertyGroupDescription(nameof(VoucherSummary.BusinessDate)));
+        VoucherGrid.Items.GroupDescriptions.Add(new PropertyGroupDescription(nameof(VoucherSummary.BusinessDate)));
 
         Theme.Changed += OnThemeChanged;
         Unloaded += (_, _) =>
@@ -357,7 +357,7 @@ public partial class LedgerView
                 ? "The cell could not be read."
                 : $"{entity.EntityName}  ·  the cell could not be read";
             ShowState(
-                failed.Status == 0 ? "The cell could not be reached" : $"The cell answered {failed.Status} {failed.Code}",
+                failed.Status == FailureStatus.Transport ? "The cell could not be reached" : $"The cell answered {failed.Status} {failed.Code}",
                 failed.Detail, failed.IsRefusal);
             return;
         }
@@ -591,11 +591,11 @@ public partial class LedgerView
         }
 
         // A voucher without a fiscal number is named by the start of its id — never a blank, never "#0".
-        var eraCode = voucher.FiscalNumber is { } fiscal
+        var numberLabel = voucher.FiscalNumber is { } fiscal
             ? $"#{fiscal}"
             : voucher.VoucherId.ToString("N")[..8];
 
-        DetailHeader.Children.Add(ChartPrimitives.Text(this, $"{LedgerLabels.VoucherType(voucher.VoucherType)} {eraCode}  ·  {voucher.BusinessDate:dd MMM yyyy}", "CardTitle"));
+        DetailHeader.Children.Add(ChartPrimitives.Text(this, $"{LedgerLabels.VoucherType(voucher.VoucherType)} {numberLabel}  ·  {voucher.BusinessDate:dd MMM yyyy}", "CardTitle"));
         var note = ChartPrimitives.Text(this, $"Posted {voucher.PostedAt.ToLocalTime():dd MMM yyyy HH:mm} by {LedgerLabels.Subject(voucher.ActorSubject)}{(voucher.ReversalOf is { } reversed ? $"  ·  reverses {reversed.ToString("N")[..8]}" : string.Empty)}", "CardNote");
         note.Margin = new Thickness(0, 3, 0, 0);
         DetailHeader.Children.Add(note);
@@ -900,7 +900,7 @@ public partial class LedgerView
         DecisionText.Text = $"Nothing was posted: {failed.Status switch
         {
             403 => "posting to the ledger needs the ledger-poster role. Ask your administrator if you need it.",
-            0 => "the company server could not be reached. Check the internet connection and try again.",
+            FailureStatus.Transport => "the company server could not be reached. Check the internet connection and try again.",
             409 => "someone changed or posted this draft meanwhile. Refresh to see where it stands.",
             _ => SalesWords.Describe(failed),
         }}";
@@ -947,7 +947,7 @@ public partial class LedgerView
         DecisionText.Text = failed.Status switch
         {
             403 => "You don't have permission to approve ledger entries. Ask your administrator if you need it.",
-            0 => "The company server could not be reached. Check the internet connection and try again.",
+            FailureStatus.Transport => "The company server could not be reached. Check the internet connection and try again.",
             _ when failed.Code.Contains("self", StringComparison.Ordinal) || failed.Code == "posting_approval_invalid"
                 => "Someone other than the person who prepared this entry must approve it. Ask a colleague who approves entries.",
             _ when failed.Code.Contains("conflict", StringComparison.Ordinal) || failed.Code.Contains("version", StringComparison.Ordinal)

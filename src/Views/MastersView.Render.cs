@@ -322,7 +322,7 @@ public partial class MastersView
         // Detail and its revision history are two reads, each guarded against
         // a reload or another selection landing in between.
         var generation = bindingGeneration;
-        var detail = await masters.GetItemAsync(row.ItemId, CancellationToken.None);
+        var detail = await masters.GetItemAsync(row.ItemId);
         if (generation != bindingGeneration || !ReferenceEquals(masters, reader)
             || ItemGrid.SelectedItem is not ItemSummary current
             || current.ItemId != row.ItemId)
@@ -330,7 +330,7 @@ public partial class MastersView
             return;
         }
 
-        var history = await masters.ListItemRevisionsAsync(row.ItemId, CancellationToken.None);
+        var history = await masters.ListItemRevisionsAsync(row.ItemId);
         if (generation != bindingGeneration || !ReferenceEquals(masters, reader)
             || ItemGrid.SelectedItem is not ItemSummary again
             || again.ItemId != row.ItemId)
@@ -367,7 +367,7 @@ public partial class MastersView
 
         // Party selection does not check the binding generation, only that the reader and the
         // selected row are unchanged.
-        var detail = await masters.GetPartyAsync(row.PartyId, CancellationToken.None);
+        var detail = await masters.GetPartyAsync(row.PartyId);
         if (!ReferenceEquals(masters, reader)
             || PartyGrid.SelectedItem is not PartySummary current
             || current.PartyId != row.PartyId)
@@ -568,11 +568,10 @@ public partial class MastersView
         extraUnits.AddRange(selected.Units.Where(unit =>
             unit.FactorToBase != 1m
             || !string.Equals(unit.UqcCode, selected.CurrentRevision?.UqcCode, StringComparison.Ordinal)));
-        IReadOnlyList<Masters.ItemUnit> unitsActual = extraUnits;
-        if (unitsActual.Count > 0)
+        if (extraUnits.Count > 0)
         {
             DetailBody.Children.Add(Section("Alternate units",
-                unitsActual.Select(unit => (unit.UqcCode, unit.FactorToBase.ToString("0.####", CultureInfo.CurrentCulture) + " base units")).ToArray()));
+                extraUnits.Select(unit => (unit.UqcCode, unit.FactorToBase.ToString("0.####", CultureInfo.CurrentCulture) + " base units")).ToArray()));
         }
 
         DetailBody.Children.Add(Section("Known as",
@@ -719,8 +718,7 @@ public partial class MastersView
                     selected.PartyId,
                     key,
                     DateOnly.FromDateTime(dateValue),
-                    creditDays,
-                    default);
+                    creditDays);
                 // If the binding moved while the save was in flight, nothing here is touched; the
                 // save button stays disabled on the abandoned panel.
                 if (generation != bindingGeneration || !canWrite
@@ -744,7 +742,7 @@ public partial class MastersView
                 // without a full reload.
                 if (result.Ok && this.party?.PartyId == selected.PartyId)
                 {
-                    var reread = await masters.GetPartyAsync(selected.PartyId, default);
+                    var reread = await masters.GetPartyAsync(selected.PartyId);
                     if (generation != bindingGeneration || !canWrite
                         || reader is null || !ReferenceEquals(masters, reader))
                     {
@@ -771,7 +769,7 @@ public partial class MastersView
     /// that rounds half away from zero.
     /// </summary>
     private static string LedgerMoney(long minor)
-        => "₹" + ((decimal)minor / 100m).ToString("N0", CultureInfo.CurrentCulture);
+        => "₹" + (minor / 100m).ToString("N0", CultureInfo.CurrentCulture);
 
     private StackPanel Section(string title, IReadOnlyList<(string Label, string Text)> rows)
     {
@@ -1152,8 +1150,7 @@ public partial class MastersView
         // and resubmit.
         if (failure is not null)
         {
-            var refusal = failure;
-            ShowWriteResult(refusal.IsRefusal ? "The cell refused: " + refusal.Code + ". " + refusal.Detail : refusal.Detail, refused: true);
+            ShowWriteResult(failure.IsRefusal ? "The cell refused: " + failure.Code + ". " + failure.Detail : failure.Detail, refused: true);
             return;
         }
 
