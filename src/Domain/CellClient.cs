@@ -16,7 +16,7 @@ namespace Dalvodor.Windows.ClientGate.Domain;
 /// The HttpClient (connection pool, timeout) is owned by the shell, which injects it; this class never
 /// constructs one.
 ///
-/// Error taxonomy (CLIENT-DESIGN-01 §9): every answer other than 200 or 201 is a <see cref="CellResult{T}"/>
+/// Error taxonomy: every answer other than 200 or 201 is a <see cref="CellResult{T}"/>
 /// failure that carries the issuer's <c>application/problem+json</c> <c>code</c> verbatim as the reason, so a
 /// refusal stays visible next to its consequence and the client's tests can wait for a machine reason
 /// instead of scraping display text. A transport failure (cell unreachable, timeout, connection refused)

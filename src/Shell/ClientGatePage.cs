@@ -39,8 +39,8 @@ public enum PageChromeRole
 /// shell's chrome: the toolbar element (or <see langword="null"/>
 /// when the screen marks none), the heading the screen already
 /// builds - so always-visible status the screen resolved for itself
-/// survives behind the chrome (review/010 finding 8 contract: loud,
-/// always-visible guard status) - and the result views.
+/// survives behind the chrome (loud, always-visible guard status)
+/// - and the result views.
 /// </summary>
 public sealed record PageChromeParts(
     FrameworkElement? Toolbar,
@@ -122,7 +122,7 @@ public static class PageChrome
                     // say the same thing twice. Its supporting line
                     // (the second block, when the column has one)
                     // is the screen's own always-visible status
-                    // (review/010 finding 8 guard contract), so it
+                    // (its guard status), so it
                     // moves behind the chrome instead of vanishing.
                     marked.Visibility = Visibility.Collapsed;
                     // The walk is depth-first, so the first TextBlock (the heading) is skipped and

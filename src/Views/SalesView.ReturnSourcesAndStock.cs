@@ -9,7 +9,7 @@ using Dalvodor.Windows.ClientGate.Domain.Sales;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
-/// <summary>Sales: the counter invoice, and the register of those already made (§9 Phase 3).</summary>
+/// <summary>Sales: the counter invoice, and the register of those already made.</summary>
 public partial class SalesView : UserControl
 {
     /// <summary>
@@ -124,7 +124,7 @@ public partial class SalesView : UserControl
     /// <summary>
     /// Tells a draft what its store holds, and — for a tracked item, when the code is empty or
     /// <paramref name="overwriteLot"/> is set — which lot holds the most of it, with the quantity.
-    /// That is the prompt (§9 Phase 3), now for whatever came off an order as for what was typed;
+    /// That is the prompt, now for whatever came off an order as for what was typed;
     /// <paramref name="overwriteLot"/> is for an order's own rows, which replace the item's default.
     /// </summary>
     async Task FillStockAsync(SalesLineDraft draft, bool overwriteLot, string? ordered)

@@ -4,7 +4,7 @@ namespace Dalvodor.Windows.ClientGate.Domain.Access;
 
 /// <summary>
 /// Reads the claims of a bearer token's payload for display. The token is not trusted:
-/// tenant placement comes from the directory (SYS-131), identity from the Access Service
+/// tenant placement comes from the directory, identity from the Access Service
 /// route. This only names what the client's own identity provider asserted.
 /// </summary>
 public static class JwtPayload
@@ -23,7 +23,7 @@ public static class JwtPayload
     /// The authentication methods the client's own identity provider asserted, as the
     /// <c>amr</c> claim of the access token: e.g. <c>pwd,otp</c> for a password plus a
     /// one-time code. Displayed only, like every claim here — enforcement happens in the
-    /// cells (SYS-131).
+    /// cells.
     /// </summary>
     public static string Methods(string token)
     {

@@ -5,7 +5,7 @@ namespace Dalvodor.Windows.ClientGate.Domain.Access;
 
 /// <summary>
 /// A platform super-admin grant for one tenant, resolved by the Identity Service load path:
-/// this document carries the tenant's placement authority (SYS-131) together with the
+/// this document carries the tenant's placement authority together with the
 /// super-admin grant of the presented identity. The platform-wide directory is never
 /// materialised in the client. A super-admin grant has no MembershipRevision: a platform
 /// grant is no organisation relationship. No token is ever serialised.
@@ -101,8 +101,8 @@ public sealed record PlatformTenantContext(
     /// <summary>
     /// Show the actor this tenant's memberships are bound to, next to who is signed in, for
     /// a minimal two-tenant look-around. The role is always super-admin and the Access
-    /// Service audits the super-admin grant itself (ID-014). Display only, never an
-    /// authorisation input — the cells decide (SYS-131).
+    /// Service audits the super-admin grant itself. Display only, never an
+    /// authorisation input — the cells decide.
     /// </summary>
     public Principal ToPrincipal(
         ITenantConnection tenant, string signedInAs, string authenticationMethods)
