@@ -30,9 +30,9 @@ public sealed record PlatformTenantContext(
     /// Parse the Identity Service response. Null unless the document is a platform
     /// super-admin grant without duplicate fields and with a null membership revision, is
     /// well formed, resolved to the tenant that was asked for (the service must not fall back
-    /// to another tenant), names the presented identity exactly in its signed (ID-006)
+    /// to another tenant), names the presented identity exactly in its signed
     /// workforce format (<c>workforce:oidc-sha256:</c> plus 64 lowercase hex characters —
-    /// any other binding loses the actor when the tenant's memberships are rebound, ID-014),
+    /// any other binding loses the actor when the tenant's memberships are rebound),
     /// and carries its evidence: a non-empty permission set and the tenant's reference data
     /// (key, cell, database, placement epoch and directory epoch). Every defect makes the
     /// gate refuse the tenant.

@@ -75,7 +75,7 @@ public sealed record TenantContext(
 
     /// <summary>
     /// Whether a subject is the prefix followed by 64 lowercase hex characters, the signed
-    /// (ID-006) form both the tenant and the workforce subjects take.
+    /// form both the tenant and the workforce subjects take.
     /// </summary>
     internal static bool IsHashedSubject(string? subject, string prefix) =>
         subject is not null

@@ -39,8 +39,8 @@ public sealed record VoucherSummary(
     [property: JsonPropertyName("postedAt")] DateTimeOffset PostedAt)
 {
     /// <summary>
-    /// The human citation (EX-17): the fiscal number once the voucher has one; otherwise a
-    /// short, unambiguous slice of the id for a voucher that never takes one (EX-5).
+    /// The human citation: the fiscal number once the voucher has one; otherwise a
+    /// short, unambiguous slice of the id for a voucher that never takes one.
     /// </summary>
     public string Reference => FiscalNumber is { } number
         ? string.Create(CultureInfo.CurrentCulture, $"#{number}")
