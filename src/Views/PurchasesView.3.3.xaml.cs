@@ -13,7 +13,7 @@ using Dalvodor.Windows.ClientGate.Domain.Purchase;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
-/// <summary>Out of the build: the seven Submit*Async of another version, moved from PurchasesView.3.xaml.cs (they call reader methods and inputs this version lacks).</summary>
+/// <summary>Out of the build: the seven Submit*Async of another version, moved from PurchasesView.Lifecycle.cs (they call reader methods and inputs this version lacks).</summary>
 public partial class PurchasesView
 {
     private async Task SubmitOrderAsync(IPurchaseReader purchases, LegalEntity scope)

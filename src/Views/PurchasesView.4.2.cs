@@ -8,7 +8,7 @@ using Dalvodor.Windows.ClientGate.Printing;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
-/// <summary>Out of the build: PrintSelectedRecord and ReadBillAsync of another version, moved from PurchasesView.4.cs (Letterheads.Save, BusinessPrints calls of another shape).</summary>
+/// <summary>Out of the build: PrintSelectedRecord and ReadBillAsync of another version, moved from PurchasesView.LinesFromOrdersAndReceipts.cs (Letterheads.Save, BusinessPrints calls of another shape).</summary>
 public partial class PurchasesView
 {
 

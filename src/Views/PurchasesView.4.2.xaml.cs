@@ -16,7 +16,7 @@ using Dalvodor.Windows.ClientGate.Services.File;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
-/// <summary>Out of the build: RenderOrder, RenderReceipt, RenderBill and the Read*Async of another version, moved from PurchasesView.4.xaml.cs (order.Info, ActionRunner, link.UseAsync: members this version lacks).</summary>
+/// <summary>Out of the build: RenderOrder, RenderReceipt, RenderBill and the Read*Async of another version, moved from PurchasesView.DetailPane.cs (order.Info, ActionRunner, link.UseAsync: members this version lacks).</summary>
 public partial class PurchasesView
 {
         private async void RenderOrder(PurchaseRow row, int generation)

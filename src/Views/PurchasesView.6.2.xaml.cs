@@ -5,7 +5,7 @@ using Dalvodor.Windows.ClientGate.Domain.Purchase;
 
 namespace Dalvodor.Windows.ClientGate.Views;
 
-/// <summary>Out of the build: RecordPaymentAsync of another version, moved from PurchasesView.6.xaml.cs (PartyInput, Amount1Input, TryAllocations: members this version lacks); PurchasesView.7.cs holds the one that builds.</summary>
+/// <summary>Out of the build: RecordPaymentAsync of another version, moved from PurchasesView.RecordBillAndOrder.cs (PartyInput, Amount1Input, TryAllocations: members this version lacks); PurchasesView.RecordPaymentAndActions.cs holds the one that builds.</summary>
 public partial class PurchasesView
 {
 

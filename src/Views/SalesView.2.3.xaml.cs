@@ -3,7 +3,7 @@ using Dalvodor.Windows.ClientGate.Domain.Sales;
 namespace Dalvodor.Windows.ClientGate.Views;
 
 /// <summary>
-/// A member of another version, moved out of SalesView.2.xaml.cs: it fills an invoice from
+/// A member of another version, moved out of SalesView.ReferencesAndInvoiceForms.cs: it fills an invoice from
 /// order lines held in the book, through a ledger policy and number culture this version does
 /// not hold. <c>OpenOrder_Click</c> fills the lines from the chosen order here. Out of the build.
 /// </summary>

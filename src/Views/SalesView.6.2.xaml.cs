@@ -11,7 +11,7 @@ using Dalvodor.Windows.ClientGate.Domain.Sales;
 using Dalvodor.Windows.ClientGate.Printing;
 
 /// <summary>
-/// Members of another version of the sales desk, moved out of SalesView.6.xaml.cs: a printer
+/// Members of another version of the sales desk, moved out of SalesView.ListAndDetail.cs: a printer
 /// queue, order and invoice folios and receipt details that this version's domain does not hold.
 /// Out of the build.
 /// </summary>

@@ -3,7 +3,7 @@ using Dalvodor.Windows.ClientGate.Domain.Sales;
 namespace Dalvodor.Windows.ClientGate.Views;
 
 /// <summary>
-/// A member of another version, moved out of SalesView.9.xaml.cs: it reads through a
+/// A member of another version, moved out of SalesView.OrderLinesAndPrinting.cs: it reads through a
 /// <c>sales</c> field and a <c>ReadInvoiceAsync</c> that this version's reader does not hold;
 /// <c>ShowInvoiceAsync</c> reads the invoice here. Out of the build.
 /// </summary>
