@@ -180,7 +180,7 @@ public partial class AccessGate : UserControl
                 SignOutLink.Visibility = locked is { CodeSent: true } ? Visibility.Visible : Visibility.Collapsed;
 
                 // A wrong code selects the box's text so the next one replaces it.
-                if (locked is { CodeSent: true } && !changed && locked.Problem == true)
+                if (locked is { CodeSent: true } && !changed && locked.Problem)
                 {
                     CodeBox.SelectAll();
                 }

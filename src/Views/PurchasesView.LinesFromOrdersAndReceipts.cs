@@ -148,7 +148,7 @@ public partial class PurchasesView
             return;
         }
 
-        if (order?.DeliverToWarehouseId is { } deliverTo)
+        if (order.DeliverToWarehouseId is { } deliverTo)
         {
             var store = stores.Find(store => store.Id == deliverTo);
             if (store is not null)
@@ -158,7 +158,7 @@ public partial class PurchasesView
         }
 
         lineDrafts.Clear();
-        foreach (var line in order?.Lines ?? [])
+        foreach (var line in order.Lines)
         {
             // Fully received lines are skipped; over-received lines, where received exceeds
             // ordered, are skipped too.

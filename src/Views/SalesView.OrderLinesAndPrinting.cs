@@ -91,7 +91,7 @@ public partial class SalesView : UserControl
         // Existing drafts are replaced, not merged, so lines from a previously chosen order never
         // linger.
         lineDrafts.Clear();
-        foreach (var line in detail?.Lines ?? [])
+        foreach (var line in detail.Lines)
         {
             // Fully invoiced lines (or over-invoiced ones) are skipped; only the remainder is
             // offered, e.g. 10 ordered, 4 invoiced gives 6.

@@ -46,10 +46,10 @@ public partial class SalesView : UserControl
         if (!result.Ok) { Refused(result.Failure); return; }
 
         var settled = applied.Sum(allocation => allocation.AmountMinor);
-        var against = string.Join("",
+        var against =
             applied.Count == 0 ? "on account"
             : applied.Count == 1 ? $"against {InvoiceNumber(applied[0].InvoiceId)}"
-            : $"against {applied.Count} invoices");
+            : $"against {applied.Count} invoices";
         // Any part of the amount not applied to bills is reported as sitting on account. Example:
         // 10,000 received with 7,500 allocated reports 2,500 on account. With no bills applied,
         // the whole amount is already described as on account.
