@@ -85,11 +85,10 @@ public partial class CompanyFilesView
         FolderList.Items.Add(FolderItem(BinGlyph, "Bin", binned, Bin, 0));
         // The earlier view is found again, a folder by its FolderId; when it is gone the first
         // row, All files, is selected and becomes the view.
-        if (!FolderList.Items.OfType<ListBoxItem>().Any(item => Same(item.Tag, view)))
+        var open = FolderList.Items.OfType<ListBoxItem>().FirstOrDefault(item => Same(item.Tag, view));
+        if (open is null)
             view = AllFiles;
-        FolderList.SelectedItem = FolderList.Items.OfType<ListBoxItem>()
-                                        .FirstOrDefault(item => Same(item.Tag, view))
-                                  ?? (object)FolderList.Items[0];
+        FolderList.SelectedItem = open ?? FolderList.Items[0];
         FolderList.SelectionChanged += OnFolderChanged;
         RenderFiles();
     }

@@ -228,12 +228,13 @@ public partial class CompanyFilesView : UserControl
         FolderList.Items.Add(FolderItem(BinGlyph, "Bin", binned, Bin));
         // Reselects the open view by identity or folder id, because a reload brings new folder
         // objects. If the folder is gone, the view falls back to All files, the first item.
-        if (!FolderList.Items.OfType<ListBoxItem>().Any(item => Same(item.Tag, view)))
+        var open = FolderList.Items.OfType<ListBoxItem>().FirstOrDefault(item => Same(item.Tag, view));
+        if (open is null)
         {
             view = AllFiles;
         }
 
-        FolderList.SelectedItem = FolderList.Items.OfType<ListBoxItem>().FirstOrDefault(item => Same(item.Tag, view)) ?? FolderList.Items[0];
+        FolderList.SelectedItem = open ?? FolderList.Items[0];
         FolderList.SelectionChanged += OnFolderChanged;
         RenderFiles();
     }
