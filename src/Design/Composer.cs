@@ -421,12 +421,14 @@ internal sealed class Composer
         // opening.
         card.MaxWidth = double.PositiveInfinity;
         card.VerticalAlignment = VerticalAlignment.Stretch;
-        Return(card, cardHome, cardIndex);
+        // The result panel left its home after the card, so it goes back first and each index
+        // points at the slot it was taken from.
         if (result is not null)
         {
             result.MaxWidth = double.PositiveInfinity;
             Return(result, resultHome, resultIndex);
         }
+        Return(card, cardHome, cardIndex);
     }
 
     /// <summary>Collapses the visible siblings of the body grid while the composer is up; closing
