@@ -340,7 +340,7 @@ public static class Letterheads
             Logos[fileId] = logo;
             return logo;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException)
         {
             // A picture that cannot be decoded is memoised as missing, so a broken file is not
             // fetched and decoded again on every print.
