@@ -103,6 +103,9 @@ public partial class CompanyFilesView
     private void RenderFiles()
     {
         var light = listing;
+        // Clearing the list raises OnFileChanged, which overwrites selected, so the chosen file
+        // is captured first.
+        var keep = selected;
         FileList.Items.Clear();
         if (light is null)
             return;
@@ -129,7 +132,6 @@ public partial class CompanyFilesView
                 ? "No files here yet. Press Upload, or drag files from a folder on your computer and drop them here."
                 : "No files here yet.";
 
-        var keep = selected;
         // Matched by FileId; when the file is not in this list nothing is selected.
         FileList.SelectedItem = FileList.Items.OfType<ListBoxItem>()
                                         .FirstOrDefault(item => item.Tag is StoredFile candidate
