@@ -116,13 +116,14 @@ namespace Dalvodor.Windows.ClientGate.Views
             if (importStock) offered.Add(ImportTemplates.OpeningStock);
             var current = (KindList.SelectedItem as ListBoxItem)?.Tag as ImportKind?;
             // The handler is detached while the list is rebuilt, so clearing and refilling the
-            // items does not reset the screen once per item. Setting SelectedIndex below, after it
-            // is attached again, selects a kind once.
+            // items does not reset the screen once per item. After a change, setting SelectedIndex
+            // below, once it is attached again, selects a kind once; an unchanged binding selects
+            // the same kind again with it still detached, so the file and an import in flight stay.
             KindList.SelectionChanged -= OnKindChanged;
             KindList.Items.Clear();
             foreach (var kind in offered)
                 KindList.Items.Add(new ListBoxItem { Content = kind.Title, Tag = kind.Kind });
-            KindList.SelectionChanged += OnKindChanged;
+            if (changed) KindList.SelectionChanged += OnKindChanged;
             // The note about importing items before opening stock only matters when both kinds are
             // on offer. That is exactly when all three templates are listed.
             OrderNote.Visibility = offered.Count == 3 ? Visibility.Visible : Visibility.Collapsed;
@@ -137,12 +138,14 @@ namespace Dalvodor.Windows.ClientGate.Views
             else
             {
                 SampleButton.IsEnabled = true;
-                ChooseButton.IsEnabled = true;
+                // An import in flight keeps Choose off through an unchanged binding.
+                if (changed) ChooseButton.IsEnabled = true;
                 // FindIndex returns -1 when the kind shown before is no longer offered, and Max
                 // turns that into the first kind. So a narrower access never leaves nothing
                 // selected.
                 KindList.SelectedIndex = Math.Max(0, offered.FindIndex(kind => kind.Kind == current));
             }
+            if (!changed) KindList.SelectionChanged += OnKindChanged;
         }
 
         /// <summary>Opens this screen already on a kind of file.</summary>
@@ -158,6 +161,11 @@ namespace Dalvodor.Windows.ClientGate.Views
             template = ImportTemplates.For(kind);
             KindTitle.Text = "Import " + template.Title.ToLower(CultureInfo.CurrentCulture);
             Clear();
+            // Work in flight stops updating the screen below, so the buttons it took are given back
+            // here, as its own end would have.
+            Busy(false, null);
+            ClearButton.IsEnabled = true;
+            ChooseButton.IsEnabled = CanImportCurrent;
             RenderGuide();
             // Changing the kind takes a new ticket. Guide values still loading for the previous
             // kind are then discarded.
